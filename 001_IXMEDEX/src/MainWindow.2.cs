@@ -17,7 +17,6 @@ using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Path = System.Windows.Shapes.Path;
-using S = IXMEDEX.Storage.Settings;
 
 namespace IXMEDEX
 {
@@ -158,18 +157,12 @@ namespace IXMEDEX
         }
 
         // A bookmark, right-clicked.
-        private ContextMenu BookmarkMenu(Bookmark bm)
+        private ContextMenu BookmarkContextMenu(Bookmark bm)
         {
-            var menu = new ContextMenu();
-            void Add(string text, Action click)
-            {
-                var item = new MenuItem { Header = text };
-                item.Click += (_, _) => click();
-                menu.Items.Add(item);
-            }
-            Add(L.T("Abrir em novo separador"), () => NewTab(bm.Url));
-            Add(L.T("Remover"), () => { Storage.Bookmarks.Remove(bm); Save(); });
-            return menu;
+            var m = new BookmarkMenu { owner = this, menu = new ContextMenu(), bm = bm };
+            m.AddItem(L.T("Abrir em novo separador"), m.Open);
+            m.AddItem(L.T("Remover"), m.Delete);
+            return m.menu;
         }
 
         // A bookmark folder is removable as a whole — and says how many bookmarks

@@ -1,3 +1,4 @@
+using System.Windows.Documents;
 using System;
 using System.Collections.Generic;
 using System.Linq;
