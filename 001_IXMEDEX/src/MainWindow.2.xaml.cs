@@ -339,7 +339,7 @@ public sealed partial class MainWindow : Window
     private void RemoteHelp_Click(object sender, RoutedEventArgs e) => RemoteHelp.Start(this);
 
     private void RemoteAssist_Click(object sender, RoutedEventArgs e) =>
-        AddTab("https://api.remote-assist.example/ajudar", pinned: false, activate: true);
+        AddTab(RemoteHelp.HelperPage, pinned: false, activate: true);
 
     private void Record_Click(object sender, RoutedEventArgs e) => ToggleRecording(false);
     private void RecordAudio_Click(object sender, RoutedEventArgs e) => ToggleRecording(true);
