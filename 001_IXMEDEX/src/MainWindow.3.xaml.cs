@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window
             Grid.SetRow(k, row); Grid.SetRow(a, row); Grid.SetColumn(a, 1);
             grid.Children.Add(k); grid.Children.Add(a);
         }
-        var ok = new Button { Content = "OK", Width = 80, Padding = new Thickness(0, 4, 0, 4),
+        var ok = new Button { Content = L.T("OK"), Width = 80, Padding = new Thickness(0, 4, 0, 4),
             IsDefault = true, IsCancel = true, HorizontalAlignment = HorizontalAlignment.Right };
         var panel = new StackPanel { Margin = new Thickness(20) };
         panel.Children.Add(grid);

@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window
         ForwardButton.IsEnabled = Core?.CanGoForward ?? false;
         LoadingBar.Visibility = tab.Loading ? Visibility.Visible : Visibility.Hidden;
         ReloadButton.Content = tab.Loading ? StopIcon.Value : ReloadIcon.Value;
-        ReloadButton.ToolTip = tab.Loading ? "Parar (Esc)" : L.T("Recarregar (F5)");
+        ReloadButton.ToolTip = tab.Loading ? L.T("Parar (Esc)") : L.T("Recarregar (F5)");
 
         string url = tab.Url ?? "";
         // A certificate error takes precedence over the scheme, so an https page with a bad
