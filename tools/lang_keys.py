@@ -4,9 +4,9 @@ Keys: literal L.T("...") in 001_IXMEDEX/src and 002_IXMEDEX/src (regular, @"", "
 the palette's Cmd("...") labels, the Shortcuts actions, and {local:T '...'} in the XAML views.
 Run from the repository root. Prints the count per source, then each catalog's missing and stale
 keys; --json prints the keys some catalog lacks (all of them when there is none) as a
-Portuguese identity map to translate.
+Portuguese identity map to translate, and the report on stderr.
 Exits 1 when a catalog is out of step or an L.T key is not a plain literal."""
-import glob, html, json, os, re, sys
+import glob, html, json, re, sys
 
 ESC = {'n': '\n', 't': '\t', 'r': '\r', '0': '\0', 'a': '\a', 'b': '\b', 'f': '\f', 'v': '\v'}
 
@@ -57,19 +57,20 @@ for f in files('xaml'):
     for m in found: add(re.sub(r'\\(.)', r'\1', html.unescape(m.group(1) if m.group(1) is not None else m.group(2))), 'XAML')
     if len(found) != src.count('{local:T '): bad.append(f + ': a {local:T ...} not read')
 
+rep = sys.stderr if '--json' in sys.argv else sys.stdout
 for via in ('L.T', 'Cmd', 'Shortcuts', 'XAML'):
-    print(f'{via}: {sum(via in v for v in keys.values())} keys, {sum(v == {via} for v in keys.values())} only there')
-print('total:', len(keys))
-for b_ in bad: print('  key not read (not a plain literal):', b_)
+    print(f'{via}: {sum(via in v for v in keys.values())} keys, {sum(v == {via} for v in keys.values())} only there', file=rep)
+print('total:', len(keys), file=rep)
+for b_ in bad: print('  key not read (not a plain literal):', b_, file=rep)
 missing, behind = {}, False
 cats = sorted(glob.glob('002_IXMEDEX/src/Lang/*.json'))
 if not cats: missing = {k: k for k in keys}
 for cat in cats:
     have = json.load(open(cat, encoding='utf-8'))
     miss, stale = [k for k in keys if k not in have], [k for k in have if k not in keys]
-    print(f'{cat}: {len(have)} entries, {len(miss)} missing, {len(stale)} stale')
+    print(f'{cat}: {len(have)} entries, {len(miss)} missing, {len(stale)} stale', file=rep)
     behind = behind or bool(miss or stale)
-    for k in miss: print('  missing:', json.dumps(k, ensure_ascii=False)); missing[k] = k
-    for k in stale: print('  stale:  ', json.dumps(k, ensure_ascii=False))
+    for k in miss: print('  missing:', json.dumps(k, ensure_ascii=False), file=rep); missing[k] = k
+    for k in stale: print('  stale:  ', json.dumps(k, ensure_ascii=False), file=rep)
 if '--json' in sys.argv: print(json.dumps(missing, ensure_ascii=False, indent=1))
 sys.exit(1 if bad or behind else 0)
