@@ -97,7 +97,7 @@ public static class Installer
     public static void Uninstall()
     {
         if (MessageBox.Show(L.T("Desinstalar a IXMEDEX?\n\nOs favoritos, o histórico e as definições ficam guardados em {0}, caso volte a instalar.",
-                    Storage.Dir),
+                    Storage.Root),
                 L.T("Desinstalar a IXMEDEX"), MessageBoxButton.OKCancel, MessageBoxImage.Question)
             != MessageBoxResult.OK)
             return;
