@@ -176,8 +176,6 @@ public partial class App : Application
     {
         // Fechar a janela de escolha não encerra a aplicação por si: quem decide é o perfil devolvido.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
-        // No profile is in use yet: the chooser takes the theme of the last one.
-        Storage.UseDir(Profiles.DirOf(Profiles.Last));
         Storage.LoadAll();
         IXMEDEX.MainWindow.ApplyAppColors();
 
