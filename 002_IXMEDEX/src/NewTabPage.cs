@@ -93,7 +93,7 @@ a.tile:hover { border-color:var(--accent); transform:translateY(-2px); box-shado
         {
             var (icon, tip) = Weather.Describe(wx.Code, wx.IsDay);
             html.Append($"<div class=\"weather\" title=\"{WebUtility.HtmlEncode(tip)}\"><span class=\"wicon\">{icon}</span>" +
-                $"<span class=\"wtemp\">{Math.Round(wx.Temp):0}°</span><span class=\"wcity\">{WebUtility.HtmlEncode(wx.Place)}</span></div>");
+                $"<span class=\"wtemp\">{(int)Math.Round(wx.Temp)}°</span><span class=\"wcity\">{WebUtility.HtmlEncode(wx.Place)}</span></div>");
         }
         html.Append("</div>");
         // The panel is only rendered when the setting is on; the page script returns early when

@@ -44,7 +44,8 @@ public sealed record HistoryEntry(string Url, string Title, DateTime Visited);
 
 public static class Storage
 {
-    public static readonly string Root;   // instalação (extensões, etc.) — fixa
+    public static readonly string Root =   // do utilizador: todos os perfis e os dados do motor (extensões, etc.) — fixa
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IXMEDEX");
 
     /// <summary>Respeita a localização escolhida no arranque.</summary>
     public static string Dir { get; private set; } = "";

@@ -20,7 +20,7 @@ public static class UrlHelper
     /// <summary>Remove parâmetros de rastreamento do link (utm_*, gclid, fbclid, si, mc_eid, _ga…), sem estragar o resto da query.</summary>
     public static string Clean(string url)
     {
-        int q = url.IndexOf('?');
+        int q = url.Split('#')[0].IndexOf('?');   // um ? dentro do fragmento (#/r?x=1) não abre a query
         if (q < 0) return url;
         // The fragment is kept untouched; only the part between '?' and '#' is filtered.
         int frag = url.IndexOf('#', q);
@@ -59,6 +59,15 @@ public static class UrlHelper
         // always searched.
         if (!text.Contains(' ') && (text.Contains('.') || text.StartsWith("localhost")) && Uri.TryCreate("https://" + text, UriKind.Absolute, out var u2)) return u2.ToString();
         return searchUrl + Uri.EscapeDataString(text);
+    }
+
+    /// <summary>Endereço para ler numa linha: sem http(s)://, sem o www. e sem a / final solitária. O novo separador fica em branco, como na barra de endereços.</summary>
+    public static string ToDisplay(string? url)
+    {
+        if (url is null || IsNewTab(url)) return "";
+        var s = url.StartsWith("https://") ? url[8..] : url.StartsWith("http://") ? url[7..] : url;
+        if (s.StartsWith("www.")) s = s[4..];
+        return s.EndsWith('/') && s.IndexOf('/') == s.Length - 1 ? s[..^1] : s;
     }
 
     public static string? Host(string url) => Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : null;
