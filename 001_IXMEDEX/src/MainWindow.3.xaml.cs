@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window
     internal void AdBlockBox_Click(object sender, RoutedEventArgs e) =>
         SetAdBlock(SettingsPage.AdBlockBox.IsChecked == true);
 
-    private void Shortcuts_Click(object sender, RoutedEventArgs e) => ShowShortcuts();
+    internal void Shortcuts_Click(object sender, RoutedEventArgs e) => ShowShortcuts();
 
     private void ShowShortcuts()
     {

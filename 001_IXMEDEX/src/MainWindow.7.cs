@@ -230,7 +230,7 @@ public sealed partial class MainWindow
         ShowToast(ok ? L.T("PDF guardado: {0}", dlg.FileName) : L.T("Não foi possível guardar o PDF."));
     }
 
-    private void DefaultBrowser_Click(object sender, RoutedEventArgs e)
+    internal void DefaultBrowser_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -243,7 +243,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private void ImportBookmarks_Click(object sender, RoutedEventArgs e)
+    internal void ImportBookmarks_Click(object sender, RoutedEventArgs e)
     {
         var r = BookmarkImport.Run();
         BookmarkImport.ImportIcons();
