@@ -60,8 +60,9 @@ namespace IXMEDEX
             {
                 // Watching follows the icon's time in the visual tree: it stops when the icon is
                 // unloaded and starts again when it is loaded.
-                box.Unloaded += (_, _) => IconWarmth.Unwatch(host);
-                box.Loaded += (_, _) => IconWarmthChanged(host);
+                var view = new FaviconView { img = img, globe = globe, host = host };
+                box.Unloaded += view.OnUnloaded;
+                box.Loaded += view.OnLoaded;
             }
             return box;
         }
@@ -309,7 +310,7 @@ namespace IXMEDEX
             SettingsPage.RecordShowClicksBox.IsChecked = S.RecordShowClicks;
             // The reset button depends only on whether a folder is set, not on whether it exists.
             SettingsPage.ResetDownloadFolderButton.Visibility =
-                S.DownloadFolder is null ? Visibility.Collapsed : Visibility.Visible;
+                string.IsNullOrEmpty(S.DownloadFolder) ? Visibility.Collapsed : Visibility.Visible;
         }
 
         internal void ChooseDownloadFolder_Click(object sender, RoutedEventArgs e)
@@ -323,7 +324,7 @@ namespace IXMEDEX
 
         internal void ResetDownloadFolder_Click(object sender, RoutedEventArgs e)
         {
-            S.DownloadFolder = null;
+            S.DownloadFolder = "";
             Storage.SaveSettings();
             UpdateDownloadSettings();
         }
@@ -365,7 +366,7 @@ namespace IXMEDEX
                 // window turns up, it stops without docking.
                 if (h == IntPtr.Zero && ++tries < 60) return;
                 find.Stop();
-                if (h != IntPtr.Zero) Dock(tab, h);
+                if (h != IntPtr.Zero) DockDevTools(tab, h);
             };
             find.Start();
         }
@@ -390,7 +391,7 @@ namespace IXMEDEX
 
         // Strip the caption and frame, make our window its owner: from then on
         // it lives inside the pane, which places it after each layout.
-        private void Dock(BrowserTab tab, IntPtr h)
+        private void DockDevTools(BrowserTab tab, IntPtr h)
         {
             _devTools[tab] = h;
             var style = GetWindowLongPtr(h, GWL_STYLE);

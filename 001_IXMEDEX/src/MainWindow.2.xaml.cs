@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
         var host = UrlHelper.Host(h.Url) ?? "";
         c.ContextMenu = new ContextMenu();
         c.ContextMenu.Items.Add(MenuItemFor(L.T("Abrir"), () => Go(h.Url)));
-        c.ContextMenu.Items.Add(MenuItemFor(L.T("Abrir em novo separador"), () => AddTab(h.Url, pinned: false, activate: false)));
+        c.ContextMenu.Items.Add(MenuItemFor(L.T("Abrir em novo separador"), () => AddTab(h.Url, select: false)));
         c.ContextMenu.Items.Add(MenuItemFor(L.T("Copiar endereço"), () => { try { ClipboardWin.SetText(h.Url); } catch { } }));
         // Sets the filter to "site:host"; this changes the text and triggers RefreshHistory
         // through TextChanged.
@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
                 return;
             // Marking the event handled stops the click from also selecting or opening the row.
             e.Handled = true;
-            AddTab(url, pinned: false, activate: false);
+            AddTab(url, select: false);
         };
         item.PreviewMouseLeftButtonUp += (_, e) =>
         {
@@ -67,7 +67,7 @@ public sealed partial class MainWindow : Window
             if (!Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
                 return;
             e.Handled = true;
-            AddTab(url, pinned: false, activate: false);
+            AddTab(url, select: false);
         };
     }
 
@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
         // Archived entries are exported as well as current ones, whatever the archive checkbox
         // shows.
         lines.AddRange(Storage.History.Concat(Storage.HistoryArchive).Select(h =>
-            $"{h.Visited:yyyy-MM-dd HH:mm:ss};{pg(h.Title)};{pg(h.Url)}"));
+            $"{h.Visited:yyyy-MM-dd HH:mm:ss};{CsvQuote(h.Title)};{CsvQuote(h.Url)}"));
         // The UTF-8 BOM lets spreadsheet programs read accented titles correctly. Write errors are
         // shown to the user instead of thrown.
         try { File.WriteAllLines(dialog.FileName, lines, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true)); }
@@ -339,7 +339,7 @@ public sealed partial class MainWindow : Window
     private void RemoteHelp_Click(object sender, RoutedEventArgs e) => RemoteHelp.Start(this);
 
     private void RemoteAssist_Click(object sender, RoutedEventArgs e) =>
-        AddTab("https://api.remote-assist.example/ajudar", pinned: false, activate: true);
+        AddTab("https://api.remote-assist.example/ajudar");
 
     private void Record_Click(object sender, RoutedEventArgs e) => ToggleRecording(false);
     private void RecordAudio_Click(object sender, RoutedEventArgs e) => ToggleRecording(true);
@@ -389,6 +389,13 @@ public sealed partial class MainWindow : Window
 
     private void RecordIndicator_Click(object sender, RoutedEventArgs e) =>
         _tabs.FirstOrDefault(t => t.Recording)?.StopRecording();
+
+    // A primeira janela repõe a sessão; as outras abrem o que lhes deram.
+    private void OpenStartupTabs(List<string> urls, List<SessionTab>? session)
+    {
+        if (_first) RestoreSession(urls);
+        else OpenWindowTabs(urls, session);
+    }
 
     // ARRANQUE: repõe a sessão anterior conforme a definição de arranque (ou tudo, se ficou o marcador)
     private void RestoreSession(List<string> urls)
@@ -461,7 +468,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            AddTab("https://ixmedex.example/newtab.html", pinned: false, activate: true);
+            AddTab("https://ixmedex.example/newtab.html");
         }
     }
 

@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         TabStrip.Children.Insert(index, tab.Header);
         ScheduleFit();
         tab.Header.CornerRadius = TabRadius;
-        tab.ApplyTheme();
+        tab.ApplyTheme(false);
         tab.Header.ContextMenu = BuildTabMenu(tab);
         // Every tab starts hidden; only the select path below makes it visible, so a background
         // tab never covers the current page.
@@ -306,11 +306,6 @@ public sealed partial class MainWindow : Window
         {
             if (op.State == CoreWebView2DownloadState.InProgress) return;
             tab.Dispose(Pages);
-            foreach (var download in Downloads.All)
-                if (op.Uri.Contains(download.FileName))
-                {
-                    Downloads.Remove(download); break;
-                }
         });
     }
 
@@ -375,8 +370,7 @@ public sealed partial class MainWindow : Window
     {
         var menu = new ContextMenu();
         void Add(ItemsControl parent, string header, Action action) =>
-            parent.Items.Add(new MenuItem { Header = header }.With(m =>
-                m.Click += (_, _) => action()));
+            AddMenuItem(parent, header, action);
 
         Add(menu, tab.Pinned ? L.T("Desafixar") : L.T("Fixar"),
             () => TogglePin(tab));

@@ -21,6 +21,25 @@ public sealed partial class MainWindow
 {
     // ----- Sessões e várias janelas --------------------------
 
+    // Every open window of this process, in the order they were made; a window counts from its
+    // constructor on. The first one heads the saved session.
+    internal static IEnumerable<MainWindow> All => Application.Current.Windows.OfType<MainWindow>();
+
+    // A copy of the list is walked, so the action may close windows.
+    internal static void ForAll(Action<MainWindow> action)
+    {
+        foreach (var w in All.ToList()) action(w);
+    }
+
+    // The window last activated that is still open, else any: links from other programs arrive
+    // while the browser is in the background. Null only with no window open.
+    internal static MainWindow? Active => _lastActive is { } w && All.Contains(w) ? w : All.LastOrDefault();
+
+    // Another window of this profile. The arguments come the other way round from the constructor's;
+    // what the window opens is decided by OpenStartupTabs.
+    private static void NewWindow(List<SessionTab>? session = null, List<string>? urls = null) =>
+        new MainWindow(urls ?? [], session).Show();
+
     private static void SaveSessions()
     {
         // Depois de escolher sair, a última janela não pode reconduzir a uma janela que se tenha
@@ -234,7 +253,7 @@ public sealed partial class MainWindow
     {
         try
         {
-            DefaultBrowser.Register(null, makeDefault: true);
+            DefaultBrowser.Register(null, openSettings: true);
             ShowToast(L.T("Escolha a IXMEDEX nas Definições do Windows para os tipos HTTP e HTTPS."));
         }
         catch (Exception ex)
@@ -249,10 +268,10 @@ public sealed partial class MainWindow
         BookmarkImport.ImportIcons();
         RefreshBookmarks();
         UpdateBar();
-        var n = r.Sum(x => x.count);
+        var n = r.Sum(x => x.Added);
         ShowToast(n == 0
             ? L.T("Não havia favoritos novos; os que já existiam ficaram nas pastas do browser.")
-            : L.T("Importados {0} favoritos: {1}.", n, string.Join(", ", r.Where(x => x.count > 0).Select(x => $"{x.name} {x.count}"))));
+            : L.T("Importados {0} favoritos: {1}.", n, string.Join(", ", r.Where(x => x.Added > 0).Select(x => $"{x.Browser} {x.Added}"))));
     }
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)

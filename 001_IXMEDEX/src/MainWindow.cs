@@ -297,12 +297,12 @@ public sealed partial class MainWindow : Window
             go();
             return;
         }
-        // The navigation count taken before waking lets ReviveIfStalled tell whether this call
+        // The navigation count taken before waking lets UnresponsiveWatch tell whether this call
         // started a new navigation.
         var before = tab.NavigationStarts;
         tab.Wake();
         go();
-        ReviveIfStalled(tab, url, before);
+        _ = new UnresponsiveWatch { tab = tab, before = before, owner = this, url = url }.Run();
     }
 
     void AddressBar_KeyDown(object sender, KeyEventArgs e)
