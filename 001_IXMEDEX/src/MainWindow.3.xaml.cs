@@ -122,6 +122,15 @@ public sealed partial class MainWindow : Window
             Language_Click(item, e);
     }
 
+    // The three theme radios: light or dark is kept as chosen, automatic (null) follows Windows.
+    internal void Theme_Click(object sender, RoutedEventArgs e)
+    {
+        S.DarkTheme = sender == SettingsPage.ThemeDarkBox ? true
+            : sender == SettingsPage.ThemeLightBox ? false : null;
+        Storage.SaveSettings();
+        ForAll(w => w.ApplyTheme());
+    }
+
     internal void Startup_Click(object sender, RoutedEventArgs e)
     {
         S.OnStartup = (string)((FrameworkElement)sender).Tag;
