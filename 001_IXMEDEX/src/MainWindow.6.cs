@@ -116,6 +116,24 @@ public sealed partial class MainWindow : Window
         new FrameworkElement[] { NewTabButton, MosaicButton, NewPrivateTabButton }
             .Sum(b => (b.ActualWidth > 0 ? b.ActualWidth : 36) + b.Margin.Left + b.Margin.Right) + 4;
 
+    // The horizontal strip gets what the row leaves beside its buttons; FitTabs shares it out.
+    void TabRow_SizeChanged(object sender, SizeChangedEventArgs e)
+    {
+        if (!S.VerticalTabs) TabScroll.MaxWidth = Math.Max(0, TabRow.ActualWidth - TabButtonsWidth);
+        ScheduleFit();
+    }
+
+    // The wheel scrolls the horizontal strip sideways; the vertical one scrolls as any list.
+    void TabScroll_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
+    {
+        if (S.VerticalTabs) return;
+        TabScroll.ScrollToHorizontalOffset(TabScroll.HorizontalOffset - e.Delta);
+        e.Handled = true;
+    }
+
+    // Headers on top are open at the bottom, into the page; in the vertical strip they are round.
+    CornerRadius TabRadius => S.VerticalTabs ? new CornerRadius(6) : new CornerRadius(6, 6, 0, 0);
+
     /// <summary>
     /// Fire-and-forget: callers cannot await, and the strip must re-fit even while the page is
     /// still loading.
@@ -483,10 +501,23 @@ public sealed partial class MainWindow : Window
         // The dragged header stops taking hit tests so the drop lands on what lies beneath it.
         h.IsHitTestVisible = false;
 
-        DragGhost? ghost = null;
-        FrameworkElement? preview = null;
-        void PlaceGhost() => ghost?.MoveTo(CursorScreenPoint(),
-            IsInsideStrip(CursorScreenPoint()) ? DragGhost.Allow : DragGhost.No);
+        DragGhost.Follower? ghost = null;
+        var preview = tab.Thumbnail;
+        // Over the strip the header itself is the drag image and takes its place among the
+        // others; away from it, a copy with the page's picture follows the cursor instead.
+        void PlaceGhost()
+        {
+            var cursor = DragGhost.CursorScreen();
+            if (!IsInsideStrip(cursor))
+            {
+                if (ghost == null) ghost = new DragGhost.Follower(h, grab, dimSource: true, preview: preview);
+                else ghost.Move();
+                return;
+            }
+            ghost?.Dispose();
+            ghost = null;
+            SlideAlong(h, tab, grab, TabStrip.PointFromScreen(cursor), vertical);
+        }
         PlaceGhost();
         try
         {
@@ -507,8 +538,53 @@ public sealed partial class MainWindow : Window
                 Panel.SetZIndex(h, 0);
                 LayoutSplit();
             };
+            // The offset given while dragging goes; the slide back shows it until it reaches 0.
+            t.SetValue(along, 0.0);
             t.BeginAnimation(along, sameTransaction);
         }
+    }
+
+    // Whether a point on the screen (device pixels) is over the strip, with a little slack.
+    bool IsInsideStrip(Point screenPx)
+    {
+        var p = TabScroll.PointFromScreen(screenPx);
+        const double slack = 12;
+        return p.X >= -slack && p.Y >= -slack
+            && p.X < TabScroll.ActualWidth + slack && p.Y < TabScroll.ActualHeight + slack;
+    }
+
+    // The dragged header follows the cursor along the strip. Once its middle passes a
+    // neighbour's, the two change places (pinned tabs only among pinned ones), and the neighbour
+    // slides from where it was into its new slot.
+    void SlideAlong(FrameworkElement h, BrowserTab tab, Point grab, Point at, bool vertical)
+    {
+        var along = vertical ? TranslateTransform.YProperty : TranslateTransform.XProperty;
+        double size = vertical ? h.ActualHeight : h.ActualWidth;
+        double extent = vertical ? TabStrip.ActualHeight : TabStrip.ActualWidth;
+        // Where the header starts with the grabbed spot under the cursor, kept inside the strip.
+        double start = Math.Clamp(vertical ? at.Y - grab.Y : at.X - grab.X, 0, Math.Max(0, extent - size));
+        int i = _tabs.IndexOf(tab);
+        int j = i > 0 && start + size / 2 < MidOf(_tabs[i - 1].Header, vertical) ? i - 1
+            : i < _tabs.Count - 1 && start + size / 2 > MidOf(_tabs[i + 1].Header, vertical) ? i + 1 : i;
+        if (j != i && _tabs[j].Pinned == tab.Pinned)
+        {
+            var other = _tabs[j].Header;
+            var before = SlotsOf(i, j);
+            (_tabs[i], _tabs[j]) = (_tabs[j], _tabs[i]);
+            TabStrip.Children.Remove(other);
+            TabStrip.Children.Insert(i, other);
+            TabStrip.UpdateLayout();
+            var after = SlotsOf(i, j);
+            var slide = other.RenderTransform as TranslateTransform;
+            if (slide == null) other.RenderTransform = slide = new TranslateTransform();
+            double from = (double)slide.GetValue(along)
+                + (vertical ? before[other].Y - after[other].Y : before[other].X - after[other].X);
+            slide.BeginAnimation(along, new DoubleAnimation(from, 0, TimeSpan.FromMilliseconds(160))
+            { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
+            UpdateDividers();
+        }
+        // The offset counts from the header's slot, which may just have changed.
+        ((TranslateTransform)h.RenderTransform).SetValue(along, start - (MidOf(h, vertical) - size / 2));
     }
 
     // Middle of a header along the strip, without the slide it is showing.
@@ -580,6 +656,48 @@ public sealed partial class MainWindow : Window
         foreach (var tab in tabs)
             tab.SetTitleWidth(Math.Min(150, perTitle), tab == _current);
         TabScroll.ScrollToHorizontalOffset(0);
+    }
+
+    // Vertical tabs are one setting for every window. Applied even when unchanged, since a
+    // reset of the settings calls it with the value it has just stored.
+    static void SetVerticalTabsAll(bool on)
+    {
+        Storage.Settings.VerticalTabs = on;
+        Storage.SaveSettings();
+        ForAll(w => w.SetVerticalTabs(on));
+    }
+
+    // The strip leaves the tab row for the free column at the left of the pages (PageArea's column
+    // 0; column 1 is the pages', as the mosaic shows) and comes back; the row keeps its buttons.
+    void SetVerticalTabs(bool on)
+    {
+        BrowserTab.Vertical = on;
+        if (on && TabScroll.Parent != PageArea)
+        {
+            TabRow.Children.Remove(TabScroll);
+            Grid.SetColumn(TabScroll, 0);
+            PageArea.Children.Add(TabScroll);
+        }
+        else if (!on && TabScroll.Parent == PageArea)
+        {
+            PageArea.Children.Remove(TabScroll);
+            TabRow.Children.Insert(0, TabScroll);
+        }
+        TabStrip.Orientation = on ? Orientation.Vertical : Orientation.Horizontal;
+        TabScroll.HorizontalScrollBarVisibility = on ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Hidden;
+        TabScroll.VerticalScrollBarVisibility = on ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
+        // An unbounded width is what FitTabs takes for the vertical strip.
+        TabScroll.MaxWidth = on ? double.PositiveInfinity : Math.Max(0, TabRow.ActualWidth - TabButtonsWidth);
+        var partner = Partner(_current);
+        foreach (var t in _tabs)
+        {
+            t.Header.CornerRadius = TabRadius;
+            t.ApplyTheme((t == _current || t == partner) && _mosaic == null);
+        }
+        VerticalTabsItem.IsChecked = on;
+        SettingsPage.VerticalTabsBox.IsChecked = on;
+        UpdateDividers();
+        ScheduleFit();
     }
 
     Dictionary<FrameworkElement, System.Windows.Point> SlotsOf(int from, int to)
