@@ -402,6 +402,58 @@ public sealed partial class MainWindow
         Window_StateChanged(this, EventArgs.Empty);
     }
 
+    // Ecrã inteiro: só a página, a cobrir o monitor onde a janela está.
+    private void SetFullScreen(bool on)
+    {
+        if (on == _fullScreen) return;
+        _fullScreen = on;
+        var chrome = on ? Visibility.Collapsed : Visibility.Visible;
+        TabRow.Visibility = Toolbar.Visibility = TabScroll.Visibility = chrome;
+        if (on)
+        {
+            _stateBeforeFullScreen = WindowState;
+            // RestoreBounds are the normal-size bounds, also when the window is maximised.
+            _boundsBeforeFullScreen = RestoreBounds;
+            // A maximised window keeps its frame at the screen's edges; a normal one can take the
+            // whole monitor, taskbar included. Sizes here are device pixels.
+            WindowState = WindowState.Normal;
+            var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            var info = new MONITORINFO { cbSize = System.Runtime.InteropServices.Marshal.SizeOf<MONITORINFO>() };
+            if (GetMonitorInfo(MonitorFromWindow(hwnd, 2 /* MONITOR_DEFAULTTONEAREST */), ref info))
+            {
+                var m = info.rcMonitor;
+                SetWindowPos(hwnd, IntPtr.Zero, m.Left, m.Top, m.Right - m.Left, m.Bottom - m.Top, SWP_NOZORDER);
+            }
+        }
+        else
+        {
+            var b = _boundsBeforeFullScreen;
+            (Left, Top, Width, Height) = (b.Left, b.Top, b.Width, b.Height);
+            WindowState = _stateBeforeFullScreen;
+            // Leaving by F11 or Esc also takes the page out of an element it had put in full screen.
+            Core?.ExecuteScriptAsync("document.fullscreenElement && document.exitFullscreen()");
+        }
+        UpdateRecordIndicator();
+        UpdateBookmarksBarVisibility();
+        PlaceDevTools();
+    }
+
+    // In full screen the toolbar is away; after an extension's popup closes it shows for a moment,
+    // and goes again once the pointer is not on it.
+    private void ShowToolbarTransiently()
+    {
+        if (!_fullScreen) return;
+        Toolbar.Visibility = Visibility.Visible;
+        var hide = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
+        hide.Tick += (_, _) =>
+        {
+            if (Toolbar.IsMouseOver) return;
+            hide.Stop();
+            if (_fullScreen) Toolbar.Visibility = Visibility.Collapsed;
+        };
+        hide.Start();
+    }
+
     internal void NotePageCloseRequest() => _pageCloseRequested = true;
 
     private bool FromWebViewCloseRequest()
