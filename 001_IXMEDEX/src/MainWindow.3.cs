@@ -393,6 +393,19 @@ public sealed partial class MainWindow
         }
     }
 
+    // A língua fica no perfil; "auto" volta a seguir o Windows.
+    private void Language_Click(object sender, RoutedEventArgs e)
+    {
+        var code = (string)((FrameworkElement)sender).Tag;
+        Profiles.Language = code == "auto" ? null : code;
+        // What is built from now on, the new tab page included, comes in the new language. The
+        // window's own texts are read when it loads, so they change at the next start.
+        L.Reset();
+        NewTabPage.Write();
+        ForAll(w => w.UpdateSettingsPage());
+        ShowToast(L.T("O idioma muda por completo ao reabrir a IXMEDEX."));
+    }
+
     // Sem recursos de imagem: a bandeira desenha-se com formas.
     private static Border? Flag(string code)
     {
