@@ -21,6 +21,25 @@ public sealed partial class MainWindow
 {
     // ----- Sessões e várias janelas --------------------------
 
+    // Every open window of this process, in the order they were made; a window counts from its
+    // constructor on. The first one heads the saved session.
+    internal static IEnumerable<MainWindow> All => Application.Current.Windows.OfType<MainWindow>();
+
+    // A copy of the list is walked, so the action may close windows.
+    internal static void ForAll(Action<MainWindow> action)
+    {
+        foreach (var w in All.ToList()) action(w);
+    }
+
+    // The window last activated that is still open, else any: links from other programs arrive
+    // while the browser is in the background. Null only with no window open.
+    internal static MainWindow? Active => _lastActive is { } w && All.Contains(w) ? w : All.LastOrDefault();
+
+    // Another window of this profile. The arguments come the other way round from the constructor's;
+    // what the window opens is decided by OpenStartupTabs.
+    private static void NewWindow(List<SessionTab>? session = null, List<string>? urls = null) =>
+        new MainWindow(urls ?? [], session).Show();
+
     private static void SaveSessions()
     {
         // Depois de escolher sair, a última janela não pode reconduzir a uma janela que se tenha
@@ -234,7 +253,7 @@ public sealed partial class MainWindow
     {
         try
         {
-            DefaultBrowser.Register(null, makeDefault: true);
+            DefaultBrowser.Register(null, openSettings: true);
             ShowToast(L.T("Escolha a IXMEDEX nas Definições do Windows para os tipos HTTP e HTTPS."));
         }
         catch (Exception ex)
@@ -249,10 +268,10 @@ public sealed partial class MainWindow
         BookmarkImport.ImportIcons();
         RefreshBookmarks();
         UpdateBar();
-        var n = r.Sum(x => x.count);
+        var n = r.Sum(x => x.Added);
         ShowToast(n == 0
             ? L.T("Não havia favoritos novos; os que já existiam ficaram nas pastas do browser.")
-            : L.T("Importados {0} favoritos: {1}.", n, string.Join(", ", r.Where(x => x.count > 0).Select(x => $"{x.name} {x.count}"))));
+            : L.T("Importados {0} favoritos: {1}.", n, string.Join(", ", r.Where(x => x.Added > 0).Select(x => $"{x.Browser} {x.Added}"))));
     }
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -381,6 +400,58 @@ public sealed partial class MainWindow
         // Called directly because setting WindowState before the window is shown does not raise
         // StateChanged.
         Window_StateChanged(this, EventArgs.Empty);
+    }
+
+    // Ecrã inteiro: só a página, a cobrir o monitor onde a janela está.
+    private void SetFullScreen(bool on)
+    {
+        if (on == _fullScreen) return;
+        _fullScreen = on;
+        var chrome = on ? Visibility.Collapsed : Visibility.Visible;
+        TabRow.Visibility = Toolbar.Visibility = TabScroll.Visibility = chrome;
+        if (on)
+        {
+            _stateBeforeFullScreen = WindowState;
+            // RestoreBounds are the normal-size bounds, also when the window is maximised.
+            _boundsBeforeFullScreen = RestoreBounds;
+            // A maximised window keeps its frame at the screen's edges; a normal one can take the
+            // whole monitor, taskbar included. Sizes here are device pixels.
+            WindowState = WindowState.Normal;
+            var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            var info = new MONITORINFO { cbSize = System.Runtime.InteropServices.Marshal.SizeOf<MONITORINFO>() };
+            if (GetMonitorInfo(MonitorFromWindow(hwnd, 2 /* MONITOR_DEFAULTTONEAREST */), ref info))
+            {
+                var m = info.rcMonitor;
+                SetWindowPos(hwnd, IntPtr.Zero, m.Left, m.Top, m.Right - m.Left, m.Bottom - m.Top, SWP_NOZORDER);
+            }
+        }
+        else
+        {
+            var b = _boundsBeforeFullScreen;
+            (Left, Top, Width, Height) = (b.Left, b.Top, b.Width, b.Height);
+            WindowState = _stateBeforeFullScreen;
+            // Leaving by F11 or Esc also takes the page out of an element it had put in full screen.
+            Core?.ExecuteScriptAsync("document.fullscreenElement && document.exitFullscreen()");
+        }
+        UpdateRecordIndicator();
+        UpdateBookmarksBarVisibility();
+        PlaceDevTools();
+    }
+
+    // In full screen the toolbar is away; after an extension's popup closes it shows for a moment,
+    // and goes again once the pointer is not on it.
+    private void ShowToolbarTransiently()
+    {
+        if (!_fullScreen) return;
+        Toolbar.Visibility = Visibility.Visible;
+        var hide = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
+        hide.Tick += (_, _) =>
+        {
+            if (Toolbar.IsMouseOver) return;
+            hide.Stop();
+            if (_fullScreen) Toolbar.Visibility = Visibility.Collapsed;
+        };
+        hide.Start();
     }
 
     internal void NotePageCloseRequest() => _pageCloseRequested = true;
