@@ -89,7 +89,7 @@ namespace IXMEDEX
                 Width = Gap, Height = Gap, Margin = new Thickness(0, 0, 5, 0),
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            if (S.MonoFolders)
+            if (Storage.Settings.MonoFolders)
             {
                 var back = new Path { Data = FolderBack, StrokeThickness = 0.9, StrokeLineJoin = PenLineJoin.Round };
                 back.SetResourceReference(Shape.StrokeProperty, "Fg");
@@ -163,6 +163,178 @@ namespace IXMEDEX
             m.AddItem(L.T("Abrir em novo separador"), m.Open);
             m.AddItem(L.T("Remover"), m.Delete);
             return m.menu;
+        }
+
+        // Every window's bar, after the bookmarks or their look changed.
+        private static void RefreshBookmarks() => ForAll(w => w.RefreshBookmarksBar());
+
+        // The bar: the top-level bookmarks and folders as buttons, in their stored order;
+        // those that do not fit go to the "»" menu.
+        private void RefreshBookmarksBar()
+        {
+            CloseBookmarkMenus();
+            BookmarksBar.Children.Clear();
+            _bookmarkOverflow.Clear();
+            var style = (Style)FindResource("NavButton");
+            var shown = new List<(Button button, object item)>();
+            foreach (var item in BookmarkTree().Items)
+            {
+                var button = new Button { Style = style, Padding = new Thickness(8, 3, 8, 3) };
+                if (item is Bookmark bm)
+                {
+                    button.Content = Row(SiteIcon(bm.Url), bm.Title);
+                    button.ToolTip = bm.Url;
+                    button.ContextMenu = BookmarkContextMenu(bm);
+                    button.Click += (_, _) => Go(bm.Url);
+                }
+                else
+                {
+                    var folder = (BookmarkFolder)item;
+                    button.Content = Row(FolderIcon(), folder.Name);
+                    // The folder in the tag is what marks a folder button (FolderButtonAt).
+                    button.Tag = folder;
+                    button.ContextMenu = new ContextMenu();
+                    AddMenuItem(button.ContextMenu, L.T("Remover pasta"), () => RemoveFolderPath([folder.Name]));
+                    button.Click += (_, _) => ShowMenu(button, folder.Items, null);
+                }
+                BookmarksBar.Children.Add(button);
+                button.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                shown.Add((button, item));
+            }
+            // The room is the bar's width with "»" hidden. When the buttons need more, "»" takes its
+            // share, and the buttons from the first one that no longer fits go to its menu. Before
+            // the bar is laid out (width 0) all stay; its first SizeChanged splits them.
+            double full = BookmarksBar.ActualWidth + BookmarksMore.ActualWidth, used = 0;
+            BookmarksMore.Visibility = Visibility.Visible;
+            BookmarksMore.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            if (full > 0 && shown.Sum(s => s.button.DesiredSize.Width) > full)
+                foreach (var (button, item) in shown)
+                    if (_bookmarkOverflow.Count > 0 || (used += button.DesiredSize.Width) > full - BookmarksMore.DesiredSize.Width)
+                    {
+                        BookmarksBar.Children.Remove(button);
+                        _bookmarkOverflow.Add(item);
+                    }
+            UpdateBookmarksBarVisibility();
+        }
+
+        // The bar shows when the setting is on, except in full screen; "»" only with buttons in its menu.
+        private void UpdateBookmarksBarVisibility()
+        {
+            bool show = S.ShowBookmarksBar && !_fullScreen;
+            BookmarksBar.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+            BookmarksMore.Visibility = show && _bookmarkOverflow.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        // Only a new width changes what fits.
+        private void BookmarksBar_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            if (e.WidthChanged) RefreshBookmarksBar();
+        }
+
+        // A folder of the bar, or the "»" overflow, opens as a menu under its button, with its
+        // subfolders as submenus; reopen names the submenus to open again (see OpenFolderKey).
+        private void ShowMenu(FrameworkElement target, List<object> items, string? reopen)
+        {
+            CloseBookmarkMenus();
+            var menu = new ContextMenu { PlacementTarget = target, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
+            FillFolderMenu(menu, items);
+            // The button stays lit while its menu is open; FolderMenuHover clears it on close.
+            target.SetResourceReference(Control.BackgroundProperty, "Hover");
+            _folderMenu = menu;
+            _folderMenuTarget = target;
+            var hover = new FolderMenuHover { target = target, owner = this, menu = menu };
+            menu.Closed += hover.OnClosed;
+            menu.MouseMove += hover.OnMouseMove;
+            menu.IsOpen = true;
+            // A submenu asked to open before it is loaded opens once it is, so the path opens
+            // level by level; a folder that is gone ends it.
+            ItemsControl level = menu;
+            foreach (var name in reopen?.Split('/') ?? [])
+            {
+                if (level.Items.OfType<MenuItem>().FirstOrDefault(m => m.Tag is BookmarkFolder f && f.Name == name) is not { } sub) break;
+                sub.IsSubmenuOpen = true;
+                level = sub;
+            }
+        }
+
+        // A folder's items: a bookmark opens in this tab, a folder is a submenu.
+        private void FillFolderMenu(ItemsControl menu, List<object> items)
+        {
+            foreach (var item in items)
+            {
+                if (item is BookmarkFolder folder)
+                {
+                    var sub = new MenuItem { Header = Short(folder.Name), Icon = NoMargin(FolderIcon()), Tag = folder };
+                    FillFolderMenu(sub, folder.Items);
+                    menu.Items.Add(sub);
+                    continue;
+                }
+                var bm = (Bookmark)item;
+                var open = new MenuItem { Header = Short(bm.Title), Icon = NoMargin(SiteIcon(bm.Url)), ToolTip = bm.Url };
+                open.Click += (_, _) => Go(bm.Url);
+                // Inside a menu a right click runs the item, so the bookmark's own menu is opened
+                // here instead, over the folder menu, which stays open.
+                open.PreviewMouseRightButtonUp += (_, e) =>
+                {
+                    e.Handled = true;
+                    var context = BookmarkContextMenu(bm);
+                    context.PlacementTarget = open;
+                    context.IsOpen = true;
+                };
+                menu.Items.Add(open);
+            }
+        }
+
+        // The folder button (or "»") under the mouse, so hovering it switches the open menu.
+        private FrameworkElement? FolderButtonAt(System.Windows.Input.MouseEventArgs e)
+        {
+            foreach (var button in BookmarksBar.Children.OfType<FrameworkElement>().Append(BookmarksMore))
+            {
+                if (!button.IsVisible || (button.Tag is not BookmarkFolder && button != BookmarksMore)) continue;
+                var p = e.GetPosition(button);
+                if (p.X >= 0 && p.Y >= 0 && p.X < button.ActualWidth && p.Y < button.ActualHeight) return button;
+            }
+            return null;
+        }
+
+        // Names the open folder menu so it can be found again once the bar is rebuilt: the
+        // folder's name ("»" for the overflow), then those of its open submenus, joined by "/".
+        private string? OpenFolderKey()
+        {
+            if (_folderMenu is not { IsOpen: true } menu || _folderMenuTarget is not { } target) return null;
+            var key = target == BookmarksMore ? "»" : ((BookmarkFolder)target.Tag).Name;
+            for (ItemsControl level = menu; level.Items.OfType<MenuItem>().FirstOrDefault(m => m.IsSubmenuOpen) is { } sub; level = sub)
+                key += "/" + ((BookmarkFolder)sub.Tag).Name;
+            return key;
+        }
+
+        // The open-menu field is cleared before closing, so FolderMenuHover.OnClosed leaves the focus alone.
+        private void CloseBookmarkMenus()
+        {
+            if (_folderMenu is { } menu)
+            {
+                _folderMenu = null;
+                menu.IsOpen = false;
+            }
+            _folderMenuTarget = null;
+        }
+
+        // Opens again, on the rebuilt bar, the menu OpenFolderKey named. It waits for the layout,
+        // so the new button has its place; a folder that is gone opens nothing.
+        private void ReopenFolderMenu(string? key)
+        {
+            if (key == null) return;
+            var path = key.Split('/');
+            var rest = path.Length > 1 ? string.Join("/", path[1..]) : null;
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (path[0] == "»")
+                {
+                    if (_bookmarkOverflow.Count > 0) ShowMenu(BookmarksMore, _bookmarkOverflow, rest);
+                }
+                else if (BookmarksBar.Children.OfType<Button>().FirstOrDefault(b => b.Tag is BookmarkFolder f && f.Name == path[0]) is { } button)
+                    ShowMenu(button, ((BookmarkFolder)button.Tag).Items, rest);
+            }, System.Windows.Threading.DispatcherPriority.Loaded);
         }
 
         // A bookmark folder is removable as a whole — and says how many bookmarks

@@ -125,6 +125,7 @@ public sealed partial class MainWindow
         TabRow.SizeChanged += TabRow_SizeChanged;
         TabScroll.PreviewMouseWheel += TabScroll_PreviewMouseWheel;
         BookmarksBar.SizeChanged += BookmarksBar_SizeChanged;
+        BookmarksMore.Click += (_, _) => ShowMenu(BookmarksMore, _bookmarkOverflow, null);
         _saveTimer.Tick += SaveTimer_Tick;
         _saveTimer.Start();
         _notesTimer.Tick += NotesTimer_Tick;

@@ -117,7 +117,7 @@ public sealed partial class MainWindow
     void RefreshBookmarkManager()
     {
         var open = new HashSet<string>();
-        SaveExpanded(FavoritesTree);
+        SaveExpanded(FavoritesTree, open);
         var scroll = FindChild<ScrollViewer>(FavoritesTree);
         double offset = scroll?.VerticalOffset ?? 0;
 
@@ -133,6 +133,28 @@ public sealed partial class MainWindow
         if (scroll is not null)
             Dispatcher.BeginInvoke(() => scroll.ScrollToVerticalOffset(Math.Min(offset, scroll.ScrollableHeight)),
                 System.Windows.Threading.DispatcherPriority.Loaded);
+    }
+
+    // The open folders of the tree, by their path joined with "/", as AddChildren looks them up.
+    static void SaveExpanded(ItemsControl items, HashSet<string> open)
+    {
+        foreach (var tvi in items.Items.OfType<TreeViewItem>())
+        {
+            if (tvi.IsExpanded && tvi.Tag is string[] { Length: > 0 } path) open.Add(string.Join("/", path));
+            SaveExpanded(tvi, open);
+        }
+    }
+
+    // The first element of type T under parent, searching the visual tree depth first.
+    static T? FindChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+            if (child is T found) return found;
+            if (FindChild<T>(child) is { } deeper) return deeper;
+        }
+        return null;
     }
 
     void AddChildren(TreeViewItem parent, BookmarkFolder folder, string[] path, HashSet<string> expanded)
@@ -228,50 +250,47 @@ public sealed partial class MainWindow
 
     void WireDrop(TreeViewItem target)
     {
-        var row = (Border)target.Header;
+        var drop = new TreeRowDrop { atb = this, target = target, row = (Border)target.Header };
         target.AllowDrop = true;
-        target.DragOver += (_, e) =>
+        target.DragOver += drop.OnDragOver;
+        target.DragLeave += drop.OnDragLeave;
+        target.Drop += drop.OnDrop;
+    }
+
+    // The row a drop handler serves, and what it reads from the drag.
+    private sealed partial class TreeRowDrop
+    {
+        public MainWindow atb;
+        public TreeViewItem target;
+        public Border row;
+
+        // Back to the row's plain look (Row).
+        void ClearHint()
         {
-            DragGhost.Position(e);
-            e.Effects = System.Windows.DragDropEffects.None;
-            // Dropping an entry onto itself shows no effect. The event is still marked handled so
-            // ancestor items do not accept it instead.
-            if (e.Data.GetData(DragFormat) is not { } moving || moving == target.Tag) { e.Handled = true; return; }
+            row.Background = System.Windows.Media.Brushes.Transparent;
+            row.BorderBrush = System.Windows.Media.Brushes.Transparent;
+            row.BorderThickness = new Thickness(0, 2, 0, 2);
+        }
 
-            if (moving is string[] dragged && target.Tag is string[] name && BookmarkEdits.StartsWith(name, dragged))
-            { e.Handled = true; return; }   // a folder cannot move into itself
-
-            var p = e.GetPosition(target.Header as IInputElement);
-            // Clamped to 1 so the zone fractions stay meaningful before layout has given the row a
-            // height.
-            var h = Math.Max(row.ActualHeight, 1);
-            // A dragged folder gets a three-zone highlight (top 28%, middle, bottom 28%), while a
-            // bookmark gets a two-zone one split at half height.
-            bool folder = moving is string[];
-            row.BorderBrush = folder
-                ? (p.Y < h * 0.28 ? LocalColors.Accent : p.Y > h * 0.72 ? LocalColors.Accent : System.Windows.Media.Brushes.Transparent)
-                : (p.Y < h / 2 ? LocalColors.Accent : System.Windows.Media.Brushes.Transparent);
-            row.BorderThickness = folder
-                ? new Thickness(p.Y < h * 0.28 ? 0 : p.Y > h * 0.72 ? 0 : 2, 0, 2, p.Y < h * 0.28 && p.Y > h * 0.72 ? 2 : 0)
-                : new Thickness(0, p.Y < h / 2 ? 2 : 0, 0, p.Y < h / 2 ? 0 : 2);
-            e.Effects = System.Windows.DragDropEffects.Move;
-            e.Handled = true;
-        };
-        target.DragLeave += (_, e) => { DragGhost.Reset(e); row.BorderBrush = System.Windows.Media.Brushes.Transparent; row.BorderThickness = new Thickness(0, 2, 0, 2); };
-        target.Drop += (_, e) =>
+        // The dragged bookmark or folder path. Dropping an entry onto itself, or a folder into
+        // itself or one of its own subfolders, is refused.
+        bool TryGetDragged(DragEventArgs e, out object dragged)
         {
-            DragGhost.Reset(e);
-            row.BorderBrush = System.Windows.Media.Brushes.Transparent; row.BorderThickness = new Thickness(0, 2, 0, 2);
-            if (e.Data.GetData(DragFormat) is not { } moving || moving == target.Tag) return;
-            var p = e.GetPosition(target.Header as IInputElement);
-            var h = Math.Max(row.ActualHeight, 1);
+            dragged = e.Data.GetData(DragFormat);
+            return dragged != null && dragged != target.Tag
+                && !(dragged is string[] folder && target.Tag is string[] path && BookmarkEdits.StartsWith(path, folder));
+        }
 
-            // The actual drop only distinguishes the top and bottom halves of the row.
-            var (folder, before) = Slot(target.Tag, p.Y >= h / 2, moving);
-            if (moving is Bookmark bm) MoveBookmark(bm, folder, before);
-            else PlaceFolder((string[])moving, folder, before);
-            e.Handled = true;
-        };
+        // A folder row has three zones: the top 28% is before it, the bottom 28% after it, and the
+        // middle is into it. A bookmark row is split at half height. The height is clamped to 1 so
+        // the fractions hold before layout has given the row a height.
+        TreeDrop Zone(DragEventArgs e)
+        {
+            double y = e.GetPosition(row).Y, h = Math.Max(row.ActualHeight, 1);
+            if (target.Tag is string[])
+                return y < h * 0.28 ? TreeDrop.Before : y > h * 0.72 ? TreeDrop.After : TreeDrop.Into;
+            return y < h / 2 ? TreeDrop.Before : TreeDrop.After;
+        }
     }
 
     /// <summary>
@@ -289,8 +308,8 @@ public sealed partial class MainWindow
             case Bookmark b: (folder, at, last) = (BookmarkEdits.PathOf(b), list.IndexOf(b), list.IndexOf(b)); break;
             // For a folder, the span runs from the first to the last stored entry under its path,
             // so "after" means after everything the folder holds.
-            case string[] f: (folder, at, last) = (f[..^1], list.FindIndex(x => BookmarkEdits.StartsWith(BookmarkEdits.PathOf(x), f)),
-                                                   list.FindLastIndex(x => BookmarkEdits.StartsWith(BookmarkEdits.PathOf(x), f))); break;
+            case string[] { Length: > 0 } f: (folder, at, last) = (f[..^1], list.FindIndex(x => BookmarkEdits.StartsWith(BookmarkEdits.PathOf(x), f)),
+                                                                   list.FindLastIndex(x => BookmarkEdits.StartsWith(BookmarkEdits.PathOf(x), f))); break;
             default: (folder, at, last) = (Array.Empty<string>(), -1, -1); break;
         }
         // Example: a bookmark target at index 5 with after=true gives start 6, so list[6] becomes
