@@ -60,8 +60,9 @@ namespace IXMEDEX
             {
                 // Watching follows the icon's time in the visual tree: it stops when the icon is
                 // unloaded and starts again when it is loaded.
-                box.Unloaded += (_, _) => IconWarmth.Unwatch(host);
-                box.Loaded += (_, _) => IconWarmthChanged(host);
+                var view = new FaviconView { img = img, globe = globe, host = host };
+                box.Unloaded += view.OnUnloaded;
+                box.Loaded += view.OnLoaded;
             }
             return box;
         }
