@@ -62,6 +62,15 @@ public sealed partial class MainWindow : Window
 
         // Ao fechar, o foco volta à página, se o separador atual não mudou.
         var focusBefore = _current;
+        // The list follows the text; the first row is selected, so Enter runs it.
+        void Refresh()
+        {
+            list.Items.Clear();
+            foreach (var item in Search(box.Text.Trim()))
+                list.Items.Add(Row(item));
+            if (list.Items.Count > 0) list.SelectedIndex = 0;
+            hint.Visibility = box.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
         box.TextChanged += (_, _) => Refresh();
         box.PreviewKeyDown += (_, ev) =>
         {
@@ -78,10 +87,10 @@ public sealed partial class MainWindow : Window
                 case Key.Enter:
                     if (list.SelectedItem is ListBoxItem { Tag: PaletteItem p })
                     {
-                        // The popup closes before Go runs, so the Closed handler sees the tab that
+                        // The popup closes before the item runs, so the Closed handler sees the tab that
                         // was current before the action.
                         popup.IsOpen = false;
-                        p.Go();
+                        p.Run();
                     }
                     break;
                 case Key.Escape:
@@ -94,10 +103,10 @@ public sealed partial class MainWindow : Window
             if (list.SelectedItem is ListBoxItem { Tag: PaletteItem p })
             {
                 popup.IsOpen = false;
-                p.Go();
+                p.Run();
             }
         };
-        popup.Closed += (_, _) => { if (_current == focusBefore) focusBefore.Web.Focus(); };
+        popup.Closed += (_, _) => { if (_current == focusBefore) focusBefore?.View?.Focus(); };
 
         Refresh();
         popup.IsOpen = true;
@@ -114,17 +123,17 @@ public sealed partial class MainWindow : Window
         // Separadores: a escrever filtram-se, e escolher um faz-nos saltar
         // para a janela em que está.
         static bool TabMatches(BrowserTab t, string q) =>
-            t.Title.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-            t.Url.Contains(q, StringComparison.OrdinalIgnoreCase);
+            t.TitleText.Contains(q, StringComparison.OrdinalIgnoreCase) ||
+            (t.Url ?? "").Contains(q, StringComparison.OrdinalIgnoreCase);
 
         IEnumerable<PaletteItem> tabs = AllTabs()
             .Where(x => TabMatches(x.Item2, text))
             .Select(x => new PaletteItem("◉",
-                (x.Item2.IsSplit ? "▮ " : "") + (!string.IsNullOrWhiteSpace(x.Item2.Title)
-                ? x.Item2.Title
+                (x.w.Partner(x.Item2) != null ? "▮ " : "") + (!string.IsNullOrWhiteSpace(x.Item2.TitleText)
+                ? x.Item2.TitleText
                 : UrlHelper.ToDisplay(x.Item2.Url)),
                 UrlHelper.ToDisplay(x.Item2.Url),
-                () => { x.w.SelectTab(x.w._tabs.IndexOf(x.Item2)); x.w.Activate(); }))
+                () => { x.w.Select(x.Item2); x.w.Activate(); }))
             .Take(text.Length == 0 ? 12 : 8);
 
         IEnumerable<PaletteItem> recent = PaletteCommands()
@@ -148,7 +157,7 @@ public sealed partial class MainWindow : Window
                         b.Url.Contains(text, StringComparison.OrdinalIgnoreCase))
             .Take(6)
             .Select(b => new PaletteItem("★", string.IsNullOrWhiteSpace(b.Title) ? UrlHelper.ToDisplay(b.Url) : b.Title,
-                                         UrlHelper.ToDisplay(b.Url), () => Nav(b.Url)));
+                                         UrlHelper.ToDisplay(b.Url), () => Go(b.Url)));
         // History also drops bookmarked URLs, so one address shows once even when the bookmark
         // entry was cut by Take(6).
         var seen = Storage.Bookmarks.Select(b => b.Url).ToHashSet();
@@ -161,11 +170,11 @@ public sealed partial class MainWindow : Window
                 .DistinctBy(h => h.Url)
                 .Take(8)
                 .Select(h => new PaletteItem("▸", string.IsNullOrWhiteSpace(h.Title) ? UrlHelper.ToDisplay(h.Url) : h.Title,
-                                             UrlHelper.ToDisplay(h.Url), () => Nav(h.Url)))
+                                             UrlHelper.ToDisplay(h.Url), () => Go(h.Url)))
             : [];
 
         var search = new PaletteItem("🔍", L.T("Pesquisar \"{0}\"", text), null,
-                                     () => Nav(UrlHelper.Normalize(text, Storage.Settings.SearchEngine, Storage.Settings.SearxUrl)));
+                                     () => Go(UrlHelper.ToUrl(text, Storage.Settings.SearchUrl)));
         // The web search row is always last, so Enter after arrowing down to the end runs a
         // search.
         return tabs.Concat(recent).Concat(marks).Concat(hist).Append(search);
