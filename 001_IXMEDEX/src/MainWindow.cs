@@ -472,7 +472,11 @@ public sealed partial class MainWindow : Window
                 Padding = new Thickness(10, 3, 10, 3),
                 Margin = new Thickness(0, 12, 0, 0),
             };
-            clear.Click += (_, _) => ClearSiteData(uri, popup);
+            clear.Click += (_, _) =>
+            {
+                popup.IsOpen = false;
+                if (Core is { } core) _ = ClearSiteData(core, uri);
+            };
             box.Children.Add(clear);
         }
 
@@ -488,6 +492,54 @@ public sealed partial class MainWindow : Window
         frame.SetResourceReference(Border.BorderBrushProperty, "ChromeEdge");
         popup.Child = frame;
         popup.IsOpen = true;
+    }
+
+    /// <summary>As permissões lembradas deste site, cada uma com o seu interruptor.</summary>
+    void ShowSitePermissions(Uri site, Panel into, Popup popup)
+    {
+        // Answers are remembered under "host|kind" (OnPermissionRequested); checked means allowed.
+        foreach (var (key, allowed) in Storage.Permissions.Where(p => p.Key.StartsWith(site.Host + "|")).OrderBy(p => p.Key).ToList())
+        {
+            if (!Enum.TryParse<CoreWebView2PermissionKind>(key[(site.Host.Length + 1)..], out var kind)) continue;
+            var box = new CheckBox
+            {
+                Style = (Style)FindResource("Switch"),
+                IsChecked = allowed,
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            var row = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
+            DockPanel.SetDock(box, Dock.Right);
+            row.Children.Add(box);
+            row.Children.Add(new TextBlock
+            {
+                Text = PermissionName(kind),
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 12, 0),
+            });
+            into.Children.Add(row);
+            // The page holds the answer it was given, so it is reloaded to be asked again.
+            box.Click += (_, _) =>
+            {
+                Storage.Permissions[key] = box.IsChecked == true;
+                Storage.SavePermissions();
+                RefreshPermissions();
+                popup.IsOpen = false;
+                Core?.Reload();
+            };
+        }
+    }
+
+    /// <summary>Bloqueio de anúncios ligado ou desligado só neste site.</summary>
+    async void SetSiteAdBlock(Uri site, CheckBox box, Popup popup)
+    {
+        // Unchecked puts the site on the allow list, which the extension carries in its rules,
+        // so it is synced before the page reloads.
+        AdBlocker.AllowSite(site.Host, box.IsChecked != true);
+        Storage.SaveSettings();
+        popup.IsOpen = false;
+        await AdBlockExtension.SyncAsync();
+        Core?.Reload();
+        UpdateBar();
     }
 
     Path StarIcon(bool filled)
