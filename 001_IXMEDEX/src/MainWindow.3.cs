@@ -333,7 +333,7 @@ public sealed partial class MainWindow
             ShowToast(L.T("Não foi possível instalar a extensão: {0}", ex.Message));
         }
         // Runs after failures too, so the bar always reflects what actually got installed.
-        await RefreshExtensions();
+        await FillExtensionList();
     }
 
     private void ShowFind_Click(object sender, RoutedEventArgs e) => ShowFind();

@@ -249,7 +249,7 @@ public sealed partial class MainWindow : Window
         // panel's own tab are handled here.
         if (e.OriginalSource != SidePanel) return;
         if (SidePanel.SelectedIndex == 2) RefreshHistory();
-        else if (SidePanel.SelectedIndex == 3) RefreshExtensions();
+        else if (SidePanel.SelectedIndex == 3) _ = FillExtensionList();
         else if (SidePanel.SelectedIndex == 4) RefreshBookmarkManager();
     }
 

@@ -57,8 +57,8 @@ public sealed partial class MainWindow : Window
             StackPanel headers = new() { Orientation = Orientation.Horizontal };
             headers.HorizontalAlignment = HorizontalAlignment.Right;
             headers.Margin = new Thickness(0, 8, 0, -4);
-            headers.Children.Add(ColumnHeader(L.T("Na barra")));
-            headers.Children.Add(ColumnHeader(L.T("Ativa")));
+            headers.Children.Add(MutedLabel(L.T("Na barra")));
+            headers.Children.Add(MutedLabel(L.T("Ativa")));
             ExtensionList.Children.Add(headers);
         }
 
@@ -135,6 +135,64 @@ public sealed partial class MainWindow : Window
             row.Children.Add(details);
 
             ExtensionList.Children.Add(row);
+        }
+    }
+
+    // One extension's row in the manager: its enable switch and its remove button.
+    private sealed class ExtensionEntry
+    {
+        public MainWindow owner;
+        public CoreWebView2BrowserExtension ext;
+
+        internal async void OnToggle(object sender, RoutedEventArgs e)
+        {
+            await ext.EnableAsync(!ext.IsEnabled);
+            // The list is rebuilt so the switches, the icon and Open follow the new state; every
+            // window's toolbar shows only enabled extensions.
+            await owner.FillExtensionList();
+            ForAll(w => _ = w.RefreshExtensionBar());
+        }
+
+        internal async void OnRemove(object sender, RoutedEventArgs e)
+        {
+            if (!Dialog.Confirm(L.T("Extensões"), L.T("Remover a extensão {0}?", ext.Name), L.T("Remover"))) return;
+            // The id is read first; it is also the key of the unpacked folder and of the hidden list.
+            string id = ext.Id;
+            await ext.RemoveAsync();
+            ExtensionFiles.Forget(id);
+            if (Storage.Settings.HiddenExtensions.Remove(id)) Storage.SaveSettings();
+            ForAll(w =>
+            {
+                if (w._extPanelId == id) w.CloseExtensionPanel();
+                _ = w.RefreshExtensionBar();
+            });
+            await owner.FillExtensionList();
+        }
+    }
+
+    // The Open button of a row: the extension's popup, under the button.
+    private sealed class ExtensionOpener
+    {
+        public ExtensionEntry entry;
+        public Button open;
+
+        internal void OnClick(object sender, RoutedEventArgs e) => entry.owner.ShowExtensionPopup(entry.ext.Id, open);
+    }
+
+    // The "Na barra" switch of a row: the extension's toolbar button is shown, or hidden.
+    private sealed class ExtensionPinner
+    {
+        public ExtensionOpener opener;
+        public string id;
+        public CheckBox pin;
+
+        internal void OnClick(object sender, RoutedEventArgs e)
+        {
+            var hidden = Storage.Settings.HiddenExtensions;
+            if (pin.IsChecked == true) hidden.Remove(id);
+            else if (!hidden.Contains(id)) hidden.Add(id);
+            Storage.SaveSettings();
+            ForAll(w => _ = w.RefreshExtensionBar());
         }
     }
 
