@@ -489,6 +489,13 @@ public sealed partial class MainWindow : Window
         // already hidden page writes nothing.
         if (!on && SettingsPage.Visibility == Visibility.Visible)
             SaveSettingsText(this, new RoutedEventArgs());
+        // The page is filled from the settings as it comes into view, so it shows what other
+        // windows saved, and never while it is on screen, where a field may be half typed.
+        if (on && SettingsPage.Visibility != Visibility.Visible)
+        {
+            FillSettings();
+            RefreshPermissions();
+        }
         SettingsPage.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
         if (on)
         {

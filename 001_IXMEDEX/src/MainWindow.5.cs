@@ -282,6 +282,13 @@ public sealed partial class MainWindow : Window
         _notesTimer.Start();
     }
 
+    // Typing has paused: the notes go to disk.
+    void NotesTimer_Tick(object? sender, EventArgs e)
+    {
+        _notesTimer.Stop();
+        Storage.SaveNotes(NotesBox.Text);
+    }
+
     // ---- Histórico ----------------------------------------------------------
 
     void RefreshHistory()

@@ -52,6 +52,27 @@ public sealed partial class MainWindow
         ForAll(w => w.Close());
     }
 
+    // A cada meio minuto: a sessão e o histórico vão para o disco e os separadores parados adormecem.
+    private void SaveTimer_Tick(object? sender, EventArgs e)
+    {
+        // Session and history belong to the whole process, so only the first window writes them,
+        // and the history only when a visit changed it ("o tick ao fim do minuto", Storage.cs).
+        if (All.FirstOrDefault() == this)
+        {
+            SaveSessions();
+            if (Storage.HistoryDirty) Storage.SaveHistory();
+            // Updater.CheckAsync is meant for a background timer; once a day is enough, and it
+            // downloads at most once per run. A failed check is only logged.
+            if (DateTime.Now - _updateChecked >= TimeSpan.FromDays(1))
+            {
+                _updateChecked = DateTime.Now;
+                _ = Updater.CheckAsync().ContinueWith(t => App.LogError(t.Exception!), TaskContinuationOptions.OnlyOnFaulted);
+            }
+        }
+        // SleepIfIdle leaves shown tabs alone and applies the sleep and discard times itself.
+        foreach (var tab in _tabs.ToList()) _ = tab.SleepIfIdle(Pages);
+    }
+
     internal BrowserTab? CurrentTab => _current;
 
     private Settings S => Storage.Settings;
@@ -75,6 +96,7 @@ public sealed partial class MainWindow
     private readonly DispatcherTimer _notesTimer = new() { Interval = TimeSpan.FromSeconds(2) };
     private readonly DispatcherTimer _toastTimer = new() { Interval = TimeSpan.FromSeconds(5) };
     private readonly DispatcherTimer _zoomTimer = new() { Interval = TimeSpan.FromSeconds(2.5) };
+    private static DateTime _updateChecked;
 
     public MainWindow(List<string> urls, List<SessionTab>? session = null)
     {
@@ -195,6 +217,18 @@ public sealed partial class MainWindow
         });
         _ = AdBlockExtension.SyncAsync();
     }
+
+    // As listas carregaram, numa thread de fundo: a extensão recebe-as e as Definições mostram a contagem.
+    private static void AdBlocker_Changed() => Application.Current.Dispatcher.BeginInvoke(() =>
+    {
+        // SyncAsync does nothing until AdBlocker.Ready, which is set just before this event.
+        _ = AdBlockExtension.SyncAsync();
+        ForAll(w => w.SettingsPage.AdBlockInfo.Text = L.T("Usa a EasyList e a EasyPrivacy ({0:N0} domínios), renovadas todas as semanas", AdBlocker.Count));
+    });
+
+    // Com a extensão ativa o filtro próprio dos separadores pára; sem ela volta (BrowserTab.SetAdBlock).
+    private static void AdBlockExtension_ActiveChanged() => Application.Current.Dispatcher.BeginInvoke(() =>
+        ForAll(w => { foreach (var tab in w._tabs) tab.SetAdBlock(Storage.Settings.AdBlock); }));
 
     private void UpdateCookieMenu()
     {
@@ -438,6 +472,68 @@ public sealed partial class MainWindow
         Storage.SaveSettings();
     }
 
+    private void Window_Loaded(object sender, RoutedEventArgs e)
+    {
+        // As notas só se gravam depois de carregadas, para o texto vazio do arranque não apagar o ficheiro.
+        NotesBox.Text = Storage.LoadNotes();
+        _notesLoaded = true;
+        // Uma vez por dia e em segundo plano: a limpeza da cache e os ícones dos favoritos, pela primeira janela.
+        if (_first)
+        {
+            _ = TrimCacheLater();
+            _ = ImportIconsLater();
+        }
+    }
+
+    private void Window_Activated(object? sender, EventArgs e)
+    {
+        _lastActive = this;
+        // O aviso que chegou com a janela inativa mostra-se agora.
+        if (_pendingToast is { } text) ShowToast(text);
+        // In full screen the recording indicator is a popup shown only while the window is active.
+        if (_fullScreen) UpdateRecordIndicator();
+    }
+
+    // Inativa, a janela não deixa popups por cima dos outros programas.
+    private void Window_Deactivated(object? sender, EventArgs e)
+    {
+        SuggestPopup.IsOpen = false;
+        ZoomPopup.IsOpen = false;
+        Toast.IsOpen = false;
+        if (_fullScreen) UpdateRecordIndicator();
+    }
+
+    private void Window_StateChanged(object? sender, EventArgs e)
+    {
+        // The settings follow whether the window is maximised, which OpenFromOtherInstance restores
+        // a minimised window to and TearOff sizes by; minimised and full screen are passing states.
+        if (WindowState != WindowState.Minimized && !_fullScreen) S.Maximized = WindowState == WindowState.Maximized;
+        // Back from the taskbar, a toast kept while minimised shows (ShowToast keeps it again if
+        // the window is not active yet).
+        if (_pendingToast is { } text) ShowToast(text);
+    }
+
+    // Os popups não acompanham a janela: as sugestões fecham e um aviso ou o zoom abertos voltam a ser colocados.
+    private void Window_LocationChanged(object? sender, EventArgs e)
+    {
+        SuggestPopup.IsOpen = false;
+        foreach (var popup in new[] { Toast, ZoomPopup })
+            if (popup.IsOpen) { popup.HorizontalOffset++; popup.HorizontalOffset--; }
+    }
+
+    private void Window_Closed(object? sender, EventArgs e)
+    {
+        // The timers would keep ticking for a closed window; disposing the tabs also saves a
+        // recording in progress.
+        _saveTimer.Stop();
+        _notesTimer.Stop();
+        _toastTimer.Stop();
+        _zoomTimer.Stop();
+        _devToolsWatch?.Stop();
+        foreach (var tab in _tabs) tab.Dispose(Pages);
+        if (_lastActive == this) _lastActive = null;
+    }
+
     // Cálculo do próximo patamar de zoom.
     private static double NextZoom(double now, int direction)
     {
@@ -523,6 +619,15 @@ public sealed partial class MainWindow
         // open.
         if (!ZoomPopupBox.IsMouseOver) _zoomTimer.Start();
     }
+
+    private void ZoomTimer_Tick(object? sender, EventArgs e)
+    {
+        _zoomTimer.Stop();
+        ZoomPopup.IsOpen = false;
+    }
+
+    private void ZoomPopupBox_MouseEnter(object sender, MouseEventArgs e) => _zoomTimer.Stop();
+    private void ZoomPopupBox_MouseLeave(object sender, MouseEventArgs e) => _zoomTimer.Start();
 
     private void ZoomIn_Click(object sender, RoutedEventArgs e) => Zoom(1);
     private void ZoomOut_Click(object sender, RoutedEventArgs e) => Zoom(-1);

@@ -261,6 +261,17 @@ public sealed partial class MainWindow : Window
         _toastTimer.Start();
     }
 
+    void ToastTimer_Tick(object? sender, EventArgs e)
+    {
+        _toastTimer.Stop();
+        Toast.IsOpen = false;
+    }
+
+    /// <summary>Uma gravação falhou: avisa na janela ativa.</summary>
+    static void Storage_Failed(string message) =>
+        // Failed is raised by whoever was saving, on any thread; the message is already translated.
+        Application.Current.Dispatcher.BeginInvoke(() => Active?.ShowToast(message));
+
     void Go(string url)
     {
         SuggestPopup.IsOpen = false;
