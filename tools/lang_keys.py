@@ -52,10 +52,11 @@ for f in files('cs'):
             add(literal(m.group(1), 0)[0], 'Shortcuts')
 for f in files('xaml'):
     src = open(f, encoding='utf-8-sig').read()
-    # XML entities first, then the markup extension's own \ escape; unquoted {local:T Fechar} too
-    found = list(re.finditer(r"\{local:T\s+(?:'((?:[^'\\]|\\.)*)'|([^'{},=]+?))\s*\}", src))
+    # XML entities first, then the markup extension's own \ escape; unquoted {local:T Fechar} and
+    # the long name {local:TExtension '...'} too
+    found = list(re.finditer(r"\{\s*local:T(?:Extension)?\s+(?:'((?:[^'\\]|\\.)*)'|([^'{},=]+?))\s*\}", src))
     for m in found: add(re.sub(r'\\(.)', r'\1', html.unescape(m.group(1) if m.group(1) is not None else m.group(2))), 'XAML')
-    if len(found) != src.count('{local:T '): bad.append(f + ': a {local:T ...} not read')
+    if len(found) != len(re.findall(r'\{\s*local:T(?:Extension)?\b', src)): bad.append(f + ': a {local:T ...} not read')
 
 rep = sys.stderr if '--json' in sys.argv else sys.stdout
 for via in ('L.T', 'Cmd', 'Shortcuts', 'XAML'):
