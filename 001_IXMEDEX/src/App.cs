@@ -176,6 +176,8 @@ public partial class App : Application
     {
         // Fechar a janela de escolha não encerra a aplicação por si: quem decide é o perfil devolvido.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        // No profile is in use yet: the chooser takes the theme of the last one.
+        Storage.UseDir(Profiles.DirOf(Profiles.Last));
         Storage.LoadAll();
         IXMEDEX.MainWindow.ApplyAppColors();
 
