@@ -512,6 +512,7 @@ public sealed partial class MainWindow : Window
     private void AddSessionTab(SessionTab s, int? at = null)
     {
         var t = AddTab(s.Url, false, false, s.Title, at: at);
-        if (s.Pinned) t.Pinned = true;
+        // AddTab built the tab menu for an unpinned tab; a pinned one gets it again, with "Desafixar".
+        if (s.Pinned) { t.Pinned = true; t.Header.ContextMenu = BuildTabMenu(t); }
     }
 }

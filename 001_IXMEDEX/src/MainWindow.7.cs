@@ -450,8 +450,11 @@ public sealed partial class MainWindow
             // RestoreBounds are the normal-size bounds, also when the window is maximised.
             _boundsBeforeFullScreen = RestoreBounds;
             // A maximised window keeps its frame at the screen's edges; a normal one can take the
-            // whole monitor, taskbar included. Sizes here are device pixels.
+            // whole monitor, taskbar included. Without caption and frame only the page shows there.
+            // Sizes here are device pixels.
             WindowState = WindowState.Normal;
+            WindowStyle = WindowStyle.None;
+            ResizeMode = ResizeMode.NoResize;
             var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             var info = new MONITORINFO { cbSize = System.Runtime.InteropServices.Marshal.SizeOf<MONITORINFO>() };
             if (GetMonitorInfo(MonitorFromWindow(hwnd, 2 /* MONITOR_DEFAULTTONEAREST */), ref info))
@@ -462,6 +465,8 @@ public sealed partial class MainWindow
         }
         else
         {
+            WindowStyle = WindowStyle.SingleBorderWindow;
+            ResizeMode = ResizeMode.CanResize;
             var b = _boundsBeforeFullScreen;
             (Left, Top, Width, Height) = (b.Left, b.Top, b.Width, b.Height);
             WindowState = _stateBeforeFullScreen;
