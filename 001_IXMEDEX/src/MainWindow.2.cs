@@ -466,7 +466,7 @@ namespace IXMEDEX
         {
             S.OfferPasswords = SettingsPage.OfferPasswordsBox.IsChecked == true;
             Storage.SaveSettings();
-            foreach (var tab in _tabs) tab.ApplyPasswordSetting();
+            foreach (var tab in All.SelectMany(w => w._tabs)) tab.ApplyPasswordSetting();
         }
 
         // The download settings — the chosen folder, or the Windows one when

@@ -502,6 +502,12 @@ public sealed partial class MainWindow : Window
         {
             FillSettings();
             RefreshPermissions();
+            // The sections that are only redrawn by the window that changed them.
+            UpdateFolderMenu();
+            UpdateHistorySettings();
+            UpdateDownloadSettings();
+            SettingsPage.OfferPasswordsBox.IsChecked = S.OfferPasswords;
+            (S.OnStartup switch { "newtab" => SettingsPage.StartupNewTab, "home" => SettingsPage.StartupHome, _ => SettingsPage.StartupContinue }).IsChecked = true;
         }
         SettingsPage.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
         if (on)

@@ -334,6 +334,7 @@ public sealed partial class MainWindow
         }
         // Runs after failures too, so the bar always reflects what actually got installed.
         await FillExtensionList();
+        ForAll(w => _ = w.RefreshExtensionBar());
     }
 
     private void ShowFind_Click(object sender, RoutedEventArgs e) => ShowFind();

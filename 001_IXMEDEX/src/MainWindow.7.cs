@@ -301,8 +301,7 @@ public sealed partial class MainWindow
     {
         var r = BookmarkImport.Run();
         BookmarkImport.ImportIcons();
-        RefreshBookmarks();
-        UpdateBar();
+        BookmarksChanged();
         var n = r.Sum(x => x.Added);
         ShowToast(n == 0
             ? L.T("Não havia favoritos novos; os que já existiam ficaram nas pastas do browser.")
