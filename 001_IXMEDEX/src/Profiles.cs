@@ -219,45 +219,19 @@ public static class Profiles
     /// <summary>Reads the list; if the file is lost, the .bak (as Storage does).</summary>
     static ProfileList Load()
     {
-        var list = Read() ?? new ProfileList();
+        var list = Storage.Load(ListFile, new ProfileList());
         if (!list.Profiles.Exists(p => p.Id == Main)) list.Profiles.Insert(0, new Profile { Id = Main });
         // The language used to be kept in the main profile's settings.json; it is taken from there
         // once, and saved with the next change (Use, at every start).
         if (!list.LanguageMoved)
         {
-            try
-            {
-                var settings = Path.Combine(Storage.Root, "settings.json");
-                if (File.Exists(settings) && JsonSerializer.Deserialize<Settings>(File.ReadAllText(settings)) is { Language.Length: > 0 } old)
-                    list.Language = old.Language;
-            }
-            catch (Exception ex) { App.LogError(ex); }
+            var old = Storage.Load(Path.Combine(Storage.Root, "settings.json"), new Settings()).Language;
+            if (old.Length > 0) list.Language = old;
             list.LanguageMoved = true;
         }
         return list;
     }
 
-    static ProfileList? Read()
-    {
-        foreach (var path in new[] { ListFile, ListFile + ".bak" })
-        {
-            try { if (File.Exists(path) && JsonSerializer.Deserialize<ProfileList>(File.ReadAllText(path)) is { } list) return list; }
-            catch (Exception ex) { App.LogError(new IOException(path + " ilegível", ex)); }
-        }
-        return null;
-    }
-
-    /// <summary>Written like Storage does: first a .tmp, then swapped in, the old one kept as .bak.</summary>
-    static void Save(ProfileList list)
-    {
-        var path = ListFile;
-        try
-        {
-            Directory.CreateDirectory(Storage.Root);
-            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(list, Json));
-            if (File.Exists(path)) File.Replace(path + ".tmp", path, path + ".bak");
-            else File.Move(path + ".tmp", path);
-        }
-        catch (Exception ex) { App.LogError(ex); }
-    }
+    // Written as Storage writes its own files: a .tmp first, the old one kept as .bak.
+    static void Save(ProfileList list) => Storage.Write(ListFile, JsonSerializer.Serialize(list, Json));
 }

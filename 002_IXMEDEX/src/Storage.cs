@@ -102,7 +102,7 @@ public static class Storage
 
 
     /// <summary>Lê um JSON; se o ficheiro principal se perder (disco cheio a meio da escrita…), usa o de recuperação.</summary>
-    static T Load<T>(string name, T fallback)
+    public static T Load<T>(string name, T fallback)
     {
         // The main file is tried first and the .bak second. A file that exists but deserializes to
         // null, or fails to parse, falls through to the next one.
@@ -118,7 +118,7 @@ public static class Storage
     public static event Action<string>? Failed;
 
     /// <summary>Grava com escrita segura: primeiro um .tmp, depois troca — nunca fica a meio.</summary>
-    static void Write(string name, string text)
+    public static void Write(string name, string text)
     {
         var path = P(name);
         try
