@@ -110,13 +110,13 @@ public static class Installer
         }
         Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
         DefaultBrowser.Unregister();
+        MessageBox.Show(L.T("A IXMEDEX foi desinstalada."), L.T("Desinstalar a IXMEDEX"));
 
         // the exe can't delete itself, so a detached shell removes the folder after it exits
         Process.Start(new ProcessStartInfo("cmd.exe", $"/c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"{Dir}\"")
         {
             CreateNoWindow = true, UseShellExecute = false,
         });
-        MessageBox.Show(L.T("A IXMEDEX foi desinstalada."), L.T("Desinstalar a IXMEDEX"));
     }
 
     // no native Shell Link COM interop in .NET — WScript.Shell late-binding is the standard workaround

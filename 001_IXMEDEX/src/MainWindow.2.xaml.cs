@@ -170,6 +170,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void OnPermissionRequested(BrowserTab tab, CoreWebView2PermissionRequestedEventArgs e)
     {
+        e.SavesInProfile = false;
         var host = UrlHelper.Host(e.Uri) ?? e.Uri;
         var key = $"{host}|{e.PermissionKind}";
         // SEPARADORES PRIVADOS: a resposta passa mas não se lembra, e não suja as Definições

@@ -74,6 +74,7 @@ internal sealed class RemoteHelp
         _timer = new DispatcherTimer(DispatcherPriority.Background, main.Dispatcher)
             { Interval = TimeSpan.FromMilliseconds(1000.0 / Fps) };
         _timer.Tick += (_, _) => Tick();
+        main.Closed += (_, _) => End(notify: true);
     }
 
     /// <summary>Arranca a ajuda remota a pedido do dono.</summary>
