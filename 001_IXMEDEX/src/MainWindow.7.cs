@@ -550,8 +550,9 @@ public sealed partial class MainWindow
     private void Window_Loaded(object sender, RoutedEventArgs e)
     {
         // As notas só se gravam depois de carregadas, para o texto vazio do arranque não apagar o ficheiro.
-        NotesBox.Text = Storage.LoadNotes();
-        _notesLoaded = true;
+        var notes = Storage.LoadNotes();
+        NotesBox.Text = notes ?? "";
+        _notesLoaded = notes != null;
         // Uma vez por dia e em segundo plano: a limpeza da cache e os ícones dos favoritos, pela primeira janela.
         if (_first)
         {

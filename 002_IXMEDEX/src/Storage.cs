@@ -280,10 +280,11 @@ public static class Storage
 
     // --- Bloco de notas (notas.md)
 
-    public static string LoadNotes()
+    /// <summary>Nulo (e registado) quando o ficheiro existe mas não se lê — quem chama não grava por cima.</summary>
+    public static string? LoadNotes()
     {
         try { return File.Exists(P("notas.md")) ? File.ReadAllText(P("notas.md")) : ""; }
-        catch { return ""; }
+        catch (Exception ex) { CoreHooks.LogError(ex); return null; }
     }
 
     public static void SaveNotes(string text) => Write("notas.md", text);
