@@ -291,12 +291,17 @@ public sealed class BrowserTab
             if (View is { } v && Math.Abs(v.ZoomFactor - _expectedZoom) > 0.001) { _expectedZoom = v.ZoomFactor; UserZoomed?.Invoke(this); }
             Changed?.Invoke(this);
         };
-        var env = await SharedEnvironment;
+        // An engine that fails to start also completes Ready with null, before the failure goes
+        // on to the caller, so a page waiting on this tab is not left hanging.
+        CoreWebView2Environment env;
+        try { env = await SharedEnvironment; }
+        catch { _ready.TrySetResult(null); throw; }
         // The view is created before the shared environment is awaited, and Dispose sets View to
         // null; this check completes Ready with null so callers awaiting it never hang on a closed
         // tab.
         if (View == null) { _ready.TrySetResult(null); return; }   // separador fechado durante o arranque do WebView2: não deixa _ready pendurado
-        await View.EnsureCoreWebView2Async(env, ControllerOptions(env, Private));
+        try { await View.EnsureCoreWebView2Async(env, ControllerOptions(env, Private)); }
+        catch { _ready.TrySetResult(null); throw; }
         if (View == null) { _ready.TrySetResult(null); return; }   // fechado entre o EnsureCoreWebView2 e aqui
         var core = View.CoreWebView2;
         // The controller is only reachable through the private m_webview2Base field; if reflection
@@ -482,7 +487,7 @@ public sealed class BrowserTab
             var url = core.Source;   // captura o endereço antes de esperar: a página seguinte podia pôr o ícone dela
             // Order of sources: the engine's favicon, then the cached or fetched icon, then the
             // generic fallback.
-            _icon.Source = await LoadFavicon(core)
+            _icon.Source = await LoadFavicon(core, url)
                            ?? await Favicons.GetAsync(url, true)
                            ?? TabIcons.Fallback(url);
         };
@@ -752,7 +757,7 @@ public sealed class BrowserTab
             or CoreWebView2WebErrorStatus.ClientCertificateContainsErrors => L.T("O certificado do site não é válido."),
         _ => L.T("A página não pôde ser carregada ({0}).", s)
     };
-    static async Task<ImageSource?> LoadFavicon(CoreWebView2 core)
+    static async Task<ImageSource?> LoadFavicon(CoreWebView2 core, string url)
     {
         try
         {
@@ -762,7 +767,7 @@ public sealed class BrowserTab
             await stream.CopyToAsync(ms);
             // The icon bytes are saved before decoding, so a bad image still leaves a copy on disk
             // but returns null from the catch.
-            Favicons.Save(core.Source, ms.ToArray());   // disco: da próxima vez não vai à rede
+            Favicons.Save(url, ms.ToArray());   // disco: da próxima vez não vai à rede
             ms.Position = 0;   // depois de copiar: não ler a partir do fim
             var image = new System.Windows.Media.Imaging.BitmapImage();
             image.BeginInit();

@@ -31,16 +31,16 @@ public static class DefaultBrowser
             // The empty URL Protocol value marks the ProgID as able to handle URL schemes, not
             // just file types.
             prog.SetValue("URL Protocol", "");
-            prog.CreateSubKey("DefaultIcon")!.SetValue("", docIcon ?? exe + ",0");
-            prog.CreateSubKey(@"shell\open\command")!.SetValue("", open);
+            using (var icon = prog.CreateSubKey("DefaultIcon")!) icon.SetValue("", docIcon ?? exe + ",0");
+            using (var command = prog.CreateSubKey(@"shell\open\command")!) command.SetValue("", open);
         }
 
         // browser identity + which protocols and file types it claims
         using (var client = Registry.CurrentUser.CreateSubKey(ClientKey)!)
         {
             client.SetValue("", Name);
-            client.CreateSubKey("DefaultIcon")!.SetValue("", exe + ",0");
-            client.CreateSubKey(@"shell\open\command")!.SetValue("", $"\"{exe}\"");
+            using (var icon = client.CreateSubKey("DefaultIcon")!) icon.SetValue("", exe + ",0");
+            using (var command = client.CreateSubKey(@"shell\open\command")!) command.SetValue("", $"\"{exe}\"");
 
             // Windows reads Capabilities through the RegisteredApplications value below, so this
             // path and that string must stay in step.
@@ -90,7 +90,7 @@ public static class DefaultBrowser
     /// Only the client key is checked, so a partial registration that lost this key counts as
     /// unregistered.
     /// </summary>
-    public static bool IsRegistered => Registry.CurrentUser.OpenSubKey(ClientKey) is not null;
+    public static bool IsRegistered { get { using var key = Registry.CurrentUser.OpenSubKey(ClientKey); return key is not null; } }
 
     public static void Unregister()
     {

@@ -124,8 +124,9 @@ public static class Favicons
             }
             byte[] bytes = await Download(host);
             Directory.CreateDirectory(Dir);
-            // Only an image is saved (even if empty: the "nothing" is remembered), never html.
-            await File.WriteAllBytesAsync(path, Decode(bytes) != null ? bytes : []);
+            // Only an image is saved (even if empty: the "nothing" is remembered), never html; the
+            // "nothing" does not overwrite the page's own icon stored while this ran.
+            if (Decode(bytes) != null || !Has(host)) await File.WriteAllBytesAsync(path, Decode(bytes) != null ? bytes : []);
             return Decode(bytes);
         }
         catch { return null; }

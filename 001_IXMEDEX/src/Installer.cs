@@ -80,7 +80,7 @@ public static class Installer
         }
 
         // point the registration at the installed copy, but only if IXMEDEX was already registered as a browser
-        if (Registry.CurrentUser.OpenSubKey(@"Software\Clients\StartMenuInternet\IXMEDEX") is not null)
+        if (DefaultBrowser.IsRegistered)
         {
             // This runs without openSettings, so a silent reinstall does not pop up the settings
             // page. A registry failure here still leaves the install in place.

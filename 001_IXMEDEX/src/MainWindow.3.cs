@@ -301,6 +301,14 @@ public sealed partial class MainWindow
         var dlg = new OpenFolderDialog { Title = L.T("Pasta da extensão (com manifest.json)") };
         if (dlg.ShowDialog(this) != true) return;
         string target = Path.Combine(ExtensionFiles.Dir, Path.GetFileName(dlg.FolderName));
+        // A drive root has no name, so its target would be the whole extensions folder, and a
+        // folder at or inside its target would be deleted before it is copied: both are refused.
+        if (target == ExtensionFiles.Dir || (Path.GetFullPath(dlg.FolderName) + Path.DirectorySeparatorChar)
+                .StartsWith(Path.GetFullPath(target) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        {
+            ShowToast(L.T("Não foi possível instalar a extensão: {0}", dlg.FolderName));
+            return;
+        }
         await InstallExtension(() => ExtensionFiles.CopyDirectory(dlg.FolderName, target), target);
     }
 

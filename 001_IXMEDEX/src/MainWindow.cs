@@ -343,10 +343,10 @@ public sealed partial class MainWindow : Window
         if (!SuggestPopup.IsOpen || (e.Key != Key.Up && e.Key != Key.Down)) return;
         int count = SuggestList.Items.Count;
         // Selection wraps at both ends; from no selection (-1), Down goes to the first item and Up
-        // to the last, e.g. (-1 - 1 + 5) % 5 = 3 with five items, which is one before the last.
+        // to the last, e.g. (0 - 1 + 5) % 5 = 4 with five items.
         SuggestList.SelectedIndex = e.Key == Key.Down
             ? (SuggestList.SelectedIndex + 1) % count
-            : (SuggestList.SelectedIndex - 1 + count) % count;
+            : (Math.Max(SuggestList.SelectedIndex, 0) - 1 + count) % count;
         // Marked handled so the caret does not also move in the text box.
         e.Handled = true;
     }

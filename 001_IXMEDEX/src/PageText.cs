@@ -102,10 +102,11 @@ public static class PageText
         if (_db != IntPtr.Zero) return _db;
         // After one failure SQLite is never tried again this session.
         if (_failed) return null;
+        IntPtr db = IntPtr.Zero;
         try
         {
             Directory.CreateDirectory(Storage.Dir);
-            if (sqlite3_open16(DbFile, out IntPtr db) != 0)
+            if (sqlite3_open16(DbFile, out db) != 0)
             {
                 // open16 can return a handle even on error, and it must still be closed.
                 sqlite3_close(db);
@@ -123,6 +124,8 @@ public static class PageText
         }
         catch (Exception ex)
         {
+            // A handle that opened before the failure is closed, so the file is not held.
+            if (db != IntPtr.Zero) sqlite3_close(db);
             _failed = true;
             App.LogError(ex);
             return null;

@@ -144,19 +144,19 @@ internal static class ProfileWindows {
             Content = L.T("Foto…"), ToolTip = L.T("Escolher uma foto do computador"),
             Padding = new(10, 3, 10, 3), Margin = new(2, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center
         };
-        // Only the default picture is redrawn on each keystroke, since it is drawn from the typed
-        // name; figures and photos do not depend on the text.
-        box.TextChanged += (_, _) => { if (avatar == "") Redraw(); };
+        // Every keystroke redraws, since the default picture, always offered, is drawn from the
+        // typed name.
+        box.TextChanged += (_, _) => Redraw();
         Redraw();
         choose.Click += (_, _) => {
             var dialog = new OpenFileDialog { Filter = L.T("Imagens") + "|*.jpg;*.jpeg;*.png;*.bmp;*.gif;*.tif;*.tiff;*.webp;*.heic" };
             if (dialog.ShowDialog(dlg) != true) return;
             try {
-                // MakePhoto and FromBytes may throw on an unreadable file; the earlier photo and
-                // choice are kept, because the assignments before the throw are the only ones
-                // made.
-                newPhoto = ProfileAvatars.MakePhoto(dialog.FileName);
-                photo = ProfileAvatars.FromBytes(newPhoto);
+                // MakePhoto and FromBytes may throw on an unreadable file; the earlier photo, bytes
+                // and choice are kept, because newPhoto is set only once the bytes decode.
+                var made = ProfileAvatars.MakePhoto(dialog.FileName);
+                photo = ProfileAvatars.FromBytes(made);
+                newPhoto = made;
                 avatar = "foto";
                 Redraw();
             } catch (Exception ex) {
