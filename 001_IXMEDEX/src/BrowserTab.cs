@@ -453,7 +453,7 @@ public sealed class BrowserTab
                         // The reload only happens if the same engine is still on the same address
                         // after the delay; closing the tab or navigating away cancels the retry.
                         if (Core == core && core.Source == url) { core.Reload(); return; }
-                        Loading = false;   // já saiu desta página: pára o ícone
+                        return;   // fechado ou já noutra página: a navegação nova trata do ícone e do erro
                     }
                     else WaitNetwork(core, url);
                 }
@@ -465,7 +465,7 @@ public sealed class BrowserTab
                     Changed?.Invoke(this);
                     await Task.Delay(1000);
                     if (Core == core && core.Source == url) { core.Reload(); return; }
-                    Loading = false;   // já saiu desta página: pára o ícone
+                    return;   // fechado ou já noutra página: a navegação nova trata do ícone e do erro
                 }
                 Error = DescribeError(e.WebErrorStatus);
             }

@@ -315,9 +315,9 @@ public sealed partial class MainWindow
         // Example: a bookmark target at index 5 with after=true gives start 6, so list[6] becomes
         // the anchor. With after=false, start is 5 and the target itself becomes the anchor.
         int start = after ? last + 1 : at;
-        // The dragged item is skipped so it is never asked to go before itself. A start of -1,
-        // when no stored entry matches, yields no anchor.
-        var before = start < 0 ? null : list.Skip(start).FirstOrDefault(x => x != (object?)moving);
+        // The dragged item, and all a dragged folder holds, is skipped so it is never asked to go
+        // before itself. A start of -1, when no stored entry matches, yields no anchor.
+        var before = start < 0 ? null : list.Skip(start).FirstOrDefault(new MovingFilter { moving = moving }.Stays);
         // An anchor from a different folder would pull the item out of the chosen folder, so it is
         // dropped in favour of no anchor.
         return (folder, before is not null && BookmarkEdits.StartsWith(BookmarkEdits.PathOf(before), folder) ? before : null);

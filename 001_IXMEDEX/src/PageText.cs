@@ -57,10 +57,10 @@ public static class PageText
     /// </summary>
     public static List<Hit> Search(string text, int limit = 100)
     {
-        // Punctuation is stripped from each word; "c++" becomes "c", and a word made only of
-        // symbols is dropped.
+        // Punctuation in each word becomes a space, as the index splits it: "e-mail" is the phrase
+        // "e mail", "c++" becomes "c", and a word made only of symbols is dropped.
         List<string> words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .Select(w => new string(w.Where(char.IsLetterOrDigit).ToArray())).Where(w => w.Length > 0).ToList();
+                .Select(w => new string(w.Select(c => char.IsLetterOrDigit(c) ? c : ' ').ToArray()).Trim()).Where(w => w.Length > 0).ToList();
         if (words.Count == 0) return [];
         // Words in quotes are treated literally (no operators injected by whoever types).
         string query = string.Join(" ", words.Select((w, i) => i == words.Count - 1 ? "\"" + w + "\"*" : "\"" + w + "\""));
