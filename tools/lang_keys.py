@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Lists the Portuguese source texts that reach L.T, and checks Lang/*.json against them.
-Keys: literal L.T("...") in 001_IXMEDEX/src and src/IXMEDEX.Core (regular, @"", "a" + "b"),
+Keys: literal L.T("...") in src/IXMEDEX and src/IXMEDEX.Core (regular, @"", "a" + "b"),
 the palette's Cmd("...") labels, the Shortcuts actions, and {local:T '...'} in the XAML views.
 Run from the repository root. Prints the count per source, then each catalog's missing and stale
 keys; --json prints the keys some catalog lacks (all of them when there is none) as a
@@ -32,7 +32,7 @@ def literal(s, i):
         i = p.end()
 
 def files(ext):
-    return sorted(f for d in ('001_IXMEDEX/src', 'src/IXMEDEX.Core')
+    return sorted(f for d in ('src/IXMEDEX', 'src/IXMEDEX.Core')
                   for f in glob.glob(d + '/**/*.' + ext, recursive=True) if not re.search(r'/(bin|obj)/', f))
 
 keys, bad = {}, []          # key -> sources it comes from
