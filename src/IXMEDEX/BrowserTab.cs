@@ -309,8 +309,8 @@ public sealed class BrowserTab
         try { if (ControllerProp?.GetValue(BaseField!.GetValue(View)) is CoreWebView2Controller c) c.GotFocus += (_, _) => PageFocused?.Invoke(this); }
         catch { }   // versões do pacote sem a propriedade: o foco só deixa de ser sinalizado
         if (!Private) AdBlockExtension.Attach(core.Profile);
-        var preload = core.AddScriptToExecuteOnDocumentCreatedAsync(PreloadScript);
-        var store = core.AddScriptToExecuteOnDocumentCreatedAsync(StoreScript);
+        var preload = core.AddScriptToExecuteOnDocumentCreatedAsync(Preload.Script);
+        var store = core.AddScriptToExecuteOnDocumentCreatedAsync(StoreHook.Script);
         core.ContextMenuRequested += (_, e) =>
         {
             var target = e.ContextMenuTarget;
@@ -322,10 +322,10 @@ public sealed class BrowserTab
             // A selection that resolves to a search URL is labelled as a search, anything else is
             // treated as an address to open.
             var url = UrlHelper.ToUrl(text, Storage.Settings.SearchUrl);
-            bool url2 = !url.StartsWith(Storage.Settings.SearchUrl);
+            bool isAddress = !url.StartsWith(Storage.Settings.SearchUrl);
             // The label shows at most 30 characters of the selection plus an ellipsis.
             var shown = text.Length > 30 ? text[..30] + "…" : text;
-            var label = url2 ? L.T("Abrir em novo separador") : L.T("Pesquisar «{0}»", shown);
+            var label = isAddress ? L.T("Abrir em novo separador") : L.T("Pesquisar «{0}»", shown);
             var item = env.CreateContextMenuItem(label, null, CoreWebView2ContextMenuItemKind.Command);
             item.CustomItemSelected += (_, _) => NewTabRequested?.Invoke(url, Private);
             e.MenuItems.Insert(0, item);
@@ -337,7 +337,7 @@ public sealed class BrowserTab
             // Recorder messages are consumed first; every other message is matched by both the
             // sending host and an exact string.
             if (OnRecorderMessage(e.WebMessageAsJson)) return;
-            if (UrlHelper.Host(e.Source) == "chromewebstore.google.com" && e.TryGetWebMessageAsString() == "ixmedex-store-install")
+            if (UrlHelper.Host(e.Source) == "chromewebstore.google.com" && e.TryGetWebMessageAsString() == StoreHook.Message)
                 StoreInstallRequested?.Invoke(this);
             else if (UrlHelper.IsNewTab(e.Source) && e.TryGetWebMessageAsString() == "ixmedex-pedir-ajuda")
                 RemoteHelpRequested?.Invoke(this);
@@ -546,66 +546,6 @@ public sealed class BrowserTab
         // Core being set up.
         _ready.TrySetResult(core);
     }
-
-    const string PreloadScript = @"(() => {
-  if (window.__ixmedexPreload || !document.documentElement) return;
-  window.__ixmedexPreload = true;
-  const done = new Set();
-  const add = (rel, href) => {
-    const key = rel + href;
-    if (done.has(key) || done.size > 200) return;
-    done.add(key);
-    const l = document.createElement('link');
-    l.rel = rel; l.href = href;
-    if (rel === 'preconnect') l.crossOrigin = '';
-    (document.head || document.documentElement).appendChild(l);
-  };
-  let timer;
-  const target = e => {
-    const a = e.target.closest && e.target.closest('a[href]');
-    if (!a || !/^https?:$/.test(a.protocol) || a.hasAttribute('download')) return null;
-    const u = new URL(a.href);
-    if (u.origin === location.origin && u.pathname === location.pathname && u.search === location.search) return null;
-    return u;
-  };
-  const hover = e => {
-    const u = target(e);
-    if (!u) return;
-    if (u.origin !== location.origin) add('preconnect', u.origin);
-    clearTimeout(timer);
-    // Só páginas do mesmo site: descarregar outras levaria os cookies delas sem o utilizador clicar
-    if (u.origin === location.origin && !(navigator.connection && navigator.connection.saveData))
-      timer = setTimeout(() => add('prefetch', u.href), e.type === 'touchstart' ? 0 : 65);
-  };
-  document.addEventListener('mouseover', hover, { capture: true, passive: true });
-  document.addEventListener('touchstart', hover, { capture: true, passive: true });
-  document.addEventListener('mouseout', () => clearTimeout(timer), { capture: true, passive: true });
-})();";
-
-    const string StoreScript = @"(() => {
-  if (location.hostname !== 'chromewebstore.google.com' || window.__ixmedexStore) return;
-  window.__ixmedexStore = true;
-  // Botão da loja: o texto tem ""Chrome"" (em qualquer língua) e é curto; ""Remover do Chrome"" fica como está
-  const isAdd = b => { const t = (b.textContent || '').trim(); return /Chrome/.test(t) && t.length < 40 && !/Remov|Quitar|Supprim|Entfern/i.test(t); };
-  const relabel = () => {
-    if (!/\/detail\//.test(location.pathname)) return;
-    for (const b of document.querySelectorAll('button')) {
-      if (!isAdd(b)) continue;
-      const walk = document.createTreeWalker(b, NodeFilter.SHOW_TEXT);
-      for (let n; (n = walk.nextNode());) if (n.nodeValue.includes('Chrome')) n.nodeValue = n.nodeValue.replace('Chrome', 'IXMEDEX');
-    }
-  };
-  document.addEventListener('click', e => {
-    const b = e.target.closest && e.target.closest('button');
-    if (!b || !/\/detail\//.test(location.pathname)) return;
-    const t = (b.textContent || '').trim();
-    if (!/IXMEDEX|Chrome/.test(t) || t.length >= 40 || /Remov|Quitar|Supprim|Entfern/i.test(t)) return;
-    e.preventDefault(); e.stopImmediatePropagation();
-    window.chrome.webview.postMessage('ixmedex-store-install');
-  }, true);
-  new MutationObserver(relabel).observe(document, { childList: true, subtree: true, characterData: true });
-  relabel();
-})();";
 
     // Alterável depois de criado: palavras-passe só guardadas com permissão e nunca em separador privado
     public void ApplyPasswordSetting()
