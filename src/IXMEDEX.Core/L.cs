@@ -54,7 +54,7 @@ public static class L
     /// Reads Code first, so the lazy load has run before _map is checked. Keys missing from the
     /// catalog return the Portuguese source.
     /// </summary>
-    public static string T(string pt) => Code == "pt" || _map == null || !_map.TryGetValue(pt, out var en) ? pt : en;
+    public static string T(string pt) => Code == "pt" || _map == null || !_map.TryGetValue(pt, out var translated) ? pt : translated;
     /// <summary>
     /// Formats after translation, so the catalog entry must keep the same {0}… placeholders. Too
     /// few args makes string.Format throw FormatException.

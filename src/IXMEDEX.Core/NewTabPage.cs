@@ -81,7 +81,7 @@ a.tile:hover { border-color:var(--accent); transform:translateY(-2px); box-shado
     public static void Write()
     {
         // The logo and font are copied before the HTML that references them is saved.
-        CopyLogo();
+        CopyPageAssets();
         var html = new StringBuilder();
         html.Append($"<!doctype html><html lang=\"{L.Code}\"><head><meta charset=\"utf-8\"><title>{L.T("Novo separador")}</title>" +
             $"<style>{Style}</style></head><body>");
@@ -109,11 +109,11 @@ a.tile:hover { border-color:var(--accent); transform:translateY(-2px); box-shado
         var favs = Storage.Bookmarks.Where(b => b.Folder is not { Length: > 0 }).Take(12)
             .Select(b => (b.Url, b.Title)).ToList();
         // Starts at zero and ends holding the total tiles written across both sections.
-        int key = 0; // Alt+1…9 abre o 1.º…9.º atalho desde Favoritos
-        Section(html, L.T("Favoritos"), favs, ref key);
+        int tileCount = 0; // Alt+1…9 abre o 1.º…9.º atalho desde Favoritos
+        Section(html, L.T("Favoritos"), favs, ref tileCount);
         Section(html, L.T("Mais visitados"),
-            MostVisited(favs.Select(f => f.Url)).ToList(), ref key);
-        if (key == 0)
+            MostVisited(favs.Select(f => f.Url)).ToList(), ref tileCount);
+        if (tileCount == 0)
             html.Append("<p class=\"empty\">" + WebUtility.HtmlEncode(L.T("Os favoritos e os sites que visitar aparecem aqui.")) + "</p>");
         // Settings and texts go through JsonSerializer so quotes and backslashes become valid
         // JavaScript literals inside the script.
@@ -246,14 +246,14 @@ document.getElementById('f').onsubmit = e => {
     // que os renova enquanto o separador estiver à vista, a 3 s.
     static string SystemPanelHtml()
         => "<aside class=\"pc\" id=\"pc\"><h3>" + WebUtility.HtmlEncode(L.T("Este PC")) + "</h3>"
-         + Bi("cpu", "<rect x='6' y='6' width='12' height='12' rx='2'/><rect x='9.5' y='9.5' width='5' height='5'/><path d='M9 2v3M15 2v3M9 19v3M15 19v3M2 9h3M2 15h3M19 9h3M19 15h3'/>", L.T("Processador"), bar: true)
-         + Bi("ram", "<rect x='2' y='7' width='20' height='10' rx='1.5'/><path d='M6 10v4M10 10v4M14 10v4M18 10v4M5 17v3M19 17v3'/>", L.T("Memória (RAM)"), bar: true)
-         + Bi("disk", "<ellipse cx='12' cy='6' rx='8' ry='3'/><path d='M4 6v12c0 1.7 3.6 3 8 3s8-1.3 8-3V6M4 12c0 1.7 3.6 3 8 3s8-1.3 8-3'/>", L.T("Disco"), bar: true)
-         + Bi("net", "<path d='M2 8.5a15 15 0 0 1 20 0M5 12a10 10 0 0 1 14 0M8.5 15.5a5 5 0 0 1 7 0'/><circle cx='12' cy='19' r='1'/>", L.T("Rede local"))
-         + Bi("pub", "<circle cx='12' cy='12' r='9'/><path d='M3 12h18M12 3a14 14 0 0 1 0 18M12 3a14 14 0 0 0 0 18'/>", L.T("IP público"))
-         + Bi("bat", "<rect x='2' y='7' width='17' height='10' rx='2'/><path d='M22 11v2M6 10v4M10 10v4'/>", L.T("Bateria"))
-         + Bi("up", "<circle cx='12' cy='12' r='9'/><path d='M12 7v5l3 2'/>", L.T("Ligado há"))
-         + Bi("win", "<path d='M3 5.5l8-1.2v7.2H3zM13 4l8-1v8.5h-8zM3 12.5h8v7.2l-8-1.2zM13 12.5h8V21l-8-1z'/>", L.T("Sistema"))
+         + PanelRow("cpu", "<rect x='6' y='6' width='12' height='12' rx='2'/><rect x='9.5' y='9.5' width='5' height='5'/><path d='M9 2v3M15 2v3M9 19v3M15 19v3M2 9h3M2 15h3M19 9h3M19 15h3'/>", L.T("Processador"), bar: true)
+         + PanelRow("ram", "<rect x='2' y='7' width='20' height='10' rx='1.5'/><path d='M6 10v4M10 10v4M14 10v4M18 10v4M5 17v3M19 17v3'/>", L.T("Memória (RAM)"), bar: true)
+         + PanelRow("disk", "<ellipse cx='12' cy='6' rx='8' ry='3'/><path d='M4 6v12c0 1.7 3.6 3 8 3s8-1.3 8-3V6M4 12c0 1.7 3.6 3 8 3s8-1.3 8-3'/>", L.T("Disco"), bar: true)
+         + PanelRow("net", "<path d='M2 8.5a15 15 0 0 1 20 0M5 12a10 10 0 0 1 14 0M8.5 15.5a5 5 0 0 1 7 0'/><circle cx='12' cy='19' r='1'/>", L.T("Rede local"))
+         + PanelRow("pub", "<circle cx='12' cy='12' r='9'/><path d='M3 12h18M12 3a14 14 0 0 1 0 18M12 3a14 14 0 0 0 0 18'/>", L.T("IP público"))
+         + PanelRow("bat", "<rect x='2' y='7' width='17' height='10' rx='2'/><path d='M22 11v2M6 10v4M10 10v4'/>", L.T("Bateria"))
+         + PanelRow("up", "<circle cx='12' cy='12' r='9'/><path d='M12 7v5l3 2'/>", L.T("Ligado há"))
+         + PanelRow("win", "<path d='M3 5.5l8-1.2v7.2H3zM13 4l8-1v8.5h-8zM3 12.5h8v7.2l-8-1.2zM13 12.5h8V21l-8-1z'/>", L.T("Sistema"))
          + "</aside>";
 
     // Mais visitados: domínios mais visitados do histórico (subdomínios do mesmo site contam um), fora o conteúdo
@@ -264,7 +264,7 @@ document.getElementById('f').onsubmit = e => {
     /// Each row gets ids pc-{id}-v for the value and, when bar is set, pc-{id}-b for the bar; the
     /// page script updates these by id, so the ids must match the ones it uses.
     /// </summary>
-    internal static string Bi(string id, string icon, string label, bool bar = false)
+    internal static string PanelRow(string id, string icon, string label, bool bar = false)
         => $"<div class=\"row\" id=\"pc-{id}\"><svg viewBox=\"0 0 24 24\">{icon}</svg><div><div class=\"k\">{WebUtility.HtmlEncode(label)}</div>" +
            $"<div class=\"v\" id=\"pc-{id}-v\">…</div>{(bar ? "<div class=\"bar\"><i id=\"pc-" + id + "-b\"></i></div>" : "")}</div></div>";
     /// <summary>
@@ -287,9 +287,9 @@ document.getElementById('f').onsubmit = e => {
         // Forty candidates are read so eight can usually survive the filters; hosts without a dot
         // (such as localhost) and bare IP addresses are excluded.
         return Storage.TopSites(40)
-            .Where(t => UrlHelper.Host(t.Item1) is { } hh && hh.Contains('.') && !IPAddress.TryParse(hh, out _)
-                && !SignInPrefixes.Any(p => hh.StartsWith(p, StringComparison.OrdinalIgnoreCase))
-                && !AdultSites.Is(hh, titles.GetValueOrDefault(hh)) && skip.Add(Site(hh)))
+            .Where(t => UrlHelper.Host(t.Url) is { } host && host.Contains('.') && !IPAddress.TryParse(host, out _)
+                && !SignInPrefixes.Any(p => host.StartsWith(p, StringComparison.OrdinalIgnoreCase))
+                && !AdultSites.Is(host, titles.GetValueOrDefault(host)) && skip.Add(Site(host)))
             .Take(8);
     }
 
@@ -327,11 +327,11 @@ document.getElementById('f').onsubmit = e => {
         if (list.Count == 0) return;
         // The title is appended without encoding, so it must be text the page may show as markup.
         html.Append("<h2>").Append(title).Append("</h2><div class=\"grid\">");
-        foreach (var (url, name0) in list)
+        foreach (var (url, rawTitle) in list)
         {
             // An empty or blank title falls back to the URL, so name is never empty and name[..1]
             // for the letter tile cannot fail as long as the URL is not empty.
-            string name = ShortName(string.IsNullOrWhiteSpace(name0) ? url : name0);
+            string name = ShortName(string.IsNullOrWhiteSpace(rawTitle) ? url : rawTitle);
             // The counter is shared by both sections through ref, so numbering carries on from
             // Favoritos into Mais visitados; only the first nine tiles on the page get Alt+1…9,
             // matching the page script that indexes all a.tile elements in document order.
@@ -354,7 +354,7 @@ document.getElementById('f').onsubmit = e => {
     }
 
     // Logótipo e tipo de letra da página, copiados dos recursos para a pasta do novo separador
-    static void CopyLogo()
+    static void CopyPageAssets()
     {
         CopyResource("IXMEDEX.logo.png", "logo.png");
         CopyResource("IXMEDEX.orbitron.ttf", "orbitron.ttf");

@@ -25,7 +25,7 @@ public sealed class Settings
     public List<string> HiddenExtensions { get; set; } = new();
     public double DevToolsWidth { get; set; } = 520;
     public double ExtensionPanelWidth { get; set; } = 420;
-    public string CookieBanners { get; set; } = "reject"; // reject | accept | hide | off
+    public string CookieBanners { get; set; } = "reject"; // reject | accept | off
     public double[]? WindowBounds { get; set; }        // x, y, largura, altura
     public Dictionary<string, double> SiteZoom { get; set; } = new();
     public bool SystemPanel { get; set; } = true;      // barra ☰ do lado esquerdo
@@ -89,7 +89,7 @@ public static class Storage
     {
         // Blocks on the background read started by LoadAll the first time History is used; before
         // LoadAll has run it yields an empty list, and later reads never touch the task again.
-        get => _history ?? (_history = _historyLoad?.Result ?? []);
+        get => _history ??= _historyLoad?.Result ?? [];
     }
 
     /// <summary>O que passou da janela de 15 dias. Só se carrega quando é preciso (a busca ou o separador de antigos).</summary>
@@ -133,7 +133,7 @@ public static class Storage
                 File.Replace(path + ".tmp", path, path + ".bak");   // guarda o anterior como recuperação
             else File.Move(path + ".tmp", path);
         }
-        catch (Exception ex) { CoreHooks.LogError(ex); Failed?.Invoke(L.T("Não foi possível gravar {0}: {1}", new object[] { name, ex.Message })); }
+        catch (Exception ex) { CoreHooks.LogError(ex); Failed?.Invoke(L.T("Não foi possível gravar {0}: {1}", name, ex.Message)); }
     }
 
     static void Save<T>(string name, T value)
@@ -193,13 +193,13 @@ public static class Storage
     /// <summary>Apaga do recente e do arquivo o que corresponde ao predicado. Devolve quantos foram.</summary>
     public static int RemoveHistory(Predicate<HistoryEntry> match)
     {
-        int n = History.RemoveAll(match);
-        int a = HistoryArchive.RemoveAll(match);
-        if (a > 0) _archiveDirty = true;
+        int fromRecent = History.RemoveAll(match);
+        int fromArchive = HistoryArchive.RemoveAll(match);
+        if (fromArchive > 0) _archiveDirty = true;
         // Saving runs only when something was actually removed, and it also archives old entries
         // as part of the save.
-        if (n + a > 0) SaveHistory();
-        return n + a;
+        if (fromRecent + fromArchive > 0) SaveHistory();
+        return fromRecent + fromArchive;
     }
 
     /// <summary>Apaga o histórico todo — recente e arquivo.</summary>
@@ -308,10 +308,10 @@ public static class Storage
     {
         // Inputs shorter than two characters return no suggestions.
         if (text.Length < 2) return [];
-        bool both(string u, string t) => u.Contains(text, StringComparison.OrdinalIgnoreCase) ||
+        bool matches(string u, string t) => u.Contains(text, StringComparison.OrdinalIgnoreCase) ||
                                          t.Contains(text, StringComparison.OrdinalIgnoreCase);
-        return Bookmarks.Where(b => both(b.Url, b.Title)).Select(b => (b.Url, "★ " + b.Title))
-               .Concat(History.Where(h => both(h.Url, h.Title)).Select(h => (h.Url, h.Title)))
+        return Bookmarks.Where(b => matches(b.Url, b.Title)).Select(b => (b.Url, "★ " + b.Title))
+               .Concat(History.Where(h => matches(h.Url, h.Title)).Select(h => (h.Url, h.Title)))
                .DistinctBy(s => s.Url).Take(8);
     }
 }

@@ -57,7 +57,7 @@ public static class UrlHelper
         if (u != null && text.Contains("://") && u.Scheme is not ("javascript" or "data" or "vbscript" or "blob")) return text; // protocolos de página internos (ixmedex://, edge://…)
         // Bare names like "example.com" or "localhost:3000" get https; anything with a space is
         // always searched.
-        if (!text.Contains(' ') && (text.Contains('.') || text.StartsWith("localhost")) && Uri.TryCreate("https://" + text, UriKind.Absolute, out var u2)) return u2.ToString();
+        if (!text.Contains(' ') && (text.Contains('.') || text.StartsWith("localhost")) && Uri.TryCreate("https://" + text, UriKind.Absolute, out var withHttps)) return withHttps.ToString();
         return searchUrl + Uri.EscapeDataString(text);
     }
 

@@ -13,7 +13,7 @@ public static class Weather
     /// <summary>
     /// Cache file for the last reading, shared by every tab.
     /// </summary>
-    private static string File_ => Path.Combine(Storage.Dir, "weather.json");
+    private static string CacheFile => Path.Combine(Storage.Dir, "weather.json");
     private const string Auto = "auto";
     /// <summary>Chave de cache: a cidade digitada (comparada sem diferenciar maiúsculas) ou "auto".</summary>
     private static string Key => (Storage.Settings.WeatherCity.Trim() is { Length: > 0 } c ? c : Auto);
@@ -26,7 +26,7 @@ public static class Weather
         {
             if (!Storage.Settings.Weather) return null;
             // The file is read once per process; a missing or broken file leaves no reading.
-            if (!_loaded) { _loaded = true; try { _now = JsonSerializer.Deserialize<Now>(System.IO.File.ReadAllText(File_)); } catch { } }
+            if (!_loaded) { _loaded = true; try { _now = JsonSerializer.Deserialize<Now>(File.ReadAllText(CacheFile)); } catch { } }
             // A reading is shown for up to 3 hours, and only if it was taken for the city
             // currently set.
             return _now is { } n && (n.City.Equals(Key, StringComparison.OrdinalIgnoreCase) && DateTime.Now - n.At < TimeSpan.FromHours(3)) ? n : null;
@@ -54,15 +54,15 @@ public static class Weather
                 if (await Locate(http) is not { } found) return;
                 (lat, lon, place) = found;
             }
-            else if (_now is { } c2 && c2.City.Equals(city, StringComparison.OrdinalIgnoreCase)) (lat, lon, place) = (c2.Lat, c2.Lon, c2.Place); // mesma cidade: só atualiza o tempo
+            else if (_now is { } last && last.City.Equals(city, StringComparison.OrdinalIgnoreCase)) (lat, lon, place) = (last.Lat, last.Lon, last.Place); // mesma cidade: só atualiza o tempo
             else
             {
                 // busca a cidade pelo nome
                 using var geo = JsonDocument.Parse(await http.GetStringAsync("https://geocoding-api.open-meteo.com/v1/search?count=1&language=" + L.Code + "&name=" + Uri.EscapeDataString(city)));
                 // An unknown city name leaves the previous reading as it was.
-                if (!geo.RootElement.TryGetProperty("results", out var res) || res.GetArrayLength() == 0) return;
-                var c3 = res[0]; (lat, lon) = (c3.GetProperty("latitude").GetDouble(), c3.GetProperty("longitude").GetDouble());
-                place = c3.GetProperty("name").GetString() ?? city;
+                if (!geo.RootElement.TryGetProperty("results", out var results) || results.GetArrayLength() == 0) return;
+                var match = results[0]; (lat, lon) = (match.GetProperty("latitude").GetDouble(), match.GetProperty("longitude").GetDouble());
+                place = match.GetProperty("name").GetString() ?? city;
             }
             var inv = CultureInfo.InvariantCulture;
             // Invariant culture keeps the decimal point, so a comma-decimal locale doesn't send
@@ -71,7 +71,7 @@ public static class Weather
             var current = doc.RootElement.GetProperty("current");
             _now = new Now(city, place, lat, lon, current.GetProperty("temperature_2m").GetDouble(), current.GetProperty("weather_code").GetInt32(), current.GetProperty("is_day").GetInt32() == 1, DateTime.Now);
             // A failed write only loses the cache; the in-memory reading stays.
-            try { System.IO.File.WriteAllText(File_, JsonSerializer.Serialize(_now)); } catch { }
+            try { File.WriteAllText(CacheFile, JsonSerializer.Serialize(_now)); } catch { }
             done?.Invoke();
         }
         catch { /* sem rede/sem resposta: deixa como está */ }
@@ -89,17 +89,17 @@ public static class Weather
                 var r = d.RootElement;
                 // Both coordinates must be numbers and the city non-empty, otherwise the next
                 // service is tried.
-                if (r.TryGetProperty("latitude", out var lat1) && lat1.ValueKind == JsonValueKind.Number && r.TryGetProperty("longitude", out var lon1) && lon1.ValueKind == JsonValueKind.Number
-                    && r.TryGetProperty("city", out var cd) && cd.GetString() is { Length: > 0 } city)
-                    return (lat1.GetDouble(), lon1.GetDouble(), city);
+                if (r.TryGetProperty("latitude", out var latProp) && latProp.ValueKind == JsonValueKind.Number && r.TryGetProperty("longitude", out var lonProp) && lonProp.ValueKind == JsonValueKind.Number
+                    && r.TryGetProperty("city", out var cityProp) && cityProp.GetString() is { Length: > 0 } city)
+                    return (latProp.GetDouble(), lonProp.GetDouble(), city);
             }
             catch { }
         }
         return null;
     }
 
-    /// <summary>O que mostrar: (ícone, ação) de cada código WMO — https://open-meteo.com/en/docs#weathervariables. "" = sem ação.</summary>
-    public static (string Icon, string Action) Describe(int code, bool day) => code switch
+    /// <summary>O que mostrar: (ícone, descrição) de cada código WMO — https://open-meteo.com/en/docs#weathervariables. "" = sem descrição.</summary>
+    public static (string Icon, string Text) Describe(int code, bool day) => code switch
     {
         0 => (day ? "☀️" : "🌙", L.T("Céu limpo")),
         1 or 2 => (day ? "🌤️" : "🌙", L.T("Pouco nublado")),
