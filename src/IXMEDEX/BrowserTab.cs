@@ -49,7 +49,7 @@ public sealed class BrowserTab
     public bool Discarded { get; private set; }
     public bool Sleeping { get; private set; }
     public Border Header { get; }
-    public System.Windows.Media.Brush? Group { get; set; }
+    public Brush? Group { get; set; }
     public WebView2 View { get; private set; }
     public bool Private { get; }
     public ImageSource? IconSource => _icon.Source;
@@ -57,10 +57,9 @@ public sealed class BrowserTab
     public ImageSource? Thumbnail { get; private set; }   // imagem pequena da página (em memória)
     public async Task CaptureThumbnail()
     {
-        CoreWebView2 core;
         // Private or sleeping tabs and hidden views are never captured, so no preview of them is
         // kept.
-        if (Private || Sleeping || (core = Core) == null || View is not { IsVisible: true }) return;
+        if (Private || Sleeping || Core is not { } core || View is not { IsVisible: true }) return;
         try
         {
             using var ms = new MemoryStream();
@@ -98,7 +97,7 @@ public sealed class BrowserTab
 
     public bool Hovered { get; private set; }
     const BindingFlags AnyMember = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-    public static readonly System.Reflection.FieldInfo? BaseField = typeof(WebView2).GetField("m_webview2Base", AnyMember);
+    public static readonly FieldInfo? BaseField = typeof(WebView2).GetField("m_webview2Base", AnyMember);
     public static readonly PropertyInfo? ControllerProp = BaseField?.FieldType.GetProperty("CoreWebView2Controller", AnyMember);
     static bool _focusFailLogged;
     readonly TextBlock _title;
@@ -209,11 +208,11 @@ public sealed class BrowserTab
         Private = isPrivate;
         _icon = new Image { Width = 16, Height = 16, Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center };
         _title = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center, Width = MaxTitleWidth };
-        var close = _close = new Button
+        _close = new Button
         {
             Content = "✕", Width = 20, Height = 20, Margin = new Thickness(6, 0, 0, 0),
             Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0), FontSize = 10,
-            Focusable = false, Style = (Style)System.Windows.Application.Current.FindResource("TabClose")
+            Focusable = false, Style = (Style)Application.Current.FindResource("TabClose")
         };
         _audio = new Button
         {
@@ -222,7 +221,7 @@ public sealed class BrowserTab
             Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0), FontSize = 11
         };
         _audio.Click += (_, _) => ToggleMute();
-        var stack = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var stack = new StackPanel { Orientation = Orientation.Horizontal };
         if (isPrivate)
             // Modo privado: a silhueta fica destacada no cabeçalho
             stack.Children.Add(_incognito = TabIcons.Incognito(new Thickness(0, 0, 4, 0), "Fg"));
@@ -231,7 +230,7 @@ public sealed class BrowserTab
         stack.Children.Add(_icon);
         stack.Children.Add(_title);
         stack.Children.Add(_audio);
-        stack.Children.Add(close);
+        stack.Children.Add(_close);
 
         _flareLeft = Flare(left: true);
         _flareRight = Flare(left: false);
@@ -239,9 +238,9 @@ public sealed class BrowserTab
         _groupLine = new Border { Height = 3, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false, CornerRadius = new CornerRadius(4.5, 4.5, 0, 0), Visibility = Visibility.Collapsed };
         _divider = new Border
         {
-            Width = 1.5, Height = 20, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center,
+            Width = 1.5, Height = 20, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center,
             IsHitTestVisible = false, Visibility = Visibility.Collapsed, CornerRadius = new CornerRadius(1),
-            Margin = new Thickness(0, 0, -(7.5), 0)
+            Margin = new Thickness(0, 0, -7.5, 0)
         };
         SetDividerBrush();
         var chrome = new Grid { Children = { stack, _flareLeft, _flareRight, _groupLine, _divider } };
@@ -253,14 +252,14 @@ public sealed class BrowserTab
             CornerRadius = new CornerRadius(6, 6, 0, 0),
             Cursor = System.Windows.Input.Cursors.Hand,
             AllowDrop = true,
-            BorderThickness = new Thickness(0, 0, 0, 3), BorderBrush = System.Windows.Media.Brushes.Transparent,
+            BorderThickness = new Thickness(0, 0, 0, 3), BorderBrush = Brushes.Transparent,
             ToolTip = url
         };
         IsSettings = UrlHelper.IsSettings(url);
         SetTitle(UrlHelper.IsNewTab(url) ? L.T("Novo separador") : IsSettings ? L.T("Definições") : string.IsNullOrWhiteSpace(title) ? UrlHelper.Host(url) ?? url : title);
         if (IsSettings) _icon.Source = TabIcons.Settings();
         else if (UrlHelper.IsNewTab(url)) _icon.Source = TabIcons.Fallback(url);
-        else if (!UrlHelper.IsNewTab(url))
+        else
         {
             // Cabeçalho semitransparente de imediato: a página ainda não foi carregada
             Header.Opacity = AsleepOpacity;
@@ -274,7 +273,7 @@ public sealed class BrowserTab
         Header.MouseUp += (_, e) => { if (e.ChangedButton == System.Windows.Input.MouseButton.Middle) CloseRequested?.Invoke(this); };
         Header.MouseEnter += (_, _) => { Hovered = true; if (!_shown) SetInactiveBackground(true); HoverChanged?.Invoke(this); };
         Header.MouseLeave += (_, _) => { Hovered = false; if (!_shown) SetInactiveBackground(false); HoverChanged?.Invoke(this); };
-        close.Click += (_, _) => CloseRequested?.Invoke(this);
+        _close.Click += (_, _) => CloseRequested?.Invoke(this);
     }
 
     public async Task EnsureView(Panel host)
@@ -452,7 +451,7 @@ public sealed class BrowserTab
                         await Task.Delay(OfflineDelays[_offlineTries++]);
                         // The reload only happens if the same engine is still on the same address
                         // after the delay; closing the tab or navigating away cancels the retry.
-                        if (Core == core && core.Source == url) { core.Reload(); return; }
+                        if (Core == core && core.Source == url) core.Reload();
                         return;   // fechado ou já noutra página: a navegação nova trata do ícone e do erro
                     }
                     else WaitNetwork(core, url);
@@ -464,7 +463,7 @@ public sealed class BrowserTab
                     Loading = true;
                     Changed?.Invoke(this);
                     await Task.Delay(1000);
-                    if (Core == core && core.Source == url) { core.Reload(); return; }
+                    if (Core == core && core.Source == url) core.Reload();
                     return;   // fechado ou já noutra página: a navegação nova trata do ícone e do erro
                 }
                 Error = DescribeError(e.WebErrorStatus);
@@ -476,7 +475,7 @@ public sealed class BrowserTab
             }
             FocusOnLoad = false;
             // Separador atual com a janela ativa: a página nova leva o foco, salvo se estiver a escrever numa caixa de texto
-            if (!UrlHelper.IsNewTab(core.Source) && Current && View is { IsVisible: true } page && Window.GetWindow(View) is { IsActive: true } && System.Windows.Input.Keyboard.FocusedElement is not TextBox)
+            if (!UrlHelper.IsNewTab(core.Source) && Current && View is { IsVisible: true } && Window.GetWindow(View) is { IsActive: true } && System.Windows.Input.Keyboard.FocusedElement is not TextBox)
                 FocusPage();
             Changed?.Invoke(this);
         };
@@ -491,7 +490,7 @@ public sealed class BrowserTab
                            ?? await Favicons.GetAsync(url, true)
                            ?? TabIcons.Fallback(url);
         };
-        core.ServerCertificateErrorDetected += (_, __) => { CertError = true; Changed?.Invoke(this); };
+        core.ServerCertificateErrorDetected += (_, _) => { CertError = true; Changed?.Invoke(this); };
         core.DownloadStarting += (_, e) =>
         {
             // The deferral keeps the download paused until a path is chosen on the UI thread;
@@ -534,8 +533,7 @@ public sealed class BrowserTab
         await Task.WhenAll(preload, store);
         if (consent != null)
         {
-            var id = await consent;
-            _consentScriptId = id;
+            _consentScriptId = await consent;
         }
         // With WaitForOpener the caller supplies the page through the opener's new-window
         // deferral, so no navigation is started here; the flag is one-shot.
@@ -622,12 +620,12 @@ public sealed class BrowserTab
             _hiddenSince = null;
             // Showing a tab wakes it and restores normal memory use; hiding records the time once,
             // so repeated hides do not restart the sleep timer.
-            if (Core is { } c) { Wake(); c.MemoryUsageTargetLevel = CoreWebView2MemoryUsageTargetLevel.Normal; }
+            if (Core is { } core) { Wake(); core.MemoryUsageTargetLevel = CoreWebView2MemoryUsageTargetLevel.Normal; }
         }
         else if (_hiddenSince == null)
         {
             _hiddenSince = DateTime.Now;
-            if (Core is { } c2) c2.MemoryUsageTargetLevel = CoreWebView2MemoryUsageTargetLevel.Low;
+            if (Core is { } core) core.MemoryUsageTargetLevel = CoreWebView2MemoryUsageTargetLevel.Low;
         }
     }
 
@@ -744,7 +742,7 @@ public sealed class BrowserTab
             if (collapsed && !core.IsMuted) { core.IsMuted = true; _privateAutoMuted = true; }
             else if (!collapsed && _privateAutoMuted) { core.IsMuted = false; _privateAutoMuted = false; }
         }
-        SetTitleWidth(_titleReq, _titleActive);
+        SetTitleWidth(_requestedTitleWidth, _tabActive);
     }
     Border _divider;
     void SetDividerBrush()
@@ -770,13 +768,13 @@ public sealed class BrowserTab
     public const double MaxTitleWidth = 150;
     const double AudioSlot = 26;   // coluna do botão do som
     const double FlareSize = 6;
-    double _titleReq = MaxTitleWidth;
-    bool _titleActive = true;
+    double _requestedTitleWidth = MaxTitleWidth;
+    bool _tabActive = true;
     public double TitleWidth => _title.Visibility == Visibility.Visible ? _title.Width : 0;
     public void SetTitleWidth(double w, bool active = true)
     {
-        _titleReq = w;
-        _titleActive = active;
+        _requestedTitleWidth = w;
+        _tabActive = active;
         // Pinned tabs keep their fixed layout; the requested width is still stored for when they
         // are unpinned.
         if (_pinned) return;
@@ -784,7 +782,7 @@ public sealed class BrowserTab
         if (PrivateHidden) { _title.Visibility = _audio.Visibility = Visibility.Collapsed; _close.Visibility = Visibility.Visible; _title.Width = 0; return; }
         // The sound button takes 26 px from the title, but never below 16 px; e.g. 150 becomes
         // 124, and 30 becomes 16.
-        if (_audio?.Visibility == Visibility.Visible && w >= 16) w = Math.Max(16, w - AudioSlot);
+        if (_audio.Visibility == Visibility.Visible && w >= 16) w = Math.Max(16, w - AudioSlot);
         // Under 16 px the title is hidden; the close button stays only if the tab is active.
         var show = w >= 16;
         _title.Width = show ? w : 0;
@@ -830,14 +828,14 @@ public sealed class BrowserTab
         // ApplyPrivateCollapse.
         if (PrivateHidden && core.IsDocumentPlayingAudio && !core.IsMuted) { core.IsMuted = true; _privateAutoMuted = true; }   // privado recolhido que começou a tocar
         _audio.Visibility = (core.IsDocumentPlayingAudio || core.IsMuted) && !PrivateHidden ? Visibility.Visible : Visibility.Collapsed;
-        SetTitleWidth(_titleReq, _titleActive);   // ajusta o título à largura do botão do som
+        SetTitleWidth(_requestedTitleWidth, _tabActive);   // ajusta o título à largura do botão do som
         _audio.Content = core.IsMuted ? "🔇" : "🔊";
         _audio.ToolTip = core.IsMuted ? L.T("Ativar som do separador") : L.T("Silenciar separador");
     }
     FrameworkElement Flare(bool left)
     {
         string Svg(FormattableString f) => FormattableString.Invariant(f);
-        const double R = 6;
+        const double R = FlareSize;
         const double wide = R + 1.5;
         const double until = R - 0.75;   // o preenchimento recua 0,75 para o arco do contorno assentar na borda
         System.Windows.Shapes.Path fill, ring;
@@ -864,7 +862,7 @@ public sealed class BrowserTab
             IsHitTestVisible = false,
             Visibility = Visibility.Collapsed,
             VerticalAlignment = VerticalAlignment.Bottom,
-            HorizontalAlignment = left ? System.Windows.HorizontalAlignment.Left : System.Windows.HorizontalAlignment.Right,
+            HorizontalAlignment = left ? HorizontalAlignment.Left : HorizontalAlignment.Right,
             Margin = left ? new Thickness(-11.5 - R + 0.75, 0, 0, -R) : new Thickness(0, 0, -7.5 - R + 0.75, -R),
             Children = { fill, ring }
         };
@@ -877,10 +875,10 @@ public sealed class BrowserTab
             return;
         }
         // Privado: mesma cor do fundo, mais opaca ao passar por cima
-        var color = ((System.Windows.Media.SolidColorBrush)Application.Current.Resources["TabPrivate"]).Color;
+        var color = ((SolidColorBrush)Application.Current.Resources["TabPrivate"]).Color;
         // A private tab's inactive background is its own private color at 60% opacity, or 80% when
         // hovered.
-        Header.Background = new System.Windows.Media.SolidColorBrush(color) { Opacity = hover ? 0.8 : 0.6 };
+        Header.Background = new SolidColorBrush(color) { Opacity = hover ? 0.8 : 0.6 };
     }
 
     public async Task SleepIfIdle(Panel host)
@@ -888,22 +886,22 @@ public sealed class BrowserTab
         // A tab is discarded only after it is already asleep and has stayed hidden for
         // DiscardAfter; private, pinned, recording, audio-playing and non-http tabs are never
         // discarded, because they cannot be reloaded from their address without losing state.
-        if (Sleeping && !Private && !_pinned && !Recording && Core is { } d && _hiddenSince is { } discarded && DateTime.Now - discarded >= DiscardAfter && !d.IsDocumentPlayingAudio && d.Source.StartsWith("http"))
+        if (Sleeping && !Private && !_pinned && !Recording && Core is { } core && _hiddenSince is { } hiddenAt && DateTime.Now - hiddenAt >= DiscardAfter && !core.IsDocumentPlayingAudio && core.Source.StartsWith("http"))
         {
             // Descarregar separadores ocultos não pode perder trabalho por gravar
             try
             {
                 // The page is resumed first because a suspended page cannot run the dirty check
                 // script.
-                d.Resume();
+                core.Resume();
                 // Formulário alterado ou página com aviso ao sair: adia o descarte
-                var injeção = await d.ExecuteScriptAsync(DirtyScript);
+                var dirty = await core.ExecuteScriptAsync(DirtyScript);
                 // Mostrado entretanto: acorda
                 if (_hiddenSince == null) { Wake(); return; }
                 // Any result other than the literal JSON false (true, or an error the script
                 // turned into true) keeps the page alive, so a failed check never discards unsaved
                 // work.
-                if (injeção != "false")
+                if (dirty != "false")
                 {
                     // Volta a contar o tempo para nova suspensão
                     Sleeping = false;
@@ -952,11 +950,11 @@ public sealed class BrowserTab
     // Estado de suspensão para o relatório de diagnóstico
     public string FreezeReport()
     {
-        static string T(DateTime? d) => d is { } t ? $"{t:HH:mm:ss} (há {(DateTime.Now - t).TotalMinutes:0} min)" : "nunca";
+        static string When(DateTime? d) => d is { } t ? $"{t:HH:mm:ss} (há {(DateTime.Now - t).TotalMinutes:0} min)" : "nunca";
         bool? frozen = null;
         try { frozen = Core?.IsSuspended; } catch { }
         return $"marcado adormecido={Sleeping}, motor suspenso={frozen?.ToString() ?? "?"}, a carregar={Loading}, "
-             + $"última suspensão {T(LastSuspended)}, último acordar {T(LastResumed)}";
+             + $"última suspensão {When(LastSuspended)}, último acordar {When(LastResumed)}";
     }
     // Conta as navegações iniciadas
     public long NavigationStarts { get; private set; }
@@ -1050,15 +1048,15 @@ public sealed class BrowserTab
         }
         catch (Exception ex) { _recToken = null; App.LogError(ex); return ex.Message; }
 
-        var base_ = core.Profile.DefaultDownloadFolderPath;
+        var folder = core.Profile.DefaultDownloadFolderPath;
         var pasta = Storage.Settings.DownloadFolder;
-        if (!string.IsNullOrEmpty(pasta) && Directory.Exists(pasta)) base_ = pasta;
+        if (!string.IsNullOrEmpty(pasta) && Directory.Exists(pasta)) folder = pasta;
         var titulo = !string.IsNullOrWhiteSpace(_rawTitle) ? _rawTitle : UrlHelper.Host(core.Source) ?? "gravacao";
         // Invalid file name characters are removed and the name is cut to 60 characters;
         // DownloadPaths.Free picks the final path.
         var nome = string.Concat(titulo.Split(Path.GetInvalidFileNameChars())).Trim();
         if (nome.Length > 60) nome = nome[..60].Trim();
-        _recPath = DownloadPaths.Free(Path.Combine(base_, $"{nome} {DateTime.Now:yyyy-MM-dd HH.mm}{(audioOnly ? " (som)" : "")}.webm"));
+        _recPath = DownloadPaths.Free(Path.Combine(folder, $"{nome} {DateTime.Now:yyyy-MM-dd HH.mm}{(audioOnly ? " (som)" : "")}.webm"));
         // The file is opened only after the page agreed to record, so a refused share leaves no
         // empty file.
         _recFile = new FileStream(_recPath, FileMode.Create, FileAccess.Write, FileShare.Read);

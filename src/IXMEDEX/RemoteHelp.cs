@@ -390,12 +390,12 @@ internal sealed class RemoteHelp
                 return true;
             }, IntPtr.Zero);
             // Da IXMEDEX para cima, de baixo para o topo: o que está por baixo dela não entra.
-            int main = windows.IndexOf(_mainHwnd);
+            int mainIndex = windows.IndexOf(_mainHwnd);
             // EnumWindows lists top-level windows from topmost to bottom, so walking from the main
             // window's index back to 0 paints it first and then each window above it, leaving the
             // topmost window drawn last and on top. Windows below the main window are never
             // painted.
-            for (int i = main; i >= 0; i--)  // EnumWindows dá a ordem do topo para o fundo
+            for (int i = mainIndex; i >= 0; i--)  // EnumWindows dá a ordem do topo para o fundo
             {
                 Native.GetWindowRect(windows[i], out var wr);
                 PrintInto(windows[i], mem, wr.Left - ext.Left, wr.Top - ext.Top,
@@ -445,7 +445,7 @@ internal sealed class RemoteHelp
     // ------------------------------------------------------------------ o ajudante a mexer
 
     private static nint Handle(Window? w) => w is null ? IntPtr.Zero : new WindowInteropHelper(w).Handle;
-    private static System.Windows.Media.Color Res(string key) => ((SolidColorBrush)Application.Current.Resources[key]).Color;
+    private static Color Res(string key) => ((SolidColorBrush)Application.Current.Resources[key]).Color;
 
     private void OnRemote(JsonElement d)
     {
@@ -580,7 +580,7 @@ internal sealed class RemoteHelp
         {
             // A "b" message without "down" does not match this case and falls through to default,
             // so it is rejected.
-            case "b" when d.TryGetProperty("down", out var solta) && !solta.GetBoolean():
+            case "b" when d.TryGetProperty("down", out var down) && !down.GetBoolean():
                 break;
             default:
                 return;
@@ -632,9 +632,9 @@ internal sealed class RemoteHelp
             // through PointToScreen. Sizes are truncated to whole pixels.
             if (_main.CurrentTab is { Private: true } && _main.Pages is { ActualWidth: > 0 } p && p.IsVisible)
             {
-                var o = p.PointToScreen(new Point(0, 0));
-                var k = p.PointToScreen(new Point(p.ActualWidth, p.ActualHeight));
-                areas.Add(new Hidden(new Native.RECT { Left = (int)o.X, Top = (int)o.Y, Right = (int)k.X, Bottom = (int)k.Y },
+                var topLeft = p.PointToScreen(new Point(0, 0));
+                var bottomRight = p.PointToScreen(new Point(p.ActualWidth, p.ActualHeight));
+                areas.Add(new Hidden(new Native.RECT { Left = (int)topLeft.X, Top = (int)topLeft.Y, Right = (int)bottomRight.X, Bottom = (int)bottomRight.Y },
                     L.T("Separador privado — escondido")));
             }
             // The popup area uses GetWindowRect, so it is in physical screen pixels, the same
@@ -740,10 +740,10 @@ internal sealed class RemoteHelp
         if (shift) mods.Add(Native.VK_SHIFT);
         var inputs = new List<Native.INPUT>();
         foreach (var m in mods) inputs.Add(Native.KeyInput(m, 0, 0));
-        // The range 0x21–0x28 covers PgUp, PgDn, End, Home and the four arrows, and 0x2D–0x2E
-        // covers Insert and Delete. Without the extended flag these would be read as the numeric
+        // The range VK_PRIOR–VK_DOWN covers PgUp, PgDn, End, Home and the four arrows, then
+        // Insert and Delete. Without the extended flag these would be read as the numeric
         // keypad keys.
-        uint extended = vk is (>= 0x21 and <= 0x28) or (>= 0x2D and <= 0x2E) ? Native.KEYEVENTF_EXTENDEDKEY : 0;  // PgUp/PgDn, End/Home, setas, Insert e Delete
+        uint extended = vk is (>= Native.VK_PRIOR and <= Native.VK_DOWN) or Native.VK_INSERT or Native.VK_DELETE ? Native.KEYEVENTF_EXTENDEDKEY : 0;  // PgUp/PgDn, End/Home, setas, Insert e Delete
         inputs.Add(Native.KeyInput(vk, 0, extended));
         inputs.Add(Native.KeyInput(vk, 0, extended | Native.KEYEVENTF_KEYUP));
         // Modifiers are released in the reverse of the order they were pressed.
@@ -871,14 +871,14 @@ internal sealed class RemoteHelp
             Owner = _main, WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false,
         };
         dlg.SetResourceReference(Window.BackgroundProperty, "BarBg");
-        var w = Line(words, 0);
-        w.FontSize = 32;
-        w.FontWeight = FontWeights.Bold;
-        w.HorizontalAlignment = HorizontalAlignment.Center;
+        var wordsText = Line(words, 0);
+        wordsText.FontSize = 32;
+        wordsText.FontWeight = FontWeights.Bold;
+        wordsText.HorizontalAlignment = HorizontalAlignment.Center;
         var wordsBox = new Border
         {
             Margin = new Thickness(0, 14, 0, 14), Padding = new Thickness(16, 12, 16, 12), CornerRadius = new(8),
-            BorderThickness = new Thickness(1), Child = w,
+            BorderThickness = new Thickness(1), Child = wordsText,
         };
         wordsBox.SetResourceReference(Border.BorderBrushProperty, "TabOutline");
         var yesBtn = new Button { Content = L.T("Sim, é a pessoa certa"), Padding = new Thickness(12, 5, 12, 5),
@@ -941,7 +941,7 @@ internal sealed class RemoteHelp
         _barBorder = new Border
         {
             Background = (Brush)Application.Current.Resources["AssistViewBar"],  // em «só ver» a cor avisa que se está a ver
-            CornerRadius = new System.Windows.CornerRadius(0, 0, 10, 10),
+            CornerRadius = new CornerRadius(0, 0, 10, 10),
             Padding = new Thickness(10, 6, 8, 6),
             Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { dot, _barText, _onlyView, stop } },
         };
