@@ -29,12 +29,12 @@ namespace IXMEDEX
             var globe = new TextBlock { Text = "\uE774", FontFamily = new("Segoe MDL2 Assets"), FontSize = 13, Opacity = 0.55,
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             globe.SetResourceReference(TextBlock.ForegroundProperty, "Fg");
-            var img = new Image { Width = Gap, Height = Gap };
+            var img = new Image { Width = 16, Height = 16 };
             RenderOptions.SetBitmapScalingMode(img, BitmapScalingMode.HighQuality);
             var box = new Grid
             {
-                Width = Gap,
-                Height = Gap,
+                Width = 16,
+                Height = 16,
                 Margin = new Thickness(0, 0, 5, 0),
                 VerticalAlignment = VerticalAlignment.Center,
                 Children = { globe, img },
@@ -87,7 +87,7 @@ namespace IXMEDEX
         {
             var folder = new Canvas
             {
-                Width = Gap, Height = Gap, Margin = new Thickness(0, 0, 5, 0),
+                Width = 16, Height = 16, Margin = new Thickness(0, 0, 5, 0),
                 VerticalAlignment = VerticalAlignment.Center,
             };
             if (Storage.Settings.MonoFolders)
@@ -396,7 +396,7 @@ namespace IXMEDEX
             try { File.WriteAllText(marker, ""); } catch { }
             // Without a normal profile nothing is cleared, even when the cache is over the limit.
             if (await Task.Run(CacheSize) < CacheLimit || NormalProfile is not { } profile) return;
-            try { await profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.DiskCache | CoreWebView2BrowsingDataKinds.CacheStorage); }
+            try { await profile.ClearBrowsingDataAsync(CacheKinds); }
             catch (Exception ex) { App.LogError(ex); }
         }
 
@@ -410,7 +410,7 @@ namespace IXMEDEX
             try
             {
                 var before = await Task.Run(CacheSize);
-                await profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.DiskCache | CoreWebView2BrowsingDataKinds.CacheStorage);
+                await profile.ClearBrowsingDataAsync(CacheKinds);
                 await Task.Delay(500);   // let the engine settle before measuring
                 // The cache can grow between the two measurements, so the freed amount is clamped
                 // at 0.
@@ -522,7 +522,7 @@ namespace IXMEDEX
             // later by the watch timer.
             if (_devTools.TryGetValue(tab, out var open) && IsWindow(open))
             {
-                PostMessage(open, 0x0010, IntPtr.Zero, IntPtr.Zero);   // WM_CLOSE
+                PostMessage(open, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
                 return;
             }
             // The windows that already exist are snapshotted first, so only a window that appears
@@ -567,11 +567,10 @@ namespace IXMEDEX
         {
             _devTools[tab] = h;
             var style = GetWindowLongPtr(h, GWL_STYLE);
-            // WS_CAPTION | WS_THICKFRAME | WS_SYSMENU | WS_MINIMIZEBOX | WS_MAXIMIZEBOX
-            SetWindowLongPtr(h, GWL_STYLE, (IntPtr)((long)style & ~0xCF0000L));
+            SetWindowLongPtr(h, GWL_STYLE, (IntPtr)((long)style & ~(WS_CAPTION | WS_THICKFRAME | WS_SYSMENU | WS_MINIMIZEBOX | WS_MAXIMIZEBOX)));
             // The window is given an owner rather than a parent, so it stays above our window and
             // follows it when minimized, while staying a top-level window.
-            SetWindowLongPtr(h, -8 /* GWL_HWNDPARENT */, new System.Windows.Interop.WindowInteropHelper(this).Handle);
+            SetWindowLongPtr(h, GWLP_HWNDPARENT, new System.Windows.Interop.WindowInteropHelper(this).Handle);
             ShowDevTools();
             // The watch is started only once; later docks reuse the same timer and handlers.
             _devToolsWatch ??= StartDevToolsWatch();
@@ -583,7 +582,7 @@ namespace IXMEDEX
         {
             // Every other tab's DevTools window is hidden, so at most the active tab's can show.
             foreach (var (tab, h) in _devTools)
-                if (tab != _current) Native.ShowWindow(h, 0);   // SW_HIDE
+                if (tab != _current) Native.ShowWindow(h, SW_HIDE);
             var want = _current is not null && _devTools.TryGetValue(_current, out var h2) && IsWindow(h2);
             var vis = want ? Visibility.Visible : Visibility.Collapsed;
             // The column is resized and the layout forced only when visibility actually changes.
@@ -605,7 +604,7 @@ namespace IXMEDEX
             // A minimized window, or a hidden or zero-width pane, hides the DevTools instead of
             // placing them over nothing.
             if (WindowState == WindowState.Minimized || DevToolsHost.ActualWidth < 1 || !DevToolsHost.IsVisible)
-            { Native.ShowWindow(h, 0 /* SW_HIDE */); return; }
+            { Native.ShowWindow(h, SW_HIDE); return; }
             // The window is moved up by its own title row's height and clipped
             // to the pane, so only the inspector's content shows.
             var dpi = VisualTreeHelper.GetDpi(this);
@@ -618,8 +617,8 @@ namespace IXMEDEX
             // content starts at the pane's top edge. On the first pass no caption is stored yet,
             // so the offset is 0.
             SetWindowPos(h, IntPtr.Zero, (int)at.X, (int)at.Y - caption, w, ht + caption,
-                0x0010 /* SWP_NOACTIVATE */ | 0x0004 /* NOZORDER */ | 0x0020 /* FRAMECHANGED */);
-            Native.ShowWindow(h, 4 /* SW_SHOWNOACTIVATE */);
+                SWP_NOACTIVATE | SWP_NOZORDER | SWP_FRAMECHANGED);
+            Native.ShowWindow(h, SW_SHOWNOACTIVATE);
             // On the first placement the content top is measured, stored and the window placed
             // again. The recursion ends because the key is now present. If nothing is found, or
             // the top is 0, nothing is stored and the measurement is tried again next time.

@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
 
         // The built-in ad blocker is left out so it cannot be disabled or removed from this pane.
         List<CoreWebView2BrowserExtension> extensions = (await profile.GetBrowserExtensionsAsync())
-            .Where(e => e.Name != "IXMEDEX — bloqueio de anúncios")
+            .Where(e => e.Name != AdBlockExtension.Name)
             .ToList();
 
         // The Bitwarden install button is hidden once an extension with that name in any letter
@@ -236,24 +236,24 @@ public sealed partial class MainWindow : Window
             TreeDrop zone = Zone(e);
             // The move runs after the drop event returns, so the bookmark tree can be rebuilt
             // without tearing down the row that is still raising the event.
-            atb.Dispatcher.BeginInvoke(new Action(() =>
+            owner.Dispatcher.BeginInvoke(new Action(() =>
             {
                 // Dropping into the middle of a row only nests when the target is a folder (its
                 // tag is a path array); on a bookmark it falls through to placing beside it.
                 if (zone == TreeDrop.Into && target.Tag is string[] folder)
                 {
                     if (dragged is Bookmark bookmark)
-                        atb.MoveBookmark(bookmark, folder, null);
+                        owner.MoveBookmark(bookmark, folder, null);
                     else if (dragged is string[] movedFolder)
-                        atb.MoveFolder(movedFolder, folder);
+                        owner.MoveFolder(movedFolder, folder);
                     return;
                 }
 
                 (string[] parent, Bookmark after) = Slot(target.Tag, zone == TreeDrop.After, dragged);
                 if (dragged is Bookmark moved)
-                    atb.MoveBookmark(moved, parent, after);
+                    owner.MoveBookmark(moved, parent, after);
                 else if (dragged is string[] placed)
-                    atb.PlaceFolder(placed, parent, after);
+                    owner.PlaceFolder(placed, parent, after);
             }));
         }
     }
@@ -320,7 +320,7 @@ public sealed partial class MainWindow : Window
             target.ClearValue(Control.BackgroundProperty);
             // Focus goes back to the page only when this menu is still the open one and it was not
             // closed from the keyboard, so keyboard navigation keeps its focus.
-            if (owner._folderMenu == menu && !(InputManager.Current.MostRecentInputDevice is KeyboardDevice))
+            if (owner._folderMenu == menu && InputManager.Current.MostRecentInputDevice is not KeyboardDevice)
                 owner._current?.View?.Focus();
         }
 
@@ -410,7 +410,7 @@ public sealed partial class MainWindow : Window
             menu.Items.Add(item);
         }
 
-        internal void Open() => owner.AddTab(bm.Url, false, false, null, null, false);
+        internal void Open() => owner.AddTab(bm.Url, select: false);
 
         internal void Delete()
         {

@@ -38,17 +38,17 @@ public sealed partial class MainWindow
         // ready.
         _extensionBarReady = true;
         var extensions = (await normal.GetBrowserExtensionsAsync())
-            .Where(e => e.Name != "IXMEDEX — bloqueio de anúncios" && e.IsEnabled && !S.HiddenExtensions.Contains(e.Id))
+            .Where(e => e.Name != AdBlockExtension.Name && e.IsEnabled && !S.HiddenExtensions.Contains(e.Id))
             .ToList();
         // Clear happens after the await, so the old buttons stay visible until the new list is
         // known.
         ExtensionBar.Children.Clear();
-        var button = (Style)FindResource("NavButton");
+        var style = (Style)FindResource("NavButton");
         foreach (var ext in extensions)
         {
             var icon = ExtensionFiles.Icon(ext.Id);
             if (icon == null) continue;  // Sem ícone não há botão para clicar.
-            var b = new Button { Style = button, ToolTip = ext.Name, Content = new Image { Source = icon, Width = 16, Height = 16 } };
+            var b = new Button { Style = style, ToolTip = ext.Name, Content = new Image { Source = icon, Width = 16, Height = 16 } };
             // Copied into a local so each click handler keeps its own extension's id.
             var id = ext.Id;
             // A declared popup wins over the side panel; the toast only appears when the extension
@@ -105,7 +105,7 @@ public sealed partial class MainWindow
         string? page = ExtensionFiles.PopupPage(id);
         if (page == null) return;
         // O WebView2 é janela de topo: o clique no exterior não lhe chega. O
-        // popup fecha, e o clique no próprio botão reabria logo (1297).
+        // popup fecha, e o clique no próprio botão reabria logo.
         if (_popupClosedId == id && (DateTime.UtcNow - _popupClosedAt) < TimeSpan.FromMilliseconds(400))
         { _popupClosedId = null; return; }
         // Only one popup exists at a time; opening another closes the previous one.
@@ -135,7 +135,7 @@ public sealed partial class MainWindow
         bool closing = false;
         popup.Deactivated += (_, _) => { if (!closing) popup.Close(); };
         // O WebView2 é janela de topo e não recebe tabulador: sem isto, Escape é
-        // engolido antes de chegar ao documento e o popup nunca fechava (1096).
+        // engolido antes de chegar ao documento e o popup nunca fechava.
         popup.PreviewKeyDown += (_, args) => { if (args.Key == Key.Escape && !closing) popup.Close(); };
         // Recording the id on Closing and the time on Closed is what the 400 ms check at the top
         // compares against.
@@ -256,7 +256,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private void OpenStore_Click(object sender, RoutedEventArgs e) => AddTab(StoreUrl, false, true, null, null, false);
+    private void OpenStore_Click(object sender, RoutedEventArgs e) => AddTab(StoreUrl);
 
     /// <summary>Descarrega da loja o pacote da extensão aberta no separador atual.</summary>
     private async void StoreInstall_Click(object sender, RoutedEventArgs e)
@@ -439,8 +439,8 @@ public sealed partial class MainWindow
         };
     }
 
-    private static System.Windows.Media.SolidColorBrush Brush(string color) =>
-        new((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color));
+    private static SolidColorBrush Brush(string color) =>
+        new((Color)ColorConverter.ConvertFromString(color));
 
     /// <summary>Faixas empilhadas, cada uma com o seu peso relativo.</summary>
     private static Grid Stripes(bool horizontal, params (string Color, double Weight)[] bands)
@@ -469,10 +469,10 @@ public sealed partial class MainWindow
         }
         void cross(string color, double left, double top, double thick)
         {
-            var v = new Rectangle { Width = thick, Height = h, Fill = Brush(color) };
-            var f = new Rectangle { Width = w, Height = thick, Fill = Brush(color) };
-            Canvas.SetLeft(v, left); Canvas.SetTop(f, top);
-            canvas.Children.Add(v); canvas.Children.Add(f);
+            var vertical = new Rectangle { Width = thick, Height = h, Fill = Brush(color) };
+            var horizontal = new Rectangle { Width = w, Height = thick, Fill = Brush(color) };
+            Canvas.SetLeft(vertical, left); Canvas.SetTop(horizontal, top);
+            canvas.Children.Add(vertical); canvas.Children.Add(horizontal);
         }
         // Primeiro toda a saltire branca, depois a vermelha dentro dela.
         diagonal("White", 2.4);

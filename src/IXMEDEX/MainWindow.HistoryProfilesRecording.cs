@@ -22,31 +22,31 @@ public sealed partial class MainWindow : Window
             Text = $"{h.Visited:HH:mm}  {(string.IsNullOrWhiteSpace(h.Title) ? h.Url : h.Title)}",
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        var c = new ListBoxItem
+        var row = new ListBoxItem
         {
-            Content = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Children = { SiteIcon(h.Url), text } },
+            Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { SiteIcon(h.Url), text } },
             Tag = h.Url,
             ToolTip = h.Url,
             Padding = new Thickness(indent ? 20 : 2, 1, 2, 1),
         };
         var host = UrlHelper.Host(h.Url) ?? "";
-        c.ContextMenu = new ContextMenu();
-        c.ContextMenu.Items.Add(MenuItemFor(L.T("Abrir"), () => Go(h.Url)));
-        c.ContextMenu.Items.Add(MenuItemFor(L.T("Abrir em novo separador"), () => AddTab(h.Url, select: false)));
-        c.ContextMenu.Items.Add(MenuItemFor(L.T("Copiar endereço"), () => { try { ClipboardWin.SetText(h.Url); } catch { } }));
+        row.ContextMenu = new ContextMenu();
+        row.ContextMenu.Items.Add(MenuItemFor(L.T("Abrir"), () => Go(h.Url)));
+        row.ContextMenu.Items.Add(MenuItemFor(L.T("Abrir em novo separador"), () => AddTab(h.Url, select: false)));
+        row.ContextMenu.Items.Add(MenuItemFor(L.T("Copiar endereço"), () => { try { ClipboardWin.SetText(h.Url); } catch { } }));
         // Sets the filter to "site:host"; this changes the text and triggers RefreshHistory
         // through TextChanged.
-        c.ContextMenu.Items.Add(MenuItemFor(L.T("Mostrar só este site"), () => HistoryFilter.Text = "site:" + host));
-        c.ContextMenu.Items.Add(new Separator());
+        row.ContextMenu.Items.Add(MenuItemFor(L.T("Mostrar só este site"), () => HistoryFilter.Text = "site:" + host));
+        row.ContextMenu.Items.Add(new Separator());
         // Deleting a single page asks no confirmation (confirm is null); deleting a whole site or
         // day does.
-        c.ContextMenu.Items.Add(MenuItemFor(L.T("Apagar esta página"), () => DeleteHistory(e => e.Url == h.Url, null)));
-        c.ContextMenu.Items.Add(MenuItemFor(L.T("Apagar todas deste site"),
-            () => DeleteHistory(e => UrlHelper.Host(e.Url) == host, string.Format(L.T("Apagar todo o histórico de {0}?"), host))));
-        c.ContextMenu.Items.Add(MenuItemFor(L.T("Apagar este dia"),
+        row.ContextMenu.Items.Add(MenuItemFor(L.T("Apagar esta página"), () => DeleteHistory(e => e.Url == h.Url, null)));
+        row.ContextMenu.Items.Add(MenuItemFor(L.T("Apagar todas deste site"),
+            () => DeleteHistory(e => UrlHelper.Host(e.Url) == host, L.T("Apagar todo o histórico de {0}?", host))));
+        row.ContextMenu.Items.Add(MenuItemFor(L.T("Apagar este dia"),
             () => DeleteHistory(e => e.Visited.Date == h.Visited.Date, L.T("Apagar o histórico deste dia?"))));
-        HookHistoryClicks(c, h.Url);
-        return c;
+        HookHistoryClicks(row, h.Url);
+        return row;
     }
 
     // clique do meio (ou Ctrl+clique) abre num novo separador sem ir para lá
@@ -111,12 +111,12 @@ public sealed partial class MainWindow : Window
     {
         if (date == DateTime.Today) return L.T("Hoje");
         if (date == DateTime.Today.AddDays(-1)) return L.T("Ontem");
-        var c = L.Culture;
+        var culture = L.Culture;
         // The year is added only for dates outside the current year, then the first letter is
         // capitalised for the chosen culture.
-        var title = date.ToString("M", c) + (date.Year == DateTime.Today.Year ? "" : $" {date.Year}")
-                    + ", " + date.ToString("dddd", c);
-        return char.ToUpper(title[0], c) + title[1..];
+        var title = date.ToString("M", culture) + (date.Year == DateTime.Today.Year ? "" : $" {date.Year}")
+                    + ", " + date.ToString("dddd", culture);
+        return char.ToUpper(title[0], culture) + title[1..];
     }
 
     private void HistoryFilter_TextChanged(object sender, TextChangedEventArgs e) => RefreshHistory();
@@ -377,7 +377,7 @@ public sealed partial class MainWindow : Window
         // and the offset is clamped at 0 for narrow pages.
         if (_fullScreen && IsActive)
         {
-            RecordPopupBox.Child = RecordIcons.Make(tab.RecordingAudioOnly, Gap, true);
+            RecordPopupBox.Child = RecordIcons.Make(tab.RecordingAudioOnly, 16, true);
             RecordPopupBox.ToolTip = tip;
             RecordPopupBox.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             RecordPopup.HorizontalOffset = Math.Max(0, PageArea.ActualWidth - RecordPopupBox.DesiredSize.Width - Gap);
@@ -415,12 +415,12 @@ public sealed partial class MainWindow : Window
         {
             session = session.Where(t => t.Pinned).ToList();
             if (urls.Count == 0)
-                session.Add(new SessionTab(S.OnStartup == "home" ? S.HomePage : "https://ixmedex.example/newtab.html", null, false));
+                session.Add(new SessionTab(S.OnStartup == "home" ? S.HomePage : UrlHelper.NewTabUrl, null, false));
         }
         // This guarantees that session[0] exists for the branch below when nothing was saved and
         // nothing was passed.
         if (session.Count == 0 && urls.Count == 0)
-            session.Add(new SessionTab("https://ixmedex.example/newtab.html", null, false));
+            session.Add(new SessionTab(UrlHelper.NewTabUrl, null, false));
         if (urls.Count > 0)
         {
             foreach (var url in urls)
@@ -469,7 +469,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            AddTab("https://ixmedex.example/newtab.html");
+            AddTab(UrlHelper.NewTabUrl);
         }
     }
 
@@ -488,7 +488,7 @@ public sealed partial class MainWindow : Window
         }
         // A new Settings tab goes right after the current tab, or at the end when no tab is
         // current. The check above keeps it to one Settings tab per window.
-        AddTab("ixmedex://settings", false, true, null, _current != null ? _tabs.IndexOf(_current) + 1 : _tabs.Count);
+        AddTab(UrlHelper.SettingsUrl, at: _current != null ? _tabs.IndexOf(_current) + 1 : _tabs.Count);
     }
 
     private void ShowSettingsPage(bool on)

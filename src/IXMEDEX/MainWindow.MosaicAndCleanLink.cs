@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
         }
 
         FitMosaic();
-        int currentIndex = _mosaicItems.FindIndex(i => i.Item1 == _current);
+        int currentIndex = _mosaicItems.FindIndex(i => i.Tab == _current);
         // While filtering, the first match is selected. Otherwise the current tab keeps the
         // selection if it is still shown.
         MosaicSelect(filter.Length > 0 || currentIndex < 0 ? 0 : currentIndex);
@@ -303,7 +303,7 @@ public sealed partial class MainWindow : Window
     private bool IsSelectedCard(Border card)
     {
         // Guards against the index outlasting a cleared list.
-        return _mosaicIndex < _mosaicItems.Count && _mosaicItems[_mosaicIndex].Item2 == card;
+        return _mosaicIndex < _mosaicItems.Count && _mosaicItems[_mosaicIndex].Card == card;
     }
 
     private void MosaicSelect(int i)
@@ -311,9 +311,9 @@ public sealed partial class MainWindow : Window
         if (_mosaicItems.Count == 0) return;
         i = Math.Clamp(i, 0, _mosaicItems.Count - 1);
         if (_mosaicIndex < _mosaicItems.Count)
-            _mosaicItems[_mosaicIndex].Item2.SetResourceReference(Border.BorderBrushProperty, "ChromeEdge");
+            _mosaicItems[_mosaicIndex].Card.SetResourceReference(Border.BorderBrushProperty, "ChromeEdge");
         _mosaicIndex = i;
-        Border selected = _mosaicItems[i].Item2;
+        Border selected = _mosaicItems[i].Card;
         selected.SetResourceReference(Border.BorderBrushProperty, "Accent");
         selected.BringIntoView();
     }
@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window
                 break;
             case Key.Enter:
                 if (_mosaicItems.Count == 0) return;
-                CloseMosaic(_mosaicItems[_mosaicIndex].Item1);
+                CloseMosaic(_mosaicItems[_mosaicIndex].Tab);
                 break;
             case Key.Right:
                 // Right moves the selection only when the caret is already at the end of the
@@ -352,7 +352,7 @@ public sealed partial class MainWindow : Window
                 break;
             case Key.Delete:
                 if (_mosaicFilter?.Text.Length != 0 || _mosaicItems.Count == 0) return;
-                MosaicCloseTab(_mosaicItems[_mosaicIndex].Item1);
+                MosaicCloseTab(_mosaicItems[_mosaicIndex].Tab);
                 break;
             default:
                 return;
@@ -468,9 +468,9 @@ public sealed partial class MainWindow : Window
     {
         return
         [
-            Cmd("Novo separador", "Ctrl+T", () => AddTab("https://ixmedex.example/newtab.html", false, true, null, _tabs.Count, false)),
+            Cmd("Novo separador", "Ctrl+T", () => AddTab(UrlHelper.NewTabUrl, at: _tabs.Count)),
             Cmd("Nova janela", "Ctrl+N", () => NewWindow(null, null)),
-            Cmd("Novo separador privado", "Ctrl+Shift+N", () => AddTab("https://ixmedex.example/newtab.html", true, true, null, _tabs.Count, false)),
+            Cmd("Novo separador privado", "Ctrl+Shift+N", () => AddTab(UrlHelper.NewTabUrl, true, at: _tabs.Count)),
             Cmd("Reabrir o separador fechado", "Ctrl+Shift+T", () => ReopenClosed(0)),
             Cmd("Silenciar o separador", "Ctrl+M", () => _current?.ToggleMute()),
             Cmd("Fechar o separador (passa para o da direita)", "Ctrl+W", () =>

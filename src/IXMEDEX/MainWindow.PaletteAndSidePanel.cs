@@ -44,10 +44,10 @@ public sealed partial class MainWindow : Window
         var card = new Border
         {
             Child = panel, CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1),
-            Margin = new Thickness(8), Width = Math.Min(MaxCardW, Math.Max(320, ActualWidth - 80)),
+            Margin = new Thickness(8), Width = Math.Min(640, Math.Max(320, ActualWidth - 80)),
             ClipToBounds = true,
             Effect = new System.Windows.Media.Effects.DropShadowEffect
-                { BlurRadius = Gap, ShadowDepth = 3, Opacity = 0.25 },
+                { BlurRadius = 16, ShadowDepth = 3, Opacity = 0.25 },
         };
         card.SetResourceReference(Border.BackgroundProperty, "BarBg");
         card.SetResourceReference(Border.BorderBrushProperty, "ChromeEdge");
@@ -127,32 +127,32 @@ public sealed partial class MainWindow : Window
             (t.Url ?? "").Contains(q, StringComparison.OrdinalIgnoreCase);
 
         IEnumerable<PaletteItem> tabs = AllTabs()
-            .Where(x => TabMatches(x.Item2, text))
+            .Where(x => TabMatches(x.t, text))
             .Select(x => new PaletteItem("◉",
-                (x.w.Partner(x.Item2) != null ? "▮ " : "") + (!string.IsNullOrWhiteSpace(x.Item2.TitleText)
-                ? x.Item2.TitleText
-                : UrlHelper.ToDisplay(x.Item2.Url)),
-                UrlHelper.ToDisplay(x.Item2.Url),
-                () => { x.w.Select(x.Item2); x.w.Activate(); }))
+                (x.w.Partner(x.t) != null ? "▮ " : "") + (!string.IsNullOrWhiteSpace(x.t.TitleText)
+                ? x.t.TitleText
+                : UrlHelper.ToDisplay(x.t.Url)),
+                UrlHelper.ToDisplay(x.t.Url),
+                () => { x.w.Select(x.t); x.w.Activate(); }))
             .Take(text.Length == 0 ? 12 : 8);
 
-        IEnumerable<PaletteItem> recent = PaletteCommands()
+        IEnumerable<PaletteItem> commands = PaletteCommands()
             .Where(c => c.Title.Contains(text, StringComparison.OrdinalIgnoreCase))
             .Take(text.Length == 0 ? 30 : 6);
 
         // With an empty query only tabs and commands are listed, with larger limits, and no web
         // search row.
         if (text.Length == 0)
-            return tabs.Concat(recent);
+            return tabs.Concat(commands);
 
         // Bookmarks and history hide pages that already have an open tab, since the tab entry
         // above leads there.
-        var open = All.SelectMany(w => w._tabs).Select(t => t.Url).ToHashSet();
+        var openUrls = All.SelectMany(w => w._tabs).Select(t => t.Url).ToHashSet();
 
         // Saltos rápidos: favoritos e histórico, para abrir um sítio a
         // escrever o nome, sem passar pelo menu ou pelo gestor.
         IEnumerable<PaletteItem> marks = Storage.Bookmarks
-            .Where(b => !open.Contains(b.Url))
+            .Where(b => !openUrls.Contains(b.Url))
             .Where(b => b.Title.Contains(text, StringComparison.OrdinalIgnoreCase) ||
                         b.Url.Contains(text, StringComparison.OrdinalIgnoreCase))
             .Take(6)
@@ -160,12 +160,12 @@ public sealed partial class MainWindow : Window
                                          UrlHelper.ToDisplay(b.Url), () => Go(b.Url)));
         // History also drops bookmarked URLs, so one address shows once even when the bookmark
         // entry was cut by Take(6).
-        var seen = Storage.Bookmarks.Select(b => b.Url).ToHashSet();
+        var bookmarked = Storage.Bookmarks.Select(b => b.Url).ToHashSet();
         // History is searched only from two characters up, to avoid a long scan on a single
         // letter.
         IEnumerable<PaletteItem> hist = text.Length >= 2
             ? Storage.History
-                .Where(h => !open.Contains(h.Url) && !seen.Contains(h.Url))
+                .Where(h => !openUrls.Contains(h.Url) && !bookmarked.Contains(h.Url))
                 .Where(h => h.Title.Contains(text, StringComparison.OrdinalIgnoreCase) || h.Url.Contains(text, StringComparison.OrdinalIgnoreCase))
                 .DistinctBy(h => h.Url)
                 .Take(8)
@@ -177,7 +177,7 @@ public sealed partial class MainWindow : Window
                                      () => Go(UrlHelper.ToUrl(text, Storage.Settings.SearchUrl)));
         // The web search row is always last, so Enter after arrowing down to the end runs a
         // search.
-        return tabs.Concat(recent).Concat(marks).Concat(hist).Append(search);
+        return tabs.Concat(commands).Concat(marks).Concat(hist).Append(search);
     }
 
     ListBoxItem Row(PaletteItem item)
@@ -186,14 +186,14 @@ public sealed partial class MainWindow : Window
                                    VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Center };
         icon.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
         var title = new TextBlock { Text = item.Title, TextTrimming = TextTrimming.CharacterEllipsis, FontSize = 13.5 };
-        var text  = new StackPanel { Children = { title }, Margin = new Thickness(8, 0, 0, 0) };
+        var textColumn = new StackPanel { Children = { title }, Margin = new Thickness(8, 0, 0, 0) };
         if (!string.IsNullOrEmpty(item.Detail))
         {
             var detail = new TextBlock { Text = item.Detail, TextTrimming = TextTrimming.CharacterEllipsis, FontSize = 11.5 };
             detail.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
-            text.Children.Add(detail);
+            textColumn.Children.Add(detail);
         }
-        var row = new DockPanel { Children = { icon, text } };
+        var row = new DockPanel { Children = { icon, textColumn } };
         DockPanel.SetDock(icon, Dock.Left);
         return new ListBoxItem { Content = row, Tag = item, Padding = new Thickness(10, 5, 12, 5), ToolTip = item.Detail };
     }
@@ -314,11 +314,11 @@ public sealed partial class MainWindow : Window
             : Storage.History.Concat(Storage.HistoryArchive);
         // The 1000 limit applies only to a search; browsing without a filter shows the whole
         // current history, never the archive.
-        var all = System.Linq.Enumerable.Take(source.Where(h =>
+        var all = source.Where(h =>
                         (string.IsNullOrEmpty(site) || (UrlHelper.Host(h.Url) ?? "").Contains(site, StringComparison.OrdinalIgnoreCase)) &&
                         (filter == "" || h.Url.Contains(filter, StringComparison.OrdinalIgnoreCase) ||
-                         h.Title.Contains(filter, StringComparison.OrdinalIgnoreCase))),
-                   searching ? 1000 : int.MaxValue).ToList();
+                         h.Title.Contains(filter, StringComparison.OrdinalIgnoreCase)))
+                   .Take(searching ? 1000 : int.MaxValue).ToList();
 
         // Walks the list in runs of equal day; the inner loop advances i, so each pass of this
         // loop handles exactly one day. The grouping assumes the list is already ordered so that
@@ -350,7 +350,7 @@ public sealed partial class MainWindow : Window
                 _dayOpen[date] = open;
                 header.Content = (open ? "▾  " : "▸  ") + DayTitle(date);
                 foreach (var c in dayItems)
-                    c.Visibility = open && (c.Tag is not GroupChild gc || gc.Open()) ? Visibility.Visible : Visibility.Collapsed;
+                    c.Visibility = open && (c.Tag is not GroupChild gc || gc.IsGroupOpen()) ? Visibility.Visible : Visibility.Collapsed;
             };
             HistoryList.Items.Add(header);
 

@@ -7,9 +7,9 @@ public sealed partial class MainWindow : Window
 {
     private sealed record PaletteItem(string Kind, string Title, string Detail, Action Run);
     /// <summary>
-    /// Open returns a bool; what the result means is decided by its callers.
+    /// IsGroupOpen tells whether the history group holding this row is expanded.
     /// </summary>
-    private sealed record GroupChild(string Url, Func<bool> Open);
+    private sealed record GroupChild(string Url, Func<bool> IsGroupOpen);
     /// <summary>
     /// Private keeps the tab's private flag so a reopened tab can keep it.
     /// </summary>

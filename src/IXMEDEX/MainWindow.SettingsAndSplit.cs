@@ -269,7 +269,7 @@ public sealed partial class MainWindow : Window
         if (Partner(t) != null) { Unsplit(t); return; }
         // The new tab goes right after the current one, since split tabs must be neighbours, and
         // shares its private mode.
-        var added = AddTab("https://ixmedex.example/newtab.html", t.Private, select: false, at: _tabs.IndexOf(t) + 1);
+        var added = AddTab(UrlHelper.NewTabUrl, t.Private, select: false, at: _tabs.IndexOf(t) + 1);
         Pair(t, added);
         SelectNewTab(added);
     }
@@ -335,10 +335,10 @@ public sealed partial class MainWindow : Window
         if (!reused)
         {
             Pages.ColumnDefinitions.Add(new ColumnDefinition
-                { Width = new GridLength(_splitRatio, GridUnitType.Star), MinWidth = MinCardW });
+                { Width = new GridLength(_splitRatio, GridUnitType.Star), MinWidth = 200 });
             Pages.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             Pages.ColumnDefinitions.Add(new ColumnDefinition
-                { Width = new GridLength(1 - _splitRatio, GridUnitType.Star), MinWidth = MinCardW });
+                { Width = new GridLength(1 - _splitRatio, GridUnitType.Star), MinWidth = 200 });
         }
         if (_splitter == null)
         {
@@ -349,11 +349,11 @@ public sealed partial class MainWindow : Window
             // Keep the ratio when the user repositions the splitter.
             _splitter.DragCompleted += delegate
             {
-                var l = Pages.ColumnDefinitions[0].ActualWidth;
-                var rr = Pages.ColumnDefinitions[2].ActualWidth;
+                var leftWidth = Pages.ColumnDefinitions[0].ActualWidth;
+                var rightWidth = Pages.ColumnDefinitions[2].ActualWidth;
                 // Widths of zero, e.g. before the grid is measured, would divide by zero, so the
                 // ratio is only taken from a real layout.
-                if (l + rr > 0) _splitRatio = l / (l + rr);
+                if (leftWidth + rightWidth > 0) _splitRatio = leftWidth / (leftWidth + rightWidth);
             };
             Grid.SetColumn(_splitter, 1);
             Pages.Children.Add(_splitter);
@@ -361,22 +361,22 @@ public sealed partial class MainWindow : Window
         _splitter.Visibility = Visibility.Visible;
         // The strip order decides the side: the tab earlier in _tabs goes in column 0, whichever
         // of the two is current.
-        var current = _tabs.IndexOf(cur) < _tabs.IndexOf(other);   // which tab sits on the left is remembered
-        var left = current ? cur : other;
+        var currentOnLeft = _tabs.IndexOf(cur) < _tabs.IndexOf(other);
+        var left = currentOnLeft ? cur : other;
         // When the remembered left tab is now on the right, the pair swapped sides, so the ratio
         // is mirrored to keep each page at its width; e.g. 0.3 becomes 0.7.
-        if (reused && _splitLeft == (current ? other : cur))
+        if (reused && _splitLeft == (currentOnLeft ? other : cur))
         {
             _splitRatio = 1 - _splitRatio;  // mirror it
             Pages.ColumnDefinitions[0].Width = new GridLength(_splitRatio, GridUnitType.Star);
             Pages.ColumnDefinitions[2].Width = new GridLength(1 - _splitRatio, GridUnitType.Star);
         }
         _splitLeft = left;
-        if (cur!.View != null) Grid.SetColumn(cur.View, current ? 0 : 2);
+        if (cur!.View != null) Grid.SetColumn(cur.View, currentOnLeft ? 0 : 2);
         other.SetVisible(true);
         // A partner without a view yet cannot be placed; ShowPartner creates it and calls
         // LayoutSplit again.
-        if (other.View != null) { Grid.SetColumn(other.View, current ? 2 : 0); return; }
+        if (other.View != null) { Grid.SetColumn(other.View, currentOnLeft ? 2 : 0); return; }
         _ = ShowPartner(other);   // builds it and lays out again
     }
 
@@ -418,7 +418,7 @@ public sealed partial class MainWindow : Window
             e.Effects = DragDropEffects.Move;
             e.Handled = true;
             // A WebView inside another window may still be busy with this same drag.
-            Dispatcher.BeginInvoke((Action)(() => TakeTab(src, from)));
+            Dispatcher.BeginInvoke(() => TakeTab(src, from));
         };
     }
 
@@ -456,8 +456,8 @@ public sealed partial class MainWindow : Window
     {
         var w = new MainWindow([], []);
         // Cursor coordinates are screen pixels; the new window's position is in this one's units.
-        var dpi = PresentationSource.FromVisual(this);
-        var c = dpi == null ? new Point(at.X, at.Y) : dpi.CompositionTarget.TransformFromDevice.Transform(new Point(at.X, at.Y));
+        var source = PresentationSource.FromVisual(this);
+        var c = source == null ? new Point(at.X, at.Y) : source.CompositionTarget.TransformFromDevice.Transform(new Point(at.X, at.Y));
         w.WindowState = WindowState.Normal;                       // a maximized parent won't place it
         w.WindowStartupLocation = WindowStartupLocation.Manual;
         // The offsets put the cursor near the top left of the new window, over its tab strip.
@@ -479,7 +479,7 @@ public sealed partial class MainWindow : Window
     private void OpenArg(string url, bool select = true)
     {
         // This argument opens a private new tab instead of being loaded as a URL.
-        if (url == "ixmedex:private") AddTab("https://ixmedex.example/newtab.html", true, select);
+        if (url == "ixmedex:private") AddTab(UrlHelper.NewTabUrl, true, select);
         else AddTab(url, false, select);
     }
 

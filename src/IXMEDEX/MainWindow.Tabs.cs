@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
         // it exists before the tab loads it.
         if (UrlHelper.IsNewTab(url))
         {
-            url = "https://ixmedex.example/newtab.html";
+            url = UrlHelper.NewTabUrl;
             NewTabPage.Write();
         }
         var tab = new BrowserTab(url, isPrivate, title)
@@ -277,18 +277,18 @@ public sealed partial class MainWindow : Window
 
     void CloseAllTabs_Click(object sender, RoutedEventArgs e)
     {
-        // Despite its name, this list holds the tabs that will be closed: every unpinned tab.
-        var undeletable = _tabs.Where(t => !t.Pinned).ToList();
-        if (undeletable.Count == 0) return;
+        // Every unpinned tab is closed.
+        var toClose = _tabs.Where(t => !t.Pinned).ToList();
+        if (toClose.Count == 0) return;
         string message = _tabs.Any(t => t.Pinned)
-            ? L.T("Fechar os {0} separadores desta janela? Os separadores fixos ficam.", undeletable.Count)
-            : L.T("Fechar os {0} separadores desta janela? Fica só um separador novo.", undeletable.Count);
+            ? L.T("Fechar os {0} separadores desta janela? Os separadores fixos ficam.", toClose.Count)
+            : L.T("Fechar os {0} separadores desta janela? Fica só um separador novo.", toClose.Count);
         if (!Dialog.Confirm(L.T("Fechar todos os separadores"), message, L.T("Fechar todos")))
             return;
         // The fresh tab is added at the end before the others are removed, so the window never
         // drops to zero tabs and never closes itself here.
-        var fresh = AddTab("https://ixmedex.example/newtab.html", at: _tabs.Count);
-        foreach (var tab in undeletable)
+        var fresh = AddTab(UrlHelper.NewTabUrl, at: _tabs.Count);
+        foreach (var tab in toClose)
         {
             _tabs.Remove(tab);
             TabStrip.Children.Remove(tab.Header);
@@ -353,7 +353,7 @@ public sealed partial class MainWindow : Window
             {
                 Header = string.IsNullOrWhiteSpace(rec.Title) ? rec.Url : rec.Title,
                 ToolTip = rec.Url,
-                Icon = rec.Private ? TabIcons.Incognito(new Thickness(0), "Fg") : null,
+                Icon = rec.Private ? TabIcons.Incognito() : null,
             };
             item.Click += (_, _) => ReopenClosed(n);
             menu.Items.Add(item);
@@ -376,12 +376,12 @@ public sealed partial class MainWindow : Window
         SaveSessions();
     }
 
-    static (string Name, System.Windows.Media.Color Color)[] Groups =>
+    static (string Name, Color Color)[] Groups =>
         [
-            (L.T("Vermelho"), System.Windows.Media.Colors.IndianRed),
-            (L.T("Verde"), System.Windows.Media.Colors.SeaGreen),
-            (L.T("Azul"), System.Windows.Media.Colors.SteelBlue),
-            (L.T("Amarelo"), System.Windows.Media.Colors.Goldenrod),
+            (L.T("Vermelho"), Colors.IndianRed),
+            (L.T("Verde"), Colors.SeaGreen),
+            (L.T("Azul"), Colors.SteelBlue),
+            (L.T("Amarelo"), Colors.Goldenrod),
         ];
 
     ContextMenu BuildTabMenu(BrowserTab tab)
@@ -403,7 +403,7 @@ public sealed partial class MainWindow : Window
         {
             Add(group, name, () =>
             {
-                tab.Group = new System.Windows.Media.SolidColorBrush(color);
+                tab.Group = new SolidColorBrush(color);
                 tab.SetVisible(tab == _current);
             });
         }
@@ -460,30 +460,25 @@ public sealed partial class MainWindow : Window
             if (e.LeftButton != MouseButtonState.Pressed
                 || !DragGhost.Moved(_dragStart, e.GetPosition(this))) return;
 
-            switch (DragTabItself(h, tab, grab))
-            {
-                case DragDropEffects.None:      // dropped fora de uma janela
-                    // A tab is torn off only if it is still in this window, is not the only tab,
-                    // and the cursor is outside every window.
-                    if (_tabs.Contains(tab) && _tabs.Count > 1
-                        && CursorOutsideAll() is { } where)
-                        TearOff(tab, where);
-                    break;
-            }
+            // Dropped outside a window (None): a tab is torn off only if it is still in this
+            // window, is not the only tab, and the cursor is outside every window.
+            if (DragTabItself(h, tab, grab) == DragDropEffects.None && _tabs.Contains(tab) && _tabs.Count > 1
+                && CursorOutsideAll() is { } where)
+                TearOff(tab, where);
         };
         // While something other than a tab is dragged over this one, it comes
         // forward after a moment.
-        var open = new System.Windows.Threading.DispatcherTimer
+        var selectTimer = new System.Windows.Threading.DispatcherTimer
         { Interval = TimeSpan.FromMilliseconds(400) };
-        open.Tick += (_, _) =>
+        selectTimer.Tick += (_, _) =>
         {
-            open.Stop();
+            selectTimer.Stop();
             if (_tabs.Contains(tab)) Select(tab);
         };
         h.DragEnter += (_, e) =>
-        { if (!e.Data.GetDataPresent(typeof(BrowserTab)) && tab != _current) open.Start(); };
-        h.DragLeave += (_, _) => open.Stop();
-        h.Drop += (_, _) => open.Stop();
+        { if (!e.Data.GetDataPresent(typeof(BrowserTab)) && tab != _current) selectTimer.Start(); };
+        h.DragLeave += (_, _) => selectTimer.Stop();
+        h.Drop += (_, _) => selectTimer.Stop();
     }
 
     // Drags the tab itself; afterwards it slides back into place.
@@ -529,18 +524,18 @@ public sealed partial class MainWindow : Window
             h.IsHitTestVisible = true;
             // The slide back starts from the current offset and ends at 0 over 160 ms; once it
             // completes, the animation is cleared and the header returns to its normal layer.
-            var sameTransaction = new DoubleAnimation(vertical ? t.Y : t.X, 0,
+            var slideBack = new DoubleAnimation(vertical ? t.Y : t.X, 0,
                 TimeSpan.FromMilliseconds(160))
             { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
-            sameTransaction.Completed += (_, _) =>
+            slideBack.Completed += (_, _) =>
             {
-                t.BeginAnimation(vertical ? TranslateTransform.YProperty : TranslateTransform.XProperty, null);
+                t.BeginAnimation(along, null);
                 Panel.SetZIndex(h, 0);
                 LayoutSplit();
             };
             // The offset given while dragging goes; the slide back shows it until it reaches 0.
             t.SetValue(along, 0.0);
-            t.BeginAnimation(along, sameTransaction);
+            t.BeginAnimation(along, slideBack);
         }
     }
 
@@ -700,16 +695,16 @@ public sealed partial class MainWindow : Window
         ScheduleFit();
     }
 
-    Dictionary<FrameworkElement, System.Windows.Point> SlotsOf(int from, int to)
+    Dictionary<FrameworkElement, Point> SlotsOf(int from, int to)
     {
-        var slots = new Dictionary<FrameworkElement, System.Windows.Point>();
+        var slots = new Dictionary<FrameworkElement, Point>();
         // Both ends are included and the range works either way round; the slots ignore any
         // running slide.
         for (int i = Math.Min(from, to); i <= Math.Max(from, to); i++)
             if (TabStrip.Children[i] is FrameworkElement el)
             {
                 var at = el.TranslatePoint(new(), TabStrip);
-                if (el.RenderTransform is System.Windows.Media.TranslateTransform off)
+                if (el.RenderTransform is TranslateTransform off)
                     at.Offset(-off.X, -off.Y);
                 slots[el] = at;
             }

@@ -103,7 +103,7 @@ public sealed partial class MainWindow
     private readonly Dictionary<nint, int> _devToolsCaption = new();
     private readonly Dictionary<BrowserTab, Microsoft.Web.WebView2.Wpf.WebView2> _extPanels = new();
     private string _extPanelName = "";
-    private readonly List<(BrowserTab, Border)> _mosaicItems = new();
+    private readonly List<(BrowserTab Tab, Border Card)> _mosaicItems = new();
     private double _cardW = 248;
     private readonly Dictionary<Border, Border> _mosaicThumbs = new();
     private readonly Dictionary<DateTime, bool> _dayOpen = new();
@@ -158,11 +158,11 @@ public sealed partial class MainWindow
         Dispatcher.BeginInvoke(new Action(() => OpenStartupTabs(urls, session)), DispatcherPriority.ApplicationIdle);
         ApplyTheme();
         if (S.VerticalTabs) SetVerticalTabs(true);
-        NewPrivateTabButton.Content = TabIcons.Incognito(default, "Fg");
+        NewPrivateTabButton.Content = TabIcons.Incognito();
         UpdateProfileButton();
         WireTabMoves();
-        AboutItem.Icon = new Image { Source = TabIcons.AppLogo, Width = Gap, Height = Gap };
-        SettingsMenuItem.Icon = new Image { Source = TabIcons.Settings(), Width = Gap, Height = Gap };
+        AboutItem.Icon = new Image { Source = TabIcons.AppLogo, Width = 16, Height = 16 };
+        SettingsMenuItem.Icon = new Image { Source = TabIcons.Settings(), Width = 16, Height = 16 };
         TabRow.SizeChanged += TabRow_SizeChanged;
         TabScroll.PreviewMouseWheel += TabScroll_PreviewMouseWheel;
         BookmarksBar.SizeChanged += BookmarksBar_SizeChanged;
@@ -187,8 +187,8 @@ public sealed partial class MainWindow
     private void Back_Click(object sender, RoutedEventArgs e) => Core?.GoBack();
     private void Forward_Click(object sender, RoutedEventArgs e) => Core?.GoForward();
     private void Home_Click(object sender, RoutedEventArgs e) => Go(S.HomePage);
-    private void NewTab_Click(object sender, RoutedEventArgs e) => AddTab("https://ixmedex.example/newtab.html", false, true, null, _tabs.Count, false);
-    private void NewPrivateTab_Click(object sender, RoutedEventArgs e) => AddTab("https://ixmedex.example/newtab.html", true, true, null, _tabs.Count, false);
+    private void NewTab_Click(object sender, RoutedEventArgs e) => AddTab(UrlHelper.NewTabUrl, at: _tabs.Count);
+    private void NewPrivateTab_Click(object sender, RoutedEventArgs e) => AddTab(UrlHelper.NewTabUrl, true, at: _tabs.Count);
     private void Reopen_Click(object sender, RoutedEventArgs e) => ReopenClosed();
     private void ZoomReset_Click(object sender, RoutedEventArgs e) => Zoom(0);
     private void Retry_Click(object sender, RoutedEventArgs e) => Core?.Reload();
@@ -212,8 +212,8 @@ public sealed partial class MainWindow
 
     private void ReloadCurrent()
     {
-        var a = _current?.Url;
-        if (a != null) NavigateOrRevive(a, () => Core?.Reload());
+        var url = _current?.Url;
+        if (url != null) NavigateOrRevive(url, () => Core?.Reload());
     }
     private void Reader_Click(object sender, RoutedEventArgs e) => Core?.ExecuteScriptAsync(ReaderScript);
 
@@ -299,13 +299,13 @@ public sealed partial class MainWindow
 
     internal void ImportBookmarks_Click(object sender, RoutedEventArgs e)
     {
-        var r = BookmarkImport.Run();
+        var results = BookmarkImport.Run();
         BookmarkImport.ImportIcons();
         BookmarksChanged();
-        var n = r.Sum(x => x.Added);
+        var n = results.Sum(x => x.Added);
         ShowToast(n == 0
             ? L.T("Não havia favoritos novos; os que já existiam ficaram nas pastas do browser.")
-            : L.T("Importados {0} favoritos: {1}.", n, string.Join(", ", r.Where(x => x.Added > 0).Select(x => $"{x.Browser} {x.Added}"))));
+            : L.T("Importados {0} favoritos: {1}.", n, string.Join(", ", results.Where(x => x.Added > 0).Select(x => $"{x.Browser} {x.Added}"))));
     }
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -330,18 +330,18 @@ public sealed partial class MainWindow
                 return;
             }
         }
-        if (ctrl && shift && key == Key.N) { AddTab("https://ixmedex.example/newtab.html", true, true, null, _tabs.Count, false); return; }
+        if (ctrl && shift && key == Key.N) { AddTab(UrlHelper.NewTabUrl, true, at: _tabs.Count); return; }
         if (ctrl && shift && key == Key.T) { ReopenClosed(); return; }
         if (ctrl && shift && key == Key.A) { ToggleMosaic(); return; }
         if (ctrl && shift && key == Key.S) { ToggleSplit(); return; }
         if (ctrl && key == Key.N) { NewWindow(); return; }
-        if (ctrl && key == Key.T) { AddTab("https://ixmedex.example/newtab.html", false, true, null, _tabs.Count, false); return; }
+        if (ctrl && key == Key.T) { AddTab(UrlHelper.NewTabUrl, at: _tabs.Count); return; }
         if (ctrl && (key == Key.W || key == Key.F4) && _current != null) { CloseTab(_current); return; }
         if (ctrl && key == Key.L) { AddressBar.Focus(); return; }
         if (ctrl && key == Key.K) { TogglePalette(); return; }
 
-        // The 'and' binds tighter than 'or', so Ctrl is required with the top-row digits only. The
-        // numpad digits 1 to 9 match even without Ctrl.
+        // The 'and' binds tighter than 'or', so the pattern is either row of digits 1 to 9, and
+        // Ctrl is required with both.
         if (ctrl && key is >= Key.D1 and <= Key.D9 or >= Key.NumPad1 and <= Key.NumPad9)
         {
             int n = key is >= Key.D1 and <= Key.D9 ? (int)key - (int)Key.D1 : (int)key - (int)Key.NumPad1;

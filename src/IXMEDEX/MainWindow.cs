@@ -286,7 +286,7 @@ public sealed partial class MainWindow : Window
         // address and the settings tab is closed.
         if (tab != null && tab.IsSettings)
         {
-            AddTab(url, false, true, null, _tabs.IndexOf(tab) + 1, false);
+            AddTab(url, at: _tabs.IndexOf(tab) + 1);
             CloseTab(tab);
             return;
         }

@@ -250,7 +250,7 @@ public sealed partial class MainWindow
 
     void WireDrop(TreeViewItem target)
     {
-        var drop = new TreeRowDrop { atb = this, target = target, row = (Border)target.Header };
+        var drop = new TreeRowDrop { owner = this, target = target, row = (Border)target.Header };
         target.AllowDrop = true;
         target.DragOver += drop.OnDragOver;
         target.DragLeave += drop.OnDragLeave;
@@ -260,7 +260,7 @@ public sealed partial class MainWindow
     // The row a drop handler serves, and what it reads from the drag.
     private sealed partial class TreeRowDrop
     {
-        public MainWindow atb;
+        public MainWindow owner;
         public TreeViewItem target;
         public Border row;
 
