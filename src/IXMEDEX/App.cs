@@ -90,13 +90,13 @@ public partial class App : Application
         // de outras aplicações, que se abrem num separador.
         var args = e.Args.ToList();
         string? profileId = null;
-        var flag = args.IndexOf("--profile");
-        if (flag >= 0)
+        var profileAt = args.IndexOf("--profile");
+        if (profileAt >= 0)
         {
-            profileId = flag + 1 < args.Count ? args[flag + 1] : null;
+            profileId = profileAt + 1 < args.Count ? args[profileAt + 1] : null;
             // When --profile is the last argument, only the flag is removed. With ["x",
-            // "--profile"], flag 1 and Count 2 remove one item.
-            args.RemoveRange(flag, Math.Min(2, args.Count - flag));
+            // "--profile"], profileAt 1 and Count 2 remove one item.
+            args.RemoveRange(profileAt, Math.Min(2, args.Count - profileAt));
         }
         var urlArgs = SingleInstance.UrlArgs(args);
 
@@ -116,7 +116,7 @@ public partial class App : Application
 
         // Removed only after Claim, so the marker still reaches a running window but opens no tab
         // here.
-        urlArgs.Remove("ixmedex:new-window");
+        urlArgs.Remove(SingleInstance.NewWindowArg);
 
         base.OnStartup(e);
 

@@ -41,7 +41,7 @@ public static class DragGhost
     /// A drag that uses no ghost window at all. <paramref name="onMove"/> runs while the drag is in progress — pass a
     /// callback that moves whatever visual you already have, so the element itself is the drag image.
     /// </summary>
-    public static DragDropEffects DragWith(FrameworkElement source, object data, System.Action onMove)
+    public static DragDropEffects DragWith(FrameworkElement source, object data, Action onMove)
     {
         // Called on each GiveFeedback, so onMove runs many times per drag and must be cheap.
         void OnFeedback(object? sender, GiveFeedbackEventArgs e) => onMove();
@@ -67,8 +67,8 @@ public static class DragGhost
         // an invalid 0×0 bitmap.
         var dpi = VisualTreeHelper.GetDpi(source);
         var bitmap = new RenderTargetBitmap(
-            System.Math.Max(1, (int)System.Math.Ceiling(source.ActualWidth * dpi.DpiScaleX)),
-            System.Math.Max(1, (int)System.Math.Ceiling(source.ActualHeight * dpi.DpiScaleY)),
+            Math.Max(1, (int)Math.Ceiling(source.ActualWidth * dpi.DpiScaleX)),
+            Math.Max(1, (int)Math.Ceiling(source.ActualHeight * dpi.DpiScaleY)),
             dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
         var visual = new DrawingVisual();
         // Drawing through a VisualBrush at origin 0,0 ignores the source's offset within its
@@ -85,11 +85,11 @@ public static class DragGhost
             var card = new Border
             {
                 Width = 320,
-                Height = 320 * preview.Height / System.Math.Max(1, preview.Width),
+                Height = 320 * preview.Height / Math.Max(1, preview.Width),
                 Background = new ImageBrush(preview) { Stretch = Stretch.UniformToFill, AlignmentY = AlignmentY.Top },
                 BorderBrush = new SolidColorBrush(Color.FromArgb(85, 0, 0, 0)),
                 BorderThickness = new Thickness(1),
-                CornerRadius = new System.Windows.CornerRadius(0, 6, 6, 6),
+                CornerRadius = new CornerRadius(0, 6, 6, 6),
                 Opacity = 0.92,
             };
             chip.Opacity = 1; chip.Effect = null;       // the shadow now goes on the whole panel instead
@@ -131,15 +131,15 @@ public static class DragGhost
     /// Has this press become a drag yet? True once the pointer has cleared the system's drag threshold on either axis.
     /// </summary>
     public static bool Moved(Point start, Point now) =>
-        System.Math.Abs(now.X - start.X) >= System.Windows.SystemParameters.MinimumHorizontalDragDistance
-     || System.Math.Abs(now.Y - start.Y) >= System.Windows.SystemParameters.MinimumVerticalDragDistance;
+        Math.Abs(now.X - start.X) >= SystemParameters.MinimumHorizontalDragDistance
+     || Math.Abs(now.Y - start.Y) >= SystemParameters.MinimumVerticalDragDistance;
 
     /// <summary>
     /// Shows a ghost copy of <paramref name="source"/> under the cursor so a drag *looks* like it's moving across —
     /// and, if a <paramref name="preview"/> is given, a card with that picture appears below it.
     /// Position it where the drag starts, <see cref="Move"/> it with the cursor, dispose when done.
     /// </summary>
-    public sealed class Follower : System.IDisposable
+    public sealed class Follower : IDisposable
     {
         private readonly Window _window;
         private readonly FrameworkElement _source;

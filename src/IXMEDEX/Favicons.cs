@@ -1,8 +1,8 @@
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Http;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Collection = System.Collections.Concurrent.ConcurrentDictionary<string, System.Threading.Tasks.Task<System.Windows.Media.ImageSource?>>;
 
 namespace IXMEDEX;
 
@@ -21,7 +21,7 @@ public static class Favicons
     private static string Dir => Path.Combine(Storage.Dir, "favicons");
 
     // The cache is kept for the whole session: the host tabs share the same icons.
-    private static readonly Collection Cache = new();
+    private static readonly ConcurrentDictionary<string, Task<ImageSource?>> Cache = new();
 
     // No window is visibly "downloading", but it is still polite to keep just a few
     // requests in flight at a time.
@@ -69,7 +69,7 @@ public static class Favicons
     }
 
     /// <summary>
-    /// Saves the downloaded favicon of a page (step 106).
+    /// Saves the downloaded favicon of a page.
     /// The host of the address is decoded by us, not the page's claim: a site cannot plant
     /// someone else's icon under another domain.
     /// </summary>

@@ -71,12 +71,12 @@ sealed class GlowOverlay : Window
         Dispatcher.BeginInvoke(() =>
         {
             var src = PresentationSource.FromVisual(this);
-            var dpiX = src?.CompositionTarget?.TransformToDevice.M11 ?? 1;
-            var dpiY = src?.CompositionTarget?.TransformToDevice.M22 ?? 1;
+            var scaleX = src?.CompositionTarget?.TransformToDevice.M11 ?? 1;
+            var scaleY = src?.CompositionTarget?.TransformToDevice.M22 ?? 1;
             // x and y are fractions of the overlay size (0..1); scaling by the pixel extent and
             // dividing by the DPI factor gives WPF units. Example: x = 0.5 on an 800 px wide
             // extent at 150% gives 0.5 * 800 / 1.5 = 266.7 units.
-            double px = x * (_ext.Right - _ext.Left) / dpiX, py = y * (_ext.Bottom - _ext.Top) / dpiY;
+            double px = x * (_ext.Right - _ext.Left) / scaleX, py = y * (_ext.Bottom - _ext.Top) / scaleY;
             double size = click ? 56 : 40;
             _ring.Width = _ring.Height = size;
             _ring.StrokeThickness = click ? 6 : 4;

@@ -479,14 +479,14 @@ public sealed partial class MainWindow : Window
     private void OpenArg(string url, bool select = true)
     {
         // This argument opens a private new tab instead of being loaded as a URL.
-        if (url == "ixmedex:private") AddTab(UrlHelper.NewTabUrl, true, select);
+        if (url == SingleInstance.PrivateArg) AddTab(UrlHelper.NewTabUrl, true, select);
         else AddTab(url, false, select);
     }
 
     public void OpenFromOtherInstance(string[] urls)
     {
         // The updater closes us before installing the new IXMEDEX.
-        if (urls.Contains("ixmedex:update-close"))
+        if (urls.Contains(SingleInstance.UpdateCloseArg))
         {
             // The marker is written before closing so that all windows are restored on the next
             // start; a failed write still lets the app close.
@@ -495,10 +495,10 @@ public sealed partial class MainWindow : Window
             CloseAll();
             return;
         }
-        if (urls.Contains("ixmedex:new-window"))
+        if (urls.Contains(SingleInstance.NewWindowArg))
         {
             // The remaining arguments open as tabs in the new window instead of this one.
-            var rest = urls.Where(u => u != "ixmedex:new-window").ToList();
+            var rest = urls.Where(u => u != SingleInstance.NewWindowArg).ToList();
             NewWindow(null, rest);
             return;
         }

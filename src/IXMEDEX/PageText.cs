@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace IXMEDEX;
 
 /// <summary>
-/// The text of the pages, indexed by SQLite's full-text search (step 114), so that the history
+/// The text of the pages, indexed by SQLite's full-text search, so that the history
 /// search reaches within the pages, not just the addresses.
 ///
 /// Uses the SQLite that ships with Windows (winsqlite3.dll), which has FTS5 compiled in, so
@@ -16,7 +16,7 @@ public static class PageText
     /// <summary>We do not index pages that are enormous: the search does not gain from them, it just takes up room.</summary>
     private const int MaxChars = 10000;
 
-    /// <summary>Ceiling of the history: nothing lasts more than this (step 114.1).</summary>
+    /// <summary>Ceiling of the history: nothing lasts more than this.</summary>
     private const int MaxDays = 90;
 
     private static readonly object Lock = new();
@@ -31,7 +31,7 @@ public static class PageText
     private static string DbFile => Path.Combine(Storage.Dir, "pagetext.db");
 
     /// <summary>
-    /// Records a page whose text has arrived after the navigation (step 114). Upsert by URL:
+    /// Records a page whose text has arrived after the navigation. Upsert by URL:
     /// revisiting a page replaces its text and its date.
     /// </summary>
     public static void Save(string url, string title, string body)
@@ -53,7 +53,7 @@ public static class PageText
 
     /// <summary>
     /// Pages whose text matches the search, best matches first. The last word is a prefix
-    /// (step 113: the search starts while the word is being typed).
+    /// (the search starts while the word is being typed).
     /// </summary>
     public static List<Hit> Search(string text, int limit = 100)
     {
@@ -86,13 +86,13 @@ public static class PageText
         lock (Lock) { if (Open() is { } db) Run(db, "DELETE FROM pages"); }
     }
 
-    /// <summary>Erases beyond the window of the setting (step 114.1 + 120.3) — at most once per session.</summary>
+    /// <summary>Erases beyond the window of the setting — at most once per session.</summary>
     private static void Prune(IntPtr db)
     {
         // A setting outside 1..MaxDays-1 (0 included) falls back to the ceiling.
-        int window = Storage.Settings.HistoryDays is > 0 and < MaxDays
+        int keepDays = Storage.Settings.HistoryDays is > 0 and < MaxDays
             ? Storage.Settings.HistoryDays : MaxDays;
-        Run(db, "DELETE FROM pages WHERE visited < ?1", DateTime.Now.AddDays(-window).ToString("o"));
+        Run(db, "DELETE FROM pages WHERE visited < ?1", DateTime.Now.AddDays(-keepDays).ToString("o"));
     }
 
     /// <summary>Opens (and creates the table on) the first time. Null if not even SQLite opens.</summary>

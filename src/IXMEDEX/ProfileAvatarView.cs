@@ -12,13 +12,13 @@ namespace IXMEDEX;
 // Usado onde fica pequeno (gestor, chips). O avatar do USUÁRIO é outra coisa: ProfileAvatars.
 internal static class ProfileAvatarView {
     // Cor por texto (nome ou #hex); se não for válida, cai no azul de reserva.
-    internal static System.Windows.Media.Brush BrushOf(string color) {
+    internal static Brush BrushOf(string color) {
         try { return new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)); } catch { return Brushes.SteelBlue; }
     }
 
     public static FrameworkElement Avatar(Profile p, double size, bool deferPhoto = false) {
         var g = new Grid { Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center };
-        if (p.Avatar == "foto") {
+        if (p.Avatar == ProfileAvatars.Photo) {
             // Já decodificada? Aparece na hora.
             var ready = ProfileAvatars.Cached(p) ?? (deferPhoto ? null : ProfileAvatars.Load(p));
             if (ready != null) { g.Children.Add(PhotoCircle(ready)); return g; }
@@ -26,23 +26,23 @@ internal static class ProfileAvatarView {
             // e fazê-lo todo num gerador abria o menu Perfil só alguns segundos depois).
             // Desenha-se já o símbolo da cor — a foto entra no lugar logo a seguir.
             if (deferPhoto)
-                g.Dispatcher.BeginInvoke((Action)(() => {
+                g.Dispatcher.BeginInvoke(() => {
                     var src = ProfileAvatars.Load(p);
                     if (src != null) { g.Children.Clear(); g.Children.Add(PhotoCircle(src)); }
-                }), System.Windows.Threading.DispatcherPriority.Background);
+                }, System.Windows.Threading.DispatcherPriority.Background);
         }
-        Draw(g, p.Avatar == "foto" ? "" : p.Avatar, p.Color, p.Display, size);
+        Draw(g, p.Avatar == ProfileAvatars.Photo ? "" : p.Avatar, p.Color, p.Display, size);
         return g;
     }
     // A foto, recortada num círculo.
     internal static Ellipse PhotoCircle(ImageSource photo) => new Ellipse { Fill = new ImageBrush(photo) { Stretch = Stretch.UniformToFill } };
 
     internal static void Draw(Grid g, string avatar, string color, string name, double size) {
-        Brush ic = BrushOf(color);
+        Brush fill = BrushOf(color);
         // Interior SEM borda fina: o contorno escuro marcava a divisão vista nos chips e em
         // todo lado em que a duas coisas tocavam; o fundo escuro do MENU é que define a aba.
-        g.Children.Add(new Ellipse { Fill = ic });
-        Canvas fig = Figure(avatar, ic);
+        g.Children.Add(new Ellipse { Fill = fill });
+        Canvas fig = Figure(avatar, fill);
         if (fig != null) {
             g.Children.Add(new Viewbox { Child = fig, Margin = new Thickness(size * 0.14) });
         } else {

@@ -6,7 +6,7 @@ using System.Windows.Media.Imaging;
 namespace IXMEDEX;
 
 /// <summary>
-/// Profile images (step 129).
+/// Profile images.
 ///
 /// The photo of a profile is a file in the profile folder (avatar.img), loaded the way favicons
 /// are: decoded with BitmapCacheOption.OnLoad + Freeze, so no open file is left behind that
@@ -80,7 +80,7 @@ public static class ProfileAvatars
     }
 
     /// <summary>
-    /// Clockwise degrees that turn the stored pixels upright (step 151.4). Only the rotations
+    /// Clockwise degrees that turn the stored pixels upright. Only the rotations
     /// (EXIF orientation 3, 6 and 8) are applied: anything else is left as it is.
     /// </summary>
     private static int Rotation(BitmapFrame frame)

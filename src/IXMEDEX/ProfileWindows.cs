@@ -44,7 +44,7 @@ internal static class ProfileWindows {
             }, L.T("Adicionar"), () => {
                 // Adding a profile from the picker only refreshes the cards; it does not choose it
                 // or close the window.
-                var edit = ProfileWindows.EditNew(window!);
+                var edit = EditNew(window!);
                 if (edit is not null) { Profiles.Add(edit); Redraw(); }
             }));
         }
@@ -64,8 +64,7 @@ internal static class ProfileWindows {
 
     // Cartão clicável (nome por baixo do avatar)
     private static Border Card(FrameworkElement icon, string name, Action click) {
-        Border? b = null;
-        b = new Border {
+        var b = new Border {
             Width = 120, Margin = new(6), Padding = new(8, 12, 8, 10), Cursor = Cursors.Hand,
             CornerRadius = new(8), Background = Brushes.Transparent,
             Child = new StackPanel {
@@ -103,10 +102,10 @@ internal static class ProfileWindows {
         string color = existing?.Color ?? NextColor();
         string avatar = existing?.Avatar ?? "";
         byte[]? newPhoto = null;
-        var photo = existing is not null && existing.Avatar == "foto" ? ProfileAvatars.Load(existing) : null;
+        var photo = existing is not null && existing.Avatar == ProfileAvatars.Photo ? ProfileAvatars.Load(existing) : null;
         // A profile marked "foto" whose picture fails to load falls back to the default picture,
         // so no selection points at a missing photo.
-        if (avatar == "foto" && photo is null) avatar = "";
+        if (avatar == ProfileAvatars.Photo && photo is null) avatar = "";
         StackPanel swatches = null!;
         WrapPanel pictures = null!;
         Button choose = null!;
@@ -131,7 +130,7 @@ internal static class ProfileWindows {
             if (photo is not null) {
                 var grid = new Grid { Width = 36, Height = 36 };
                 grid.Children.Add(ProfileAvatarView.PhotoCircle(photo));
-                pictures.Children.Add(Selectable(36, grid, avatar == "foto", L.T("Foto"), () => { avatar = "foto"; Redraw(); }));
+                pictures.Children.Add(Selectable(36, grid, avatar == ProfileAvatars.Photo, L.T("Foto"), () => { avatar = ProfileAvatars.Photo; Redraw(); }));
             }
             // The shared choose button is re-added last on each redraw, after Clear has detached
             // it, so it always follows the pictures.
@@ -157,7 +156,7 @@ internal static class ProfileWindows {
                 var made = ProfileAvatars.MakePhoto(dialog.FileName);
                 photo = ProfileAvatars.FromBytes(made);
                 newPhoto = made;
-                avatar = "foto";
+                avatar = ProfileAvatars.Photo;
                 Redraw();
             } catch (Exception ex) {
                 Dialog.Show(L.T("Imagem"), L.T("Não foi possível usar esta imagem: {0}", ex.Message));
@@ -190,7 +189,7 @@ internal static class ProfileWindows {
         dlg.ShowDialog();
         // Photo bytes go out only when "foto" is the final choice, so a photo picked and then
         // swapped for a figure is dropped.
-        return done ? new ProfileEdit(box.Text.Trim(), color, avatar, avatar == "foto" ? newPhoto : null) : null;
+        return done ? new ProfileEdit(box.Text.Trim(), color, avatar, avatar == ProfileAvatars.Photo ? newPhoto : null) : null;
     }
 
     public static void Manage(Window owner, Action changed) {
@@ -211,7 +210,7 @@ internal static class ProfileWindows {
                 DockPanel.SetDock(buttons, Dock.Right);
                 if (!current) Btn(L.T("Abrir"), L.T("Abrir este perfil noutra janela"), () => Profiles.Open(p));
                 Btn(L.T("Editar"), L.T("Mudar o nome, a cor e a imagem"), () => {
-                    var edit = ProfileWindows.Edit(dlg!, L.T("Editar perfil"), p);
+                    var edit = Edit(dlg!, L.T("Editar perfil"), p);
                     if (edit is not null) { Profiles.Update(p, edit); Redraw(); changed(); }
                 });
                 var del = Btn(L.T("Apagar"), L.T("Apagar o perfil e os dados dele"), () => {
@@ -227,17 +226,17 @@ internal static class ProfileWindows {
                 if (p.Id == "principal") del.ToolTip = L.T("O perfil principal não se pode apagar");
                 else if (current) del.ToolTip = L.T("Para apagar este perfil, abra outro e apague-o a partir de lá");
                 row.Children.Add(buttons);
-                var name = new StackPanel { Orientation = Orientation.Horizontal };
-                name.Children.Add(ProfileAvatarView.Avatar(p, 28));
-                name.Children.Add(new TextBlock { Text = p.Display, Margin = new(10, 0, 0, 0),
+                var nameRow = new StackPanel { Orientation = Orientation.Horizontal };
+                nameRow.Children.Add(ProfileAvatarView.Avatar(p, 28));
+                nameRow.Children.Add(new TextBlock { Text = p.Display, Margin = new(10, 0, 0, 0),
                                                 VerticalAlignment = VerticalAlignment.Center,
                                                 FontWeight = current ? FontWeights.SemiBold : FontWeights.Normal });
                 if (current || open)
-                    name.Children.Add(new TextBlock {
+                    nameRow.Children.Add(new TextBlock {
                         Text = current ? L.T("(este)") : L.T("(aberto)"), Opacity = 0.6,
                         Margin = new(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center
                     });
-                row.Children.Add(name);
+                row.Children.Add(nameRow);
                 list.Children.Add(row);
 
                 // Local helper; it adds each button to this row's panel in call order, so Abrir,
@@ -256,7 +255,7 @@ internal static class ProfileWindows {
         // The new profile is opened right after adding, and the list is redrawn first so it shows
         // up at once.
         add.Click += (_, _) => {
-            var edit = ProfileWindows.EditNew(dlg!);
+            var edit = EditNew(dlg!);
             if (edit is null) return;
             var p = Profiles.Add(edit);
             Redraw(); changed();

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace IXMEDEX;
 
-/// <summary>One profile: a person or a work identity (step 129.4).</summary>
+/// <summary>One profile: a person or a work identity.</summary>
 public sealed class Profile
 {
     /// <summary>The name shown: the profile's name, or the translated "personal" when it has none.</summary>
@@ -20,12 +20,12 @@ public sealed class Profile
     public string Name { get; set; } = "";
     /// <summary>Colour of the profile.</summary>
     public string Color { get; set; } = "#3B82C4";
-    /// <summary>The avatar: an emoji, or ProfileAvatars.Photo for the photo.</summary>
+    /// <summary>The avatar: a figure ("1"–"5"), "" for the initial, or ProfileAvatars.Photo for the photo.</summary>
     public string Avatar { get; set; } = "";
 }
 
 /// <summary>
-/// Result of the profile dialog's OK (step 136): name, colour, avatar and, optionally, the
+/// Result of the profile dialog's OK: name, colour, avatar and, optionally, the
 /// bytes of a new photo.
 /// </summary>
 public sealed record ProfileEdit(string? Name, string Color, string Avatar, byte[]? Photo = null);

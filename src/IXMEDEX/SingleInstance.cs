@@ -7,7 +7,7 @@ namespace IXMEDEX;
 
 /// <summary>One running window per profile, so links opened from other apps land in the existing window
 /// rather than new ones (the way every other browser behaves). Each profile — the installed
-/// copy and each portable copy pointed at with <c>--data</c> — keeps its own window, like
+/// copy and each portable copy pointed at with <c>--profile</c> — keeps its own window, like
 /// other browsers' profiles: competing launchers never signal a window they don't own.</summary>
 public static class SingleInstance
 {

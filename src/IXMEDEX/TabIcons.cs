@@ -52,7 +52,7 @@ public static class TabIcons
 	/// into any frame without carrying colours around; pass a theme-resource key for
 	/// <paramref name="brush"/> to tint it.
 	/// </summary>
-	public static FrameworkElement Incognito(Thickness margin = default, string brush = "Fg")
+	public static FrameworkElement Incognito(Thickness margin = default, string brushKey = "Fg")
 	{
 		// the hat: its crown and brim, filled
 		var hat = new Path
@@ -67,8 +67,8 @@ public static class TabIcons
 		};
 		// A resource reference rather than a fixed brush, so the mark follows a theme change while
 		// it is on screen.
-		hat.SetResourceReference(Shape.FillProperty, brush);
-		glasses.SetResourceReference(Shape.StrokeProperty, brush);
+		hat.SetResourceReference(Shape.FillProperty, brushKey);
+		glasses.SetResourceReference(Shape.StrokeProperty, brushKey);
 		return new Grid
 		{
 			Width = 16, Height = 16, Margin = margin,

@@ -24,7 +24,7 @@ public static class Updater
 
     /// <summary>Start the new build again right after the swap.</summary>
     public static bool Relaunch { get; set; }
-    /// <summary>Command line of the window being replaced, carried over so a profile (--data) or a
+    /// <summary>Command line of the window being replaced, carried over so a profile (--profile) or a
     /// private window stays that window.</summary>
     public static List<string> RelaunchArgs { get; set; } = [];
 
@@ -91,11 +91,11 @@ public static class Updater
     {
         // run the new build the way it was started, not as a bare process
         IEnumerable<string> launches = (args?.ToList() is {Count: > 0} list ? list : [""]).Select(a =>
-            a.Length == 0 ? $"Start-Process -FilePath {_nx(to)}" : $"Start-Process -FilePath {_nx(to)} -ArgumentList {_nx(a)}");
+            a.Length == 0 ? $"Start-Process -FilePath {Quote(to)}" : $"Start-Process -FilePath {Quote(to)} -ArgumentList {Quote(a)}");
         // a 60 s wait, then retry the move for 90 s: covers the file still being locked by an antivirus scan
         string script = ($"Wait-Process -Id {pid} -Timeout 60 -ErrorAction SilentlyContinue; " +
-                         $"for ($i = 0; $i -lt 180; $i++) {{ if (-not (Test-Path -LiteralPath {_nx(from)})) {{ break }}; " +
-                         $"try {{ Move-Item -LiteralPath {_nx(from)} -Destination {_nx(to)} -Force -ErrorAction Stop; break }} " +
+                         $"for ($i = 0; $i -lt 180; $i++) {{ if (-not (Test-Path -LiteralPath {Quote(from)})) {{ break }}; " +
+                         $"try {{ Move-Item -LiteralPath {Quote(from)} -Destination {Quote(to)} -Force -ErrorAction Stop; break }} " +
                          "catch { Start-Sleep -Milliseconds 500 } }" +
                          (relaunch ? "; " + string.Join("; Start-Sleep -Seconds 1; ", launches) : ""));
 
@@ -105,7 +105,7 @@ public static class Updater
 
         // The text goes in single quotes, and any quote-like character is doubled, as PowerShell
         // escapes them. For example, O'Neil becomes 'O''Neil'.
-        static string _nx(string p) => "'" + Regex.Replace(p, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
+        static string Quote(string p) => "'" + Regex.Replace(p, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
     }
 
     /// <summary>Numeric comparison, so 2.5.10 counts as newer than 2.5.9.</summary>
